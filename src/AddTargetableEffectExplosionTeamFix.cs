@@ -196,8 +196,8 @@ namespace Mod_Name
                 FieldInfo? ownUnitField = typeof(Explosion).GetField("ownUnit", BindingFlags.NonPublic | BindingFlags.Instance);
                 
                 TeamHolder? teamHolder = teamHolderField?.GetValue(__instance) as TeamHolder;
-                // Team.A is used only when the team field cannot be found by reflection.
-                Team team = (Team)(teamField?.GetValue(__instance) ?? Team.A);
+                // Team.Red is used only when the team field cannot be found by reflection.
+                Team team = (Team)(teamField?.GetValue(__instance) ?? Team.Red);
                 Landfall.TABS.Unit? ownUnit = ownUnitField?.GetValue(__instance) as Landfall.TABS.Unit;
                 
                 if (teamHolder == null)

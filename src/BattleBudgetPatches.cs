@@ -453,13 +453,13 @@ namespace Mod_Name
                 }
                 
                 // 如果没有originalBudget，尝试从预设队伍获取
-                if (originalBudget == 0 && teamBudgets.ContainsKey(Team.A))
+                if (originalBudget == 0 && teamBudgets.ContainsKey(Team.Red))
                 {
-                    originalBudget = teamBudgets[Team.A].GetBudget();
+                    originalBudget = teamBudgets[Team.Red].GetBudget();
                 }
-                if (originalBudget == 0 && teamBudgets.ContainsKey(Team.B))
+                if (originalBudget == 0 && teamBudgets.ContainsKey(Team.Blue))
                 {
-                    originalBudget = teamBudgets[Team.B].GetBudget();
+                    originalBudget = teamBudgets[Team.Blue].GetBudget();
                 }
                 
                 // 使用CampaignWallet时，使用无限预算（0）

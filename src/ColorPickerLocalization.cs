@@ -24,7 +24,7 @@ namespace Mod_Name
                     object localeValue = field?.GetValue(null);
                     if (localeValue is Localizer.Language locale)
                     {
-                        return locale == Localizer.Language.ZH_CN;
+                        return locale == Localizer.Language.SimplifiedChinese;
                     }
                     return false;
                 }

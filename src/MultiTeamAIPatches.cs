@@ -14,6 +14,7 @@ using Landfall.TABS.GameState;
 using System.Reflection;
 using System.Linq;
 using Team = Landfall.TABS.Team;
+using Range = Landfall.TABS.AI.Components.Range;
 
 namespace Mod_Name
 {
@@ -150,7 +151,7 @@ namespace Mod_Name
             try
             {
                 // 当从非战斗状态切换到战斗状态时，清除缓存的队伍列表
-                if (s_currentGameState != GameState.Battle && newState == GameState.Battle)
+                if (s_currentGameState != GameState.BattleState && newState == GameState.BattleState)
                 {
                     // Forces the team list to be rebuilt from the extended team enumeration, so a
                     // battle with a different team set is counted freshly.
@@ -199,7 +200,7 @@ namespace Mod_Name
                 if (s_gameStateManager == null) return false;
             }
             
-            return s_currentGameState == GameState.Battle;
+            return s_currentGameState == GameState.BattleState;
         }
 
         /// <summary>

@@ -385,13 +385,13 @@ namespace Mod_Name
                 // 检查红队（基础队伍）
                 if (redIsReadyField != null && (bool)redIsReadyField.GetValue(instance))
                 {
-                    readyTeams.Add(Team.A);
+                    readyTeams.Add(Team.Red);
                 }
                 
                 // 检查蓝队（基础队伍）
                 if (blueIsReadyField != null && (bool)blueIsReadyField.GetValue(instance))
                 {
-                    readyTeams.Add(Team.B);
+                    readyTeams.Add(Team.Blue);
                 }
             }
             catch (Exception ex)
@@ -596,8 +596,8 @@ namespace Mod_Name
                 if (!hasExtendedTeams && aliveTeams.Count <= 2)
                 {
                     // 如果有2队存活（双方共存），直接放行
-                    bool teamAAlive = aliveTeams.Contains(Team.A);
-                    bool teamBAlive = aliveTeams.Contains(Team.B);
+                    bool teamAAlive = aliveTeams.Contains(Team.Red);
+                    bool teamBAlive = aliveTeams.Contains(Team.Blue);
                     if ((teamAAlive && teamBAlive) || 
                         (teamAAlive && !teamBAlive) || 
                         (!teamAAlive && teamBAlive))
@@ -666,8 +666,8 @@ namespace Mod_Name
                     TimeLimitWinCondition timeLimitForTeamA = null;
                     TimeLimitWinCondition timeLimitForTeamB = null;
 
-                    WinCondition[] conditionsForA = __instance.GameMode.WinConditionPropagator.GetWinConditionsForTeam(Team.A);
-                    WinCondition[] conditionsForB = __instance.GameMode.WinConditionPropagator.GetWinConditionsForTeam(Team.B);
+                    WinCondition[] conditionsForA = __instance.GameMode.WinConditionPropagator.GetWinConditionsForTeam(Team.Red);
+                    WinCondition[] conditionsForB = __instance.GameMode.WinConditionPropagator.GetWinConditionsForTeam(Team.Blue);
 
                     // 查找队伍A的TimeLimit条件
                     Type timeLimitWinConditionType = typeof(Landfall.TABS.WinConditions.TimeLimitWinCondition);
@@ -693,8 +693,8 @@ namespace Mod_Name
                     }
                     
                     // 检查是否只有B方没有单位（A方有TimeLimit，B方有Budget）
-                    var teamAUnits = __instance.TeamSystem.GetWinConditionTeamUnits(Team.A);
-                    var teamBUnits = __instance.TeamSystem.GetWinConditionTeamUnits(Team.B);
+                    var teamAUnits = __instance.TeamSystem.GetWinConditionTeamUnits(Team.Red);
+                    var teamBUnits = __instance.TeamSystem.GetWinConditionTeamUnits(Team.Blue);
                     bool teamAHasUnits = teamAUnits != null && teamAUnits.Count > 0;
                     bool teamBHasUnits = teamBUnits != null && teamBUnits.Count > 0;
                     
@@ -703,15 +703,15 @@ namespace Mod_Name
                     if (timeLimitForTeamA != null && !teamAHasUnits && teamBHasUnits)
                     {
                         // A方有TimeLimit条件但没有单位，B方有Budget条件且有单位，B方应该胜利
-                        string winDescription = GetTimeLimitWinDescription(__instance.GameMode, Team.B);
-                        __instance.GameMode.DecideWinner(Team.B, winDescription);
+                        string winDescription = GetTimeLimitWinDescription(__instance.GameMode, Team.Blue);
+                        __instance.GameMode.DecideWinner(Team.Blue, winDescription);
                         return;
                     }
                     else if (timeLimitForTeamB != null && teamAHasUnits && !teamBHasUnits)
                     {
                         // B方有TimeLimit条件但没有单位，A方有Budget条件且有单位，A方应该胜利
-                        string winDescription = GetTimeLimitWinDescription(__instance.GameMode, Team.A);
-                        __instance.GameMode.DecideWinner(Team.A, winDescription);
+                        string winDescription = GetTimeLimitWinDescription(__instance.GameMode, Team.Red);
+                        __instance.GameMode.DecideWinner(Team.Red, winDescription);
                         return;
                     }
                 }
@@ -720,8 +720,8 @@ namespace Mod_Name
                 // 但原版逻辑只支持Team.A和Team.B，所以这里需要确保只有双方队伍存活
                 if (aliveTeams.Count <= 2)
                 {
-                    bool teamAAlive = aliveTeams.Contains(Team.A);
-                    bool teamBAlive = aliveTeams.Contains(Team.B);
+                    bool teamAAlive = aliveTeams.Contains(Team.Red);
+                    bool teamBAlive = aliveTeams.Contains(Team.Blue);
                     // 如果只有双方队伍存活（或只有一方存活），让原版逻辑处理
                     if ((teamAAlive && teamBAlive) || (teamAAlive && !teamBAlive) || (!teamAAlive && teamBAlive))
                     {
@@ -747,8 +747,8 @@ namespace Mod_Name
                     if (hasTimeLimit)
                     {
                         // 有TimeLimit时，需要检查是否真的只有一个队伍还有单位
-                        var teamAUnits = __instance.TeamSystem.GetWinConditionTeamUnits(Team.A);
-                        var teamBUnits = __instance.TeamSystem.GetWinConditionTeamUnits(Team.B);
+                        var teamAUnits = __instance.TeamSystem.GetWinConditionTeamUnits(Team.Red);
+                        var teamBUnits = __instance.TeamSystem.GetWinConditionTeamUnits(Team.Blue);
                         
                         bool teamAHasUnits = teamAUnits != null && teamAUnits.Count > 0;
                         bool teamBHasUnits = teamBUnits != null && teamBUnits.Count > 0;
@@ -807,8 +807,8 @@ namespace Mod_Name
                 // 如果没有扩展队伍，且有2队或更少队伍存活（双方共存），放行
                 if (!hasExtendedTeams && aliveTeams.Count <= 2)
                 {
-                    bool teamAAlive = aliveTeams.Contains(Team.A);
-                    bool teamBAlive = aliveTeams.Contains(Team.B);
+                    bool teamAAlive = aliveTeams.Contains(Team.Red);
+                    bool teamBAlive = aliveTeams.Contains(Team.Blue);
                     if ((teamAAlive && teamBAlive) ||
                         (teamAAlive && !teamBAlive) ||
                         (!teamAAlive && teamBAlive))
@@ -820,7 +820,7 @@ namespace Mod_Name
 
                 Team owningTeam = __instance.OwningTeam;
                 // The opponent is always a base team: B for a timer owned by A, otherwise A.
-                Team opposingTeam = (owningTeam == Team.A) ? Team.B : Team.A;
+                Team opposingTeam = (owningTeam == Team.Red) ? Team.Blue : Team.Red;
 
                 // 检查有限制的队伍是否没有单位
                 List<Unit> teamUnits = __instance.TeamSystem.GetWinConditionTeamUnits(owningTeam);
@@ -852,7 +852,7 @@ namespace Mod_Name
                     bool hasOtherTeams = false;
                     foreach (Team team in aliveTeams)
                     {
-                        if (team != Team.A && team != Team.B)
+                        if (team != Team.Red && team != Team.Blue)
                         {
                             hasOtherTeams = true;
                             break;
@@ -1573,7 +1573,7 @@ namespace Mod_Name
                 if (timeLimit == null)
                 {
                     // For any winner other than A, the fallback search looks at A's conditions.
-                    Team opposingTeam = (winningTeam == Team.A) ? Team.B : Team.A;
+                    Team opposingTeam = (winningTeam == Team.Red) ? Team.Blue : Team.Red;
                     WinCondition[] opposingConditions = gameMode.WinConditionPropagator.GetWinConditionsForTeam(opposingTeam);
                     foreach (var condition in opposingConditions)
                     {
@@ -1593,7 +1593,7 @@ namespace Mod_Name
                     try
                     {
                         // 将OwningTeam临时设置为胜利队伍的对方
-                        Team newOwningTeam = (winningTeam == Team.A) ? Team.B : Team.A;
+                        Team newOwningTeam = (winningTeam == Team.Red) ? Team.Blue : Team.Red;
                         // OwningTeam is switched to the winner's opponent so
                         // GetNoUnitsLeftWinDescription words the text for that side. Example: for
                         // winner B, A owns the timer during the call. The finally block restores
@@ -1698,7 +1698,7 @@ namespace Mod_Name
                 }
 
                 // 先检查基础队伍：A、B
-                var baseTeams = new Team[] { Team.A, Team.B };
+                var baseTeams = new Team[] { Team.Red, Team.Blue };
                 var processedTeams = new HashSet<Team>();
                 foreach (var team in baseTeams)
                 {
@@ -1724,7 +1724,7 @@ namespace Mod_Name
                     if (!processedTeams.Contains(team))
                     {
                         processedTeams.Add(team);
-                        if (team != Team.A && team != Team.B) // 不是基础队伍就是扩展队伍
+                        if (team != Team.Red && team != Team.Blue) // 不是基础队伍就是扩展队伍
                         {
                             try
                             {
@@ -1791,7 +1791,7 @@ namespace Mod_Name
                 // A and B are summed first, then every other team; the second loop skips A and B
                 // so nothing is counted twice. Example: A has 3, B has 0 and one other team has 2,
                 // giving 5.
-                foreach (var team in new Team[] { Team.A, Team.B })
+                foreach (var team in new Team[] { Team.Red, Team.Blue })
                 {
                     try
                     {
@@ -1802,7 +1802,7 @@ namespace Mod_Name
                 }
                 foreach (Team team in allTeams)
                 {
-                    if (team != Team.A && team != Team.B)
+                    if (team != Team.Red && team != Team.Blue)
                     {
                         try
                         {
@@ -2021,12 +2021,12 @@ namespace Mod_Name
                 if (gameModeType == typeof(Landfall.TABS.GameMode.CampaignGameMode))
                 {
                     // CampaignGameMode：
-                    // - 如果 winningTeam == Team.A（玩家队伍）-> "LABEL_VICTORY_TITLE"
-                    // - 其他队伍（Team.B 或扩展队伍）-> "LABEL_DEFEAT_TITLE"
+                    // - 如果 winningTeam == Team.Red（玩家队伍）-> "LABEL_VICTORY_TITLE"
+                    // - 其他队伍（Team.Blue 或扩展队伍）-> "LABEL_DEFEAT_TITLE"
                     
-                    if ((int)winningTeam == (int)Team.A)
+                    if ((int)winningTeam == (int)Team.Red)
                     {
-                        // 如果胜利的是玩家队伍（Team.A），显示胜利
+                        // 如果胜利的是玩家队伍（Team.Red），显示胜利
                         return "LABEL_VICTORY_TITLE";
                     }
                     else
@@ -2069,14 +2069,14 @@ namespace Mod_Name
                         // 忽略错误，使用默认值 false
                     }
                     
-                    if ((int)winningTeam == (int)Team.A)
+                    if ((int)winningTeam == (int)Team.Red)
                     {
-                        // 未翻转时 Team.A 胜利显示红方文本，翻转时显示蓝方文本
+                        // 未翻转时 Team.Red 胜利显示红方文本，翻转时显示蓝方文本
                         return flipColorsSetting ? "LABEL_BLUE_VICTORY" : "LABEL_RED_VICTORY";
                     }
-                    else if (winningTeam == Team.B)
+                    else if (winningTeam == Team.Blue)
                     {
-                        // 未翻转时 Team.B 胜利显示蓝方文本，翻转时显示红方文本
+                        // 未翻转时 Team.Blue 胜利显示蓝方文本，翻转时显示红方文本
                         return flipColorsSetting ? "LABEL_RED_VICTORY" : "LABEL_BLUE_VICTORY";
                     }
                     else // 扩展队伍 Team.C 及以上
@@ -2205,7 +2205,7 @@ namespace Mod_Name
                 // 获取所有有单位的队伍
                 List<Team> teamsWithUnits = GetAllTeamsWithUnits(teamLayouts);
                 
-                // 分离出基础队伍（Team.A, Team.B）和新添加的队伍
+                // 分离出基础队伍（Team.Red, Team.Blue）和新添加的队伍
                 List<Team> baseTeams = new List<Team>();
                 List<Team> newTeams = new List<Team>();
                 
@@ -2213,7 +2213,7 @@ namespace Mod_Name
                 {
                     // A is compared by int value and B directly; either one goes to the base
                     // group.
-                    if ((int)team == (int)Team.A || team == Team.B)
+                    if ((int)team == (int)Team.Red || team == Team.Blue)
                     {
                         baseTeams.Add(team);
                     }
@@ -2223,7 +2223,7 @@ namespace Mod_Name
                     }
                 }
                 
-                // 如果只有基础队伍（Team.A, Team.B），使用原方法
+                // 如果只有基础队伍（Team.Red, Team.Blue），使用原方法
                 if (baseTeams.Count > 0 && newTeams.Count == 0)
                 {
                     return true; // 使用原方法
@@ -2377,14 +2377,14 @@ namespace Mod_Name
             // 启动基础队伍放置
             if (redLayout != null && redLayout.Length > 0)
             {
-                Action onComplete = () => OnTeamPlaced(gameMode, Team.A, totalTeams);
-                redPlacementCoroutine = placeLayoutMethod.Invoke(brush, new object[] { redLayout, Team.A, onComplete }) as Coroutine;
+                Action onComplete = () => OnTeamPlaced(gameMode, Team.Red, totalTeams);
+                redPlacementCoroutine = placeLayoutMethod.Invoke(brush, new object[] { redLayout, Team.Red, onComplete }) as Coroutine;
             }
             
             if (blueLayout != null && blueLayout.Length > 0)
             {
-                Action onComplete = () => OnTeamPlaced(gameMode, Team.B, totalTeams);
-                bluePlacementCoroutine = placeLayoutMethod.Invoke(brush, new object[] { blueLayout, Team.B, onComplete }) as Coroutine;
+                Action onComplete = () => OnTeamPlaced(gameMode, Team.Blue, totalTeams);
+                bluePlacementCoroutine = placeLayoutMethod.Invoke(brush, new object[] { blueLayout, Team.Blue, onComplete }) as Coroutine;
             }
             
             // 等待基础队伍放置完成

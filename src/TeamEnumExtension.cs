@@ -26,6 +26,9 @@ namespace Mod_Name
         public const int TeamPurple = 4;
         public const int TeamOrange = 5;
 
+        /// <summary>自由混战（FFA）占位队伍，见 TeamMenuUI.FFA_PLACEHOLDER_TEAM_ID。</summary>
+        public const Team FFA_TEAM = (Team)TeamMenuUI.FFA_PLACEHOLDER_TEAM_ID;
+
         /// <summary>
         /// 初始化队伍扩展
         /// </summary>
@@ -75,7 +78,7 @@ namespace Mod_Name
         /// <summary>
         /// 获取队伍名称（支持扩展队伍）
         /// </summary>
-        public static string GetTeamName(Team team)
+        public static string GetTeamName(this Team team)
         {
             // Fixed names win over dynamic ones. A dynamic team with value 3 still reads "Yellow",
             // and an unregistered (Team)7 reads "Team_7".
@@ -98,7 +101,7 @@ namespace Mod_Name
         /// <summary>
         /// 判断是否为扩展队伍（非Red/Blue）
         /// </summary>
-        public static bool IsExtendedTeam(Team team)
+        public static bool IsExtendedTeam(this Team team)
         {
             // Every value other than 0 and 1 counts as extended, including values that were never
             // registered.

@@ -526,6 +526,7 @@ namespace Mod_Name
             // already be in place when that happens. If a value equals the slider's current value,
             // no event fires.
             Color.RGBToHSV(color, out m_currentHue, out m_currentSaturation, out m_currentBrightness);
+            m_currentColor = Color.HSVToRGB(m_currentHue, m_currentSaturation, m_currentBrightness);
             
             m_alphaSlider.value = alpha;
             m_emissionSlider.value = emission;

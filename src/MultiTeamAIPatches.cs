@@ -596,8 +596,6 @@ namespace Mod_Name
                     // 如果当前队伍有实体，才进行处理
                     if (targetEntities.Length > 0)
                     {
-                        // 使用组件数组来获取BeingTargetedBy（更高效）
-                        var beingTargetedByArray = targetGroup.GetComponentDataArray<BeingTargetedBy>();
                         
                         for (int i = 0; i < targetEntities.Length; i++)
                         {
@@ -606,16 +604,7 @@ namespace Mod_Name
                             // 检查是否已经被处理过（避免重复设置）
                             if (beingTargetedByUpdates.ContainsKey(targetEntity)) continue;
                             
-                            // The component array is read now, before any queued command has
-                            // played back, so it holds the value stored before this frame's
-                            // writes. The snapshot-plus-increment branch runs only for indexes the
-                            // array does not cover.
-                            if (i < beingTargetedByArray.Length)
-                            {
-                                // 组件数组中有值时直接使用
-                                beingTargetedByUpdates[targetEntity] = beingTargetedByArray[i];
-                            }
-                            else
+                            // Snapshot plus every attacker team's picks of this frame.
                             {
                                 // 获取初始值
                                 var initialValue = initialBeingTargetedByValues.ContainsKey(targetEntity)
@@ -771,6 +760,7 @@ namespace Mod_Name
                     {
                         var closestTarget = targetEntities[closestTargetIndex];
                         entityCommandBuffer.SetComponent(unitEntity, new HasTargetTag { Target = closestTarget });
+                        entityCommandBuffer.SetComponent(closestTarget, new IsTarget { Targetee = unitEntity });
                         // The count rises at once, so later units in this loop see the higher
                         // penalty. How attacks spread therefore depends on unit order in the
                         // array.
@@ -958,6 +948,7 @@ namespace Mod_Name
                         var targetedBy = localTargetsBeingTargetedBy[bestTargetIndex];
                         targetedBy.Value++;
                         localTargetsBeingTargetedBy[bestTargetIndex] = targetedBy;
+                        beingTargetedByIncrements[bestTarget] = (beingTargetedByIncrements.TryGetValue(bestTarget, out var picks) ? picks : 0f) + 1f;
                     }
                     else
                     {

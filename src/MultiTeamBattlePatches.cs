@@ -82,6 +82,8 @@ namespace Mod_Name
         /// Layouts copied by the prefix for teams other than A and B, consumed once by the postfix.
         /// </summary>
         private static Dictionary<BaseGameMode, Dictionary<Team, Landfall.TABS.Workshop.TABSCampaignLevelAsset.TABSLayoutUnit[]>> s_pendingNewTeamLayouts = new Dictionary<BaseGameMode, Dictionary<Team, Landfall.TABS.Workshop.TABSCampaignLevelAsset.TABSLayoutUnit[]>>();
+        // 只放置红蓝两队的游戏模式：其 DonePlacingUnits 照常执行
+        private static HashSet<BaseGameMode> s_baseTeamsOnly = new HashSet<BaseGameMode>();
         
         // 缓存反射获取的字段和方法
         private static FieldInfo s_matchOverField = null;
@@ -2226,8 +2228,10 @@ namespace Mod_Name
                 // 如果只有基础队伍（Team.Red, Team.Blue），使用原方法
                 if (baseTeams.Count > 0 && newTeams.Count == 0)
                 {
+                    s_baseTeamsOnly.Add(__instance);
                     return true; // 使用原方法
                 }
+                s_baseTeamsOnly.Remove(__instance);
                 
                 // 如果有新队伍，需要特殊处理
                 if (newTeams.Count > 0)
@@ -2595,12 +2599,12 @@ namespace Mod_Name
         }
         
         /// <summary>
-        /// BaseGameMode.DonePlacingUnits 的 Prefix - 跳过原方法，放置完成的处理由 OnTeamPlaced 负责
+        /// BaseGameMode.DonePlacingUnits 的 Prefix - 只放置红蓝两队时执行原方法，否则跳过，放置完成的处理由 OnTeamPlaced 负责
         /// </summary>
         private static bool BaseGameMode_DonePlacingUnits_Prefix(BaseGameMode __instance, Team team)
         {
-            // Always skipped; OnTeamPlaced takes over the end-of-placement work.
-            return false;
+            // Runs only when Red and Blue alone are placed; otherwise OnTeamPlaced takes over the end-of-placement work.
+            return s_baseTeamsOnly.Contains(__instance);
         }
 
 

@@ -439,7 +439,7 @@ namespace Mod_Name
                         MultiTeamPatches.RegisterTeamColor(team, teamColor, pair.Alpha, pair.Emission);
                         
                         // 注册队伍名称（使用保存的名称，如果没有则使用默认名称）
-                        TeamEnumExtension.RegisterDynamicTeam(team, pair.TeamName ?? $"Team {team}");
+                        if (team.IsExtendedTeam()) TeamEnumExtension.RegisterDynamicTeam(team, pair.TeamName ?? $"Team {team}");
                         
                         UnityEngine.Debug.Log($"[MultiTeamCampaignSerialization] GetExtendedTeamUnits: 已注册队伍 {team}，颜色: RGBA({teamColor.r:F3}, {teamColor.g:F3}, {teamColor.b:F3}, {teamColor.a:F3})");
                         

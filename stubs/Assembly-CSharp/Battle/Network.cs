@@ -1,0 +1,55 @@
+// Stand-in for the game's online battle start, Photon Bolt's network state and the fixed time step setting,
+// written from the plug-in's calls.
+using UnityEngine;
+
+namespace Photon.Bolt
+{
+    public static partial class BoltNetwork
+    {
+        public static bool IsServer { get; set; }
+    }
+}
+
+namespace Landfall.TABS
+{
+    public partial class NetworkBattleController : MonoBehaviour
+    {
+        private bool m_battleStarted;
+
+        private bool m_redIsReady;
+
+        private bool m_blueIsReady;
+
+        public bool BattleStarted => m_battleStarted;
+
+        /// <summary>A side says it is ready (or no longer); the server then tries to start the battle.</summary>
+        public void OnTeamReady(Team team, bool ready)
+        {
+            if (team == Team.Red)
+                m_redIsReady = ready;
+            else if (team == Team.Blue)
+                m_blueIsReady = ready;
+            ServerStartBattle();
+        }
+
+        private void ServerStartBattle()
+        {
+            m_battleStarted = true;
+        }
+    }
+}
+
+namespace TFBGames
+{
+    /// <summary>The physics step setting.</summary>
+    public partial class FixedTimeStepService : MonoBehaviour
+    {
+        public enum FixedTimeStep
+        {
+            Default,
+            Halved
+        }
+
+        public FixedTimeStep CurrentFixedTimeStep { get; set; }
+    }
+}

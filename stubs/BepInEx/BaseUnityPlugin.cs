@@ -1,0 +1,27 @@
+// Stand-in for BepInEx's BaseUnityPlugin and BepInPlugin attribute, written from the plug-in's calls.
+using System;
+using UnityEngine;
+
+namespace BepInEx
+{
+    /// <summary>Base of a plug-in: a MonoBehaviour that the loader adds to a GameObject.</summary>
+    public abstract partial class BaseUnityPlugin : MonoBehaviour
+    {
+    }
+
+    /// <summary>Names a plug-in class; the loader finds plug-ins by it.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
+    public partial class BepInPlugin : Attribute
+    {
+        public string GUID { get; }
+        public string Name { get; }
+        public Version Version { get; }
+
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.GUID = GUID;
+            this.Name = Name;
+            this.Version = System.Version.Parse(Version);
+        }
+    }
+}

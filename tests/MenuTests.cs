@@ -1,0 +1,297 @@
+using System.Linq;
+using Host;
+using Landfall.TABS;
+using Landfall.TABS.GameState;
+using Mod_Name;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+namespace MultiTeam.Tests
+{
+    /// <summary>The team menu (issue 3): opening, adding teams with the colour picker, selecting, deleting,
+    /// free-for-all, stats and clearing, and the two languages.</summary>
+    public class MenuTests
+    {
+        public MenuTests()
+        {
+            Game.Boot();
+        }
+
+        private static TeamMenuUI Menu => TeamMenuUI.Instance;
+
+        private static GameStateManager States => ServiceLocator.GetService<GameStateManager>();
+
+        private static void Click(Transform root, string path)
+        {
+            root.Find(path).GetComponent<Button>().onClick.Invoke();
+        }
+
+        private static string Label(Transform root, string path)
+        {
+            return root.Find(path).GetComponent<TextMeshProUGUI>().text;
+        }
+
+        private static Transform Row(Team team)
+        {
+            return Menu.transform.Find($"ScrollView/Viewport/Content/TeamItem_{team}");
+        }
+
+        private static MaterialReplacerColorPicker Picker => Object.FindObjectOfType<MaterialReplacerColorPicker>();
+
+        /// <summary>The screen point at (nx, ny) of the rect, 0..1 from its lower-left corner.</summary>
+        private static Vector2 ScreenPoint(RectTransform rt, float nx, float ny)
+        {
+            RectTransformUtility.ScreenPointToLocalPointInRectangle(rt, Vector2.zero, null, out Vector2 origin);
+            Rect r = rt.rect;
+            return new Vector2(r.xMin + nx * r.width - origin.x, r.yMin + ny * r.height - origin.y);
+        }
+
+        private static PointerEventData Pointer(Transform target, float nx, float ny)
+        {
+            return new PointerEventData(EventSystem.current) { position = ScreenPoint((RectTransform)target, nx, ny) };
+        }
+
+        /// <summary>Add Team, then Confirm with whatever the picker holds.</summary>
+        private static TeamMenuUI.CustomTeamData AddTeam()
+        {
+            Click(Menu.transform, "AddTeamButton");
+            Click(Picker.transform, "ConfirmButton");
+            return Menu.GetAllCustomTeams().Last();
+        }
+
+        private static void DeleteTeam(Team team)
+        {
+            Row(team).Find("Toggle").GetComponent<Toggle>().isOn = true;
+            Click(Menu.transform, "DeleteButton");
+            Frames.Step();
+        }
+
+        /// <summary>MultiTeamPatches is internal to the plug-in: its colour registry is read by name.</summary>
+        private static object Registry(string method, Team team)
+        {
+            return typeof(TeamMenuUI).Assembly.GetType("Mod_Name.MultiTeamPatches")
+                .GetMethod(method, new[] { typeof(Team) }).Invoke(null, new object[] { team });
+        }
+
+        private static void AssertColor(Color expected, Color actual)
+        {
+            Assert.Equal(expected.r, actual.r, 3);
+            Assert.Equal(expected.g, actual.g, 3);
+            Assert.Equal(expected.b, actual.b, 3);
+        }
+
+        [Fact]
+        public void TeamsButtonOpensAndClosesTheMenuOnlyInPlacement()
+        {
+            Button open = Game.ButtonContainer.Find("MultiTeamOpenButton").GetComponent<Button>();
+
+            open.onClick.Invoke();
+            Assert.True(Menu.IsOpen());
+            Assert.Equal("ConsoleGameUI", Menu.transform.parent.name);
+            open.onClick.Invoke();
+            Assert.False(Menu.IsOpen());
+
+            States.EnterBattleState();
+            string log = Harness.CaptureLog(() => open.onClick.Invoke());
+            States.EnterPlacementState();
+
+            Assert.False(Menu.IsOpen());
+            Assert.Contains("[Warning] [TeamMenuUI] 只能在放置阶段打开队伍菜单", log);
+        }
+
+        [Fact]
+        public void ColorPickerAddsTeamsAndCancelAddsNothing()
+        {
+            Menu.Show();
+            Click(Menu.transform, "AddTeamButton");
+            MaterialReplacerColorPicker picker = Picker;
+            Assert.NotNull(picker.transform.Find("ConfirmButton"));
+
+            // Hue 1/3 (green) on the bar, then a press and a drag on the square to saturation 1, brightness 0.5.
+            EventTrigger hue = picker.transform.Find("HueSlider").GetComponent<EventTrigger>();
+            hue.OnPointerDown(Pointer(hue.transform, 0.5f, 2f / 3f));
+            EventTrigger square = picker.transform.Find("ColorSquare").GetComponent<EventTrigger>();
+            square.OnPointerDown(Pointer(square.transform, 0.2f, 0.2f));
+            square.OnDrag(Pointer(square.transform, 1f, 0.5f));
+            picker.transform.Find("AlphaSlider").GetComponent<Slider>().value = 0.5f;
+            picker.transform.Find("EmissionSlider").GetComponent<Slider>().value = 1.5f;
+            Assert.Equal("Opacity: 50%", Label(picker.transform, "AlphaSliderLabel"));
+            Assert.Equal("Emission: 150%", Label(picker.transform, "EmissionSliderLabel"));
+            Click(picker.transform, "ConfirmButton");
+
+            TeamMenuUI.CustomTeamData first = Menu.GetAllCustomTeams().Last();
+            int id = (int)first.team;
+            Assert.Equal($"Team {id - 5}", first.name);
+            AssertColor(new Color(0f, 0.5f, 0f), (Color)Registry("GetTeamColor", first.team));
+            Assert.Equal(0.5f, (float)Registry("GetTeamAlpha", first.team), 3);
+            Assert.Equal(1.5f, (float)Registry("GetTeamEmission", first.team), 3);
+            Transform row = Row(first.team);
+            foreach (string child in new[] { "ColorDisplay", "Name", "Stats", "ClearButton", "WinConButton", "Toggle" })
+                Assert.NotNull(row.Find(child));
+            Assert.Equal(first.name, Label(row, "Name"));
+            Assert.Equal(0.5f, row.Find("ColorDisplay").GetComponent<Image>().color.a, 3);
+            Assert.False(picker.gameObject.activeSelf);
+
+            // Only the square touched (hue 0 from the white SetColor shows): red, with the sliders back at 1 and 0.
+            Click(Menu.transform, "AddTeamButton");
+            square.OnPointerDown(Pointer(square.transform, 1f, 1f));
+            Click(picker.transform, "ConfirmButton");
+            TeamMenuUI.CustomTeamData second = Menu.GetAllCustomTeams().Last();
+            Assert.Equal((Team)(id + 1), second.team);
+            Assert.Equal($"Team {id - 4}", second.name);
+            AssertColor(new Color(1f, 0f, 0f), (Color)Registry("GetTeamColor", second.team));
+            Assert.Equal(1f, (float)Registry("GetTeamAlpha", second.team), 3);
+            Assert.Equal(0f, (float)Registry("GetTeamEmission", second.team), 3);
+
+            // Untouched, the picker gives the white it shows, not the previous team's colour.
+            TeamMenuUI.CustomTeamData third = AddTeam();
+            AssertColor(Color.white, (Color)Registry("GetTeamColor", third.team));
+
+            // The picker's close button, then Escape, cancel.
+            int count = Menu.GetAllCustomTeams().Count;
+            Click(Menu.transform, "AddTeamButton");
+            Click(picker.transform, "CloseButton");
+            Assert.False(picker.gameObject.activeSelf);
+            Click(Menu.transform, "AddTeamButton");
+            Input.SetKeyDown(KeyCode.Escape);
+            string log = Harness.CaptureLog(() => Frames.Step());
+            Assert.Contains("[TeamMenuUI] 用户取消了颜色选择", log);
+            Assert.False(picker.gameObject.activeSelf);
+            Assert.Equal(count, Menu.GetAllCustomTeams().Count);
+
+            DeleteTeam(first.team);
+            DeleteTeam(second.team);
+            DeleteTeam(third.team);
+            Menu.Close();
+        }
+
+        [Fact]
+        public void TickingARowSelectsItsTeamAlone()
+        {
+            Menu.Show();
+            Team a = AddTeam().team, b = AddTeam().team;
+            Toggle toggleA = Row(a).Find("Toggle").GetComponent<Toggle>();
+            Toggle toggleB = Row(b).Find("Toggle").GetComponent<Toggle>();
+
+            toggleA.isOn = true;
+            Assert.Equal(a, Menu.GetSelectedTeamForPlacement());
+            toggleB.isOn = true;
+            Assert.False(toggleA.isOn);
+            Assert.Equal(b, Menu.GetSelectedTeamForPlacement());
+            toggleB.isOn = false;
+            Assert.False(Menu.HasSelectedTeam());
+
+            DeleteTeam(a);
+            DeleteTeam(b);
+            Menu.Close();
+        }
+
+        [Fact]
+        public void DeleteRemovesTheTickedTeamOnly()
+        {
+            Team team = AddTeam().team;
+
+            string log = Harness.CaptureLog(() => Click(Menu.transform, "DeleteButton"));
+            Assert.Contains("[Warning] [TeamMenuUI] 没有选中的队伍，无法删除", log);
+            Assert.NotNull(Row(team));
+
+            DeleteTeam(team);
+            Assert.Null(Row(team));
+            Assert.DoesNotContain(Menu.GetAllCustomTeams(), t => t.team == team);
+            Assert.False(Menu.HasSelectedTeam());
+        }
+
+        [Fact]
+        public void DeletedIdsAreNotReused()
+        {
+            Team first = AddTeam().team;
+            DeleteTeam(first);
+            TeamMenuUI.CustomTeamData next = AddTeam();
+
+            Assert.Equal((Team)((int)first + 1), next.team);
+            DeleteTeam(next.team);
+        }
+
+        [Fact]
+        public void FreeForAllButtonTogglesTheMode()
+        {
+            Click(Menu.transform, "FreeForAllButton");
+            Assert.True(Menu.GetFreeForAllMode());
+            Assert.Equal("Free-for-All [ON]", Label(Menu.transform, "FreeForAllButton/Text"));
+
+            Click(Menu.transform, "FreeForAllButton");
+            Assert.False(Menu.GetFreeForAllMode());
+            Assert.Equal("Free-for-All", Label(Menu.transform, "FreeForAllButton/Text"));
+        }
+
+        /// <summary>Hovers the Red zone and left-clicks; returns the unit placed.</summary>
+        private static Unit PlaceInRedZone(UnitBlueprint blueprint)
+        {
+            var before = Object.FindObjectsOfType<Unit>();
+            Game.Brush.SelectedBlueprint = blueprint;
+            Game.Brush.CursorPosition = new Vector3(-10f, 0f, 0f);
+            Input.SetMouseButtonDown(0);
+            Frames.Step();
+            Game.Brush.SelectedBlueprint = Game.Farmer;
+            return Object.FindObjectsOfType<Unit>().Single(u => !before.Contains(u));
+        }
+
+        [Fact]
+        public void RowsShowStatsAndClearButtonsRemoveUnits()
+        {
+            Menu.Show();
+            Team team = AddTeam().team;
+            Row(team).Find("Toggle").GetComponent<Toggle>().isOn = true;
+            Unit farmer = PlaceInRedZone(Game.Farmer), archer = PlaceInRedZone(Game.Archer);
+            Frames.Step(30);
+            Assert.Equal("Units: 2 / Total: 210", Label(Row(team), "Stats"));
+
+            Click(Row(team), "ClearButton");
+            Frames.Step();
+            Assert.Equal("Units: 0 / Total: 0", Label(Row(team), "Stats"));
+            Assert.True(farmer == null && archer == null);
+
+            // Clear All Units only warns outside placement, and removes every unit in it.
+            Row(team).Find("Toggle").GetComponent<Toggle>().isOn = false;
+            Unit red = PlaceInRedZone(Game.Farmer);
+            States.EnterBattleState();
+            string log = Harness.CaptureLog(() => Click(Menu.transform, "ClearAllUnitsButton"));
+            States.EnterPlacementState();
+            Frames.Step();
+            Assert.Contains("[Warning] [TeamMenuUI] 一键清空仅在放置阶段可用", log);
+            Assert.True(red != null);
+            Click(Menu.transform, "ClearAllUnitsButton");
+            Frames.Step();
+            Assert.True(red == null);
+            Assert.Empty(Game.GameMode.TeamLayouts.GetTeamLayout(Team.Red));
+
+            DeleteTeam(team);
+            Menu.Close();
+        }
+
+        [Fact]
+        public void LanguageSwitchesEveryLabel()
+        {
+            try
+            {
+                Localizer.SetLanguage(Localizer.Language.SimplifiedChinese);
+                Assert.Equal("队伍菜单", Label(Menu.transform, "Title"));
+                Assert.Equal("关闭", Label(Menu.transform, "CloseButton/Text"));
+                Assert.Equal("队伍", Game.ButtonContainer.Find("MultiTeamOpenButton").GetComponentInChildren<TextMeshProUGUI>().text);
+                Click(Menu.transform, "AddTeamButton");
+                Assert.Equal("确认", Label(Picker.transform, "ConfirmButton/Text"));
+                Assert.Equal("不透明度: 100%", Label(Picker.transform, "AlphaSliderLabel"));
+                Click(Picker.transform, "CloseButton");
+            }
+            finally
+            {
+                Localizer.SetLanguage(Localizer.Language.English);
+            }
+            Assert.Equal("Team Menu", Label(Menu.transform, "Title"));
+            Assert.Equal("Teams", Game.ButtonContainer.Find("MultiTeamOpenButton").GetComponentInChildren<TextMeshProUGUI>().text);
+        }
+    }
+}

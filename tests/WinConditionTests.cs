@@ -1,0 +1,308 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Host;
+using Landfall.TABS;
+using Landfall.TABS.GameMode;
+using Landfall.TABS.GameState;
+using Landfall.TABS.UnitPlacement;
+using Landfall.TABS.WinConditions;
+using Landfall.TABS.Workshop;
+using Mod_Name;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace MultiTeam.Tests
+{
+    /// <summary>Win conditions for every team (issue 6): the propagator, the menu's editor, picking a target,
+    /// kill-target icons, the battle countdown and saving.</summary>
+    public class WinConditionTests : IDisposable
+    {
+        public WinConditionTests()
+        {
+            Game.Boot();
+        }
+
+        /// <summary>Back to placement with no conditions, layouts, units or extra teams.</summary>
+        public void Dispose()
+        {
+            Frames.Step();
+            foreach (Team team in new[] { Team.Red, Team.Blue }.Concat(Menu.GetAllCustomTeams().Select(t => t.team)))
+                Propagator.ClearWinConditionsForTeam(team);
+            Game.GameMode.TeamLayouts.ClearAllTeamLayouts();
+            Game.ReturnToPlacement();
+            Menu.Show();
+            foreach (TeamMenuUI.CustomTeamData team in Menu.GetAllCustomTeams())
+            {
+                Row(team.team).Find("Toggle").GetComponent<Toggle>().isOn = true;
+                Click(Menu.transform, "DeleteButton");
+                Frames.Step();
+            }
+            Menu.Close();
+        }
+
+        private static TeamMenuUI Menu => TeamMenuUI.Instance;
+
+        private static GameStateManager States => ServiceLocator.GetService<GameStateManager>();
+
+        private static WinConditionPropagator Propagator => Game.GameMode.WinConditionPropagator;
+
+        private static Transform WinConPanel => Menu.transform.Find("WinConPanel");
+
+        private static Transform Row(Team team)
+        {
+            return Menu.transform.Find($"ScrollView/Viewport/Content/TeamItem_{team}");
+        }
+
+        private static void Click(Transform root, string path)
+        {
+            root.Find(path).GetComponent<Button>().onClick.Invoke();
+        }
+
+        /// <summary>Clicks the button under root whose label reads text.</summary>
+        private static void ClickLabel(Transform root, string text)
+        {
+            root.GetComponentsInChildren<Button>(true)
+                .First(b => b.GetComponentInChildren<TextMeshProUGUI>(true).text == text).onClick.Invoke();
+        }
+
+        /// <summary>The rows of the win-condition list, once the old ones are gone.</summary>
+        private static string[] ListRows()
+        {
+            Frames.Step();
+            Transform content = WinConPanel.Find("ConditionViewport/ConditionContent");
+            return content.Cast<Transform>().Select(row => row.GetComponentInChildren<TextMeshProUGUI>(true).text).ToArray();
+        }
+
+        /// <summary>A team added through the team menu ("Team N").</summary>
+        private static TeamMenuUI.CustomTeamData AddTeam()
+        {
+            Menu.Show();
+            Click(Menu.transform, "AddTeamButton");
+            Click(UnityEngine.Object.FindObjectOfType<MaterialReplacerColorPicker>().transform, "ConfirmButton");
+            return Menu.GetAllCustomTeams().Last();
+        }
+
+        private static Unit Place(Team team, float x)
+        {
+            Unit unit = Game.Brush.PlaceUnitInternal(Game.Farmer, team, new Vector3(x, 0f, 0f), Quaternion.identity,
+                false, null, false, false, 0);
+            Frames.Step();
+            return unit;
+        }
+
+        private static T Private<T>(object owner, string field)
+        {
+            return (T)owner.GetType().GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .GetValue(owner);
+        }
+
+        [Fact]
+        public void EachTeamKeepsItsOwnWinConditions()
+        {
+            Team team = AddTeam().team;
+            var red = new TimeLimitWinCondition { SecondsToSurvive = 60 };
+            var mine = new TimeLimitWinCondition { SecondsToSurvive = 90 };
+
+            Propagator.AddWinCondition(Team.Red, red);
+            Propagator.AddWinCondition(team, mine);
+
+            Assert.Equal(new WinCondition[] { mine }, Propagator.GetWinConditionsForTeam(team));
+            Assert.Equal(new WinCondition[] { red }, Propagator.GetWinConditionsForTeam(Team.Red));
+            Assert.Equal(team, mine.OwningTeam);
+            Assert.Same(Game.GameMode, mine.GameMode);
+            Assert.Same(Game.TeamSystem, mine.TeamSystem);
+            Assert.Same(mine, Propagator.GetWinConditionFromTeam(team, mine.Guid));
+            Propagator.RemoveWinCondition(team, mine);
+            Assert.Empty(Propagator.GetWinConditionsForTeam(team));
+            Propagator.AddWinCondition(team, mine);
+            Propagator.RemoveWinCondition(team, mine.Guid);
+            Assert.Empty(Propagator.GetWinConditionsForTeam(team));
+            Propagator.AddWinCondition(team, mine);
+            Propagator.ClearWinConditionsForTeam(team);
+            Assert.Empty(Propagator.GetWinConditionsForTeam(team));
+            Assert.Equal(new WinCondition[] { red }, Propagator.GetWinConditionsForTeam(Team.Red));
+        }
+
+        [Fact]
+        public void SurviveTimeConditionIsAddedListedAndDeletedInTheMenu()
+        {
+            Team team = AddTeam().team;
+            Click(Row(team), "WinConButton");
+            Assert.True(WinConPanel.gameObject.activeSelf);
+            Assert.Equal(new[] { "No win conditions" }, ListRows());
+
+            ClickLabel(WinConPanel, "Add: Survive Time");
+            Transform timePanel = Menu.transform.Find("TimeInputPanel");
+            Slider slider = timePanel.GetComponentInChildren<Slider>(true);
+            TMP_InputField field = timePanel.GetComponentInChildren<TMP_InputField>(true);
+            Assert.Equal((5f, 999f, 300f, "300"), (slider.minValue, slider.maxValue, slider.value, field.text));
+            field.text = "1200";
+            ClickLabel(timePanel, "Confirm");
+            Frames.Step(2);
+
+            var condition = Assert.IsType<TimeLimitWinCondition>(Assert.Single(Propagator.GetWinConditionsForTeam(team)));
+            Assert.Equal(1200f, condition.SecondsToSurvive);
+            Assert.Equal(new[] { "WIN_CONDITION_TIME_LIMIT (1200s)" }, ListRows());
+
+            ClickLabel(WinConPanel, "Delete");
+            Assert.Empty(Propagator.GetWinConditionsForTeam(team));
+            Assert.Equal(new[] { "No win conditions" }, ListRows());
+
+            ClickLabel(WinConPanel, "Add: Survive Time");
+            slider.value = 450f;
+            field.text = "soon";
+            ClickLabel(timePanel, "Confirm");
+            Frames.Step(2);
+            Assert.Equal(new[] { "WIN_CONDITION_TIME_LIMIT (450s)" }, ListRows());
+        }
+
+        [Fact]
+        public void DefeatUnitConditionIsPickedOnTheField()
+        {
+            Team team = AddTeam().team;
+            Unit target = Place(Team.Blue, 10f);
+            Click(Row(team), "WinConButton");
+
+            ClickLabel(WinConPanel, "Add: Defeat Unit");
+            var picker = Assert.IsType<BrushBehaviourReferencePicker>(Game.Brush.BrushBehaviour);
+            Assert.False(WinConPanel.gameObject.activeSelf);
+            Assert.True(Menu.transform.Find("UnitPickPrompt").gameObject.activeSelf);
+            Game.Brush.HoveredUnit = target.gameObject;
+            Input.SetMouseButtonDown(0);
+            Frames.Step();
+            Game.Brush.HoveredUnit = null;
+
+            var condition = Assert.IsType<MustKillUnitWinCondition>(Assert.Single(Propagator.GetWinConditionsForTeam(team)));
+            Assert.Equal(target.RuntimeReference.Guid, condition.UnitToKill.Guid);
+            Assert.Null(picker.PickedReference);
+            Assert.IsType<BrushBehaviourUnitPlacer>(Game.Brush.BrushBehaviour);
+            Assert.False(Menu.transform.Find("UnitPickPrompt").gameObject.activeSelf);
+            Assert.Equal(new[] { "WIN_CONDITION_MUST_KILL_UNIT: Farmer" }, ListRows());
+
+            ClickLabel(WinConPanel, "Add: Defeat Unit");
+            Input.SetKeyDown(KeyCode.Escape);
+            Frames.Step();
+            Assert.IsType<BrushBehaviourUnitPlacer>(Game.Brush.BrushBehaviour);
+            Assert.True(WinConPanel.gameObject.activeSelf);
+
+            ClickLabel(WinConPanel, "Add: Defeat Unit");
+            States.EnterBattleState();
+            Frames.Step();
+            States.EnterPlacementState();
+            Assert.IsType<BrushBehaviourUnitPlacer>(Game.Brush.BrushBehaviour);
+        }
+
+        [Fact]
+        public void KillTargetOfAnExtendedTeamGetsOneIconInItsColour()
+        {
+            Team team = AddTeam().team;
+            Unit target = Place(team, 0f);
+            Unit bystander = Place(team, 2f);
+            var condition = (MustKillUnitWinCondition)Propagator.WinConditionFinder.CreateWinCondition("MustKillUnitWinCondition");
+            condition.UnitToKill = new ReferenceRequest<Unit>(target.RuntimeReference.Guid.ToString());
+            Propagator.AddWinCondition(Team.Red, condition);
+
+            Game.ReferenceRenderer.AddIconedUnit(condition.UnitToKill);
+            Game.ReferenceRenderer.AddIconedUnit(new ReferenceRequest<Unit>(bystander.RuntimeReference.Guid.ToString()));
+
+            WinConTargetUIIcon(target, team);
+            Assert.Empty(bystander.GetComponentsInChildren<Landfall.TABS.UI.WinConTargetUI>(true));
+        }
+
+        private static void WinConTargetUIIcon(Unit unit, Team team)
+        {
+            var icon = Assert.Single(unit.GetComponentsInChildren<Landfall.TABS.UI.WinConTargetUI>(true));
+            var color = (Color)typeof(TeamMenuUI).Assembly.GetType("Mod_Name.MultiTeamPatches")
+                .GetMethod("GetTeamColor", new[] { typeof(Team) }).Invoke(null, new object[] { team });
+            Assert.Equal((color, color), (icon.PrimaryColor, icon.SecondaryColor));
+            Assert.Same(unit, icon.Unit);
+        }
+
+        [Fact]
+        public void CountdownShowsTheTeamWithLeastTimeAndStopsWhenItHasNoUnits()
+        {
+            TeamMenuUI.CustomTeamData data = AddTeam();
+            Menu.Close();
+            Layout(Team.Red, data.team);
+            Propagator.AddWinCondition(Team.Red, new TimeLimitWinCondition { SecondsToSurvive = 300 });
+            var shortest = new TimeLimitWinCondition { SecondsToSurvive = 120 };
+            Propagator.AddWinCondition(data.team, shortest);
+
+            Assert.True(Game.StartBattle());
+            Frames.Step();
+
+            var text = Game.TimerUI.GetComponent<LocalizeText>();
+            Assert.Equal("WIN_CON_TEAM_WINS_IN", text.LocaleID);
+            Assert.Equal(new[] { data.name }, text.Args);
+            Assert.True(Game.TimerUI.gameObject.activeSelf);
+            Assert.InRange(Game.TimerUI.SecondsShown, 119f, 120f);
+
+            foreach (Unit unit in UnityEngine.Object.FindObjectsOfType<Unit>().Where(u => u.Team == data.team))
+                Game.TeamSystem.TriggerUnitDeathAction(unit);
+            Frames.Step();
+            Assert.False(Game.TimerUI.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void CountdownTieGoesToRedAndFlippedColoursShowBlue()
+        {
+            Layout(Team.Red, Team.Blue);
+            Propagator.AddWinCondition(Team.Blue, new TimeLimitWinCondition { SecondsToSurvive = 60 });
+            var red = new TimeLimitWinCondition { SecondsToSurvive = 60 };
+            Propagator.AddWinCondition(Team.Red, red);
+            Game.Settings.GetSettingsInstance("GAMEPLAY_FLIP_COLORS").currentValue = 1;
+            try
+            {
+                Assert.True(Game.StartBattle());
+            }
+            finally
+            {
+                Game.Settings.GetSettingsInstance("GAMEPLAY_FLIP_COLORS").currentValue = 0;
+            }
+
+            Assert.Same(red, Private<TimeLimitWinCondition>(Game.BattleUI, "m_timeLimitWinCondition"));
+            Assert.Equal("WIN_CON_BLUE_WINS_IN", Game.TimerUI.GetComponent<LocalizeText>().LocaleID);
+        }
+
+        /// <summary>Gives each team a layout of one farmer.</summary>
+        private static void Layout(params Team[] teams)
+        {
+            foreach (Team team in teams)
+            {
+                Game.GameMode.TeamLayouts.SetTeamLayout(team, new[]
+                {
+                    new TABSCampaignLevelAsset.TABSLayoutUnit { m_unitBlueprint = Game.Farmer, m_position = new Vector3((int)team * 10f, 0f, 0f) }
+                });
+            }
+        }
+
+        [Fact]
+        public void WinConditionsOfEveryTeamAreSavedAndRestored()
+        {
+            Team team = AddTeam().team;
+            Propagator.AddWinCondition(team, new TimeLimitWinCondition { SecondsToSurvive = 45 });
+
+            List<SerializedEvaluator> saved = Propagator.GetSerializedWinEvaluators();
+            string[] teams = saved.Select(e => Private<string>(e, "m_team")).ToArray();
+            Assert.Subset(teams.ToHashSet(), new HashSet<string> { "Red", "Blue", "2", "3", "4", "5", ((int)team).ToString() });
+
+            WinConditionEvaluator restored = saved.Single(e => Private<string>(e, "m_team") == ((int)team).ToString()).ToEvaluator();
+            Assert.Equal(team, restored.Team);
+            Assert.Equal(45f, Assert.IsType<TimeLimitWinCondition>(Assert.Single(restored.GetWinConditions())).SecondsToSurvive);
+        }
+
+        [Fact]
+        public void SavedEvaluatorLoadsByTeamNameButNotByAnUnknownName()
+        {
+            var saved = new SerializedEvaluator(new WinConditionEvaluator(Team.Blue));
+            Assert.Equal(Team.Blue, saved.ToEvaluator().Team);
+
+            typeof(SerializedEvaluator).GetField("m_team", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .SetValue(saved, "blue");
+            Assert.Null(saved.ToEvaluator());
+        }
+    }
+}

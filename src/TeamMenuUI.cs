@@ -1865,7 +1865,8 @@ namespace Mod_Name
                 if (contentRect != null)
                 {
                     LayoutRebuilder.ForceRebuildLayoutImmediate(contentRect);
-                    StartCoroutine(UpdateLayoutNextFrame());
+                    if (gameObject.activeInHierarchy)
+                        StartCoroutine(UpdateLayoutNextFrame());
                 }
             }
         }

@@ -30,7 +30,6 @@ namespace MultiTeam.Tests
                 Game.UseGameMode<SandboxGameMode>();
                 Frames.Step();
             }
-            Game.GameMode.BattleBudget.SetBudget(Game.StartingBudget);
             Game.GameMode.TeamLayouts.ClearAllTeamLayouts();
             Game.ReturnToPlacement();
             TeamMenuUI menu = TeamMenuUI.Instance;
@@ -62,28 +61,24 @@ namespace MultiTeam.Tests
         public void GlobalBudgetReachesEveryTeamWithTheModesWallet()
         {
             BaseGameMode multiplayer = Game.UseGameMode<LocalMultiplayerGameMode>();
-            Frames.Step();
-            multiplayer.BattleBudget.SetBudget(700);
             foreach (Team team in FixedExtendedTeams)
             {
                 Assert.IsType<LocalMultiplayerWallet>(Wallets(multiplayer.BattleBudget)[team]);
-                Assert.Equal(700, multiplayer.BattleBudget.GetBudget(team));
+                Assert.Equal(Game.StartingBudget, multiplayer.BattleBudget.GetBudget(team));
             }
 
-            BaseGameMode campaign = Game.UseGameMode<CampaignGameMode>();
-            Frames.Step();
-            string log = Harness.CaptureLog(() => campaign.BattleBudget.SetBudget(500));
+            BaseGameMode campaign = null;
+            string log = Harness.CaptureLog(() => campaign = Game.UseGameMode<CampaignGameMode>());
             Assert.Contains("[BattleBudgetPatches] 使用CampaignWallet：为扩展队伍 Green 设置无限预算（0）", log);
             foreach (Team team in FixedExtendedTeams)
             {
                 Assert.IsType<CampaignWallet>(Wallets(campaign.BattleBudget)[team]);
                 Assert.True(campaign.BattleBudget.IsInfinite(team));
             }
-            Assert.Equal(500, campaign.BattleBudget.GetBudget(Team.Red));
+            Assert.Equal(Game.StartingBudget, campaign.BattleBudget.GetBudget(Team.Red));
 
-            BaseGameMode sandbox = Game.UseGameMode<SandboxGameMode>();
-            Frames.Step();
-            log = Harness.CaptureLog(() => sandbox.BattleBudget.SetBudget(400));
+            BaseGameMode sandbox = null;
+            log = Harness.CaptureLog(() => sandbox = Game.UseGameMode<SandboxGameMode>());
             Assert.Contains("[BattleBudgetPatches] Sandbox模式：为扩展队伍 Orange 设置无限预算（0）", log);
             Assert.IsType<SandboxWallet>(Wallets(sandbox.BattleBudget)[(Team)5]);
             Assert.True(sandbox.BattleBudget.IsInfinite((Team)5));
@@ -94,7 +89,6 @@ namespace MultiTeam.Tests
         {
             Game.UseGameMode<SandboxGameMode>();
             Frames.Step();
-            Game.GameMode.BattleBudget.SetBudget(Game.StartingBudget);
             TeamMenuUI.Instance.Show();
             Click(TeamMenuUI.Instance.transform, "AddTeamButton");
             Click(UnityEngine.Object.FindObjectOfType<MaterialReplacerColorPicker>().transform, "ConfirmButton");

@@ -35,13 +35,15 @@ namespace Host
             UseGameMode<SandboxGameMode>();
         }
 
-        /// <summary>Makes a game mode of this kind the current one (the old one goes); it starts on the next frame.</summary>
+        /// <summary>Makes a game mode of this kind the current one (the old one goes) with the level's budget; it starts on the next frame.</summary>
         public static T UseGameMode<T>() where T : BaseGameMode
         {
             if (GameModeService.CurrentGameMode != null)
                 Object.Destroy(GameModeService.CurrentGameMode.gameObject);
             T mode = new GameObject(typeof(T).Name).AddComponent<T>();
             GameModeService.CurrentGameMode = mode;
+            // The level's budget, set by the game as the mode starts.
+            mode.BattleBudget.SetBudget(StartingBudget);
             return mode;
         }
 

@@ -27,11 +27,9 @@ namespace Host
                 return;
             Localizer.SetLanguage(language);
             BuildCore();
-            BuildMenu();
             BuildGame();
             BuildPlacement();
             BuildWinConditions();
-            BuildBudget();
             BuildCampaign();
             BuildAI();
             Plugin = LoadPlugin(Path.Combine(AppContext.BaseDirectory, "MultiTeam.dll"));
@@ -92,11 +90,9 @@ namespace Host
             return go;
         }
 
-        static partial void BuildMenu();
         static partial void BuildGame();
         static partial void BuildPlacement();
         static partial void BuildWinConditions();
-        static partial void BuildBudget();
         static partial void BuildCampaign();
         static partial void BuildAI();
     }

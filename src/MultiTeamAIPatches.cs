@@ -596,7 +596,6 @@ namespace Mod_Name
                     // 如果当前队伍有实体，才进行处理
                     if (targetEntities.Length > 0)
                     {
-                        
                         for (int i = 0; i < targetEntities.Length; i++)
                         {
                             var targetEntity = targetEntities[i];

@@ -19,7 +19,6 @@ namespace MultiTeam.Tests
     public class AITests : IDisposable
     {
         private static readonly Team Six = (Team)6;
-        private static readonly Type Teams = typeof(TeamMenuUI).Assembly.GetType("Mod_Name.TeamEnumExtension");
 
         private readonly List<GameObject> m_objects = new List<GameObject>();
         private readonly List<Team> m_registered = new List<Team>();
@@ -35,13 +34,12 @@ namespace MultiTeam.Tests
                 UnityEngine.Object.Destroy(go);
             if (m_registered.Count > 0)
             {
-                foreach (string field in new[] { "s_dynamicTeams", "s_dynamicTeamNames" })
+                foreach (Team team in m_registered)
                 {
-                    object teams = Teams.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-                    foreach (Team team in m_registered)
-                        teams.GetType().GetMethod("Remove", new[] { typeof(Team) }).Invoke(teams, new object[] { team });
+                    Registered<HashSet<Team>>("s_dynamicTeams").Remove(team);
+                    Registered<Dictionary<Team, string>>("s_dynamicTeamNames").Remove(team);
                 }
-                TeamList("ClearCachedTeams");
+                TeamEnumExtension.ClearCachedTeams();
                 // The AI reads the team list anew when a battle starts.
                 if (States.GameState == GameState.BattleState)
                     States.EnterPlacementState();
@@ -56,19 +54,17 @@ namespace MultiTeam.Tests
 
         private static EntityManager Entities => Game.EntityManager;
 
-        private static object TeamList(string method, params object[] args)
+        private static T Registered<T>(string field)
         {
-            return Teams.GetMethod(method, BindingFlags.Public | BindingFlags.Static).Invoke(null, args);
+            return (T)typeof(TeamEnumExtension).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
         }
 
-        /// <summary>Registers the teams as the team menu does, then starts a battle so the AI reads the team list anew.</summary>
+        /// <summary>Registers the teams as the team menu does, then starts a battle, in which the AI reads the team list anew.</summary>
         private void StartBattleWith(params Team[] teams)
         {
-            foreach (Team team in teams)
+            foreach (Team team in teams.Where(t => !TeamEnumExtension.IsDynamicTeam(t)))
             {
-                if ((bool)TeamList("IsDynamicTeam", team))
-                    continue;
-                TeamList("RegisterDynamicTeam", team, $"Team {(int)team}");
+                TeamEnumExtension.RegisterDynamicTeam(team, $"Team {(int)team}");
                 m_registered.Add(team);
             }
             States.EnterBattleState();
@@ -163,6 +159,7 @@ namespace MultiTeam.Tests
         [Fact]
         public void ClosestUnitTargetsListsEveryOtherTeamNearestFirst()
         {
+            StartBattleWith();
             Unit red = Spawn(Team.Red, 0f), blue = Spawn(Team.Blue, 10f), green = Spawn((Team)2, 3f), yellow = Spawn((Team)3, 6f);
             var check = red.gameObject.AddComponent<CheckClosestUnitTargets>();
 
@@ -176,13 +173,14 @@ namespace MultiTeam.Tests
         {
             string log = Harness.CaptureLog(() => States.EnterBattleState());
 
-            int count = ((Team[])TeamList("GetAllTeamsIncludingExtended")).Length;
+            int count = TeamEnumExtension.GetAllTeamsIncludingExtended().Length;
             Assert.Contains($"[MultiTeamAIPatches] 战斗开始 - 队伍数: {count}", log);
         }
 
         [Fact]
         public void TargetableEffectExplodesWithItsOwnersTeam()
         {
+            StartBattleWith();
             Unit owner = Spawn(Six, -20f), target = Spawn(Team.Red, 0f), ally = Spawn(Six, 1f), blue = Spawn(Team.Blue, 2f);
             var effect = owner.gameObject.AddComponent<AddTargetableEffect>();
             effect.EffectPrefab = Game.ExplosionEffectPrefab;
@@ -201,6 +199,7 @@ namespace MultiTeam.Tests
         [Fact]
         public void EffectLookupsTreatEveryOtherTeamAsEnemy()
         {
+            StartBattleWith();
             Unit red = Spawn(Team.Red, 0f), blue = Spawn(Team.Blue, 10f), green = Spawn((Team)2, 3f);
             var hands = new GameObject("Hands").AddComponent<DarkPHands>();
             hands.transform.SetParent(red.transform, false);
@@ -222,6 +221,7 @@ namespace MultiTeam.Tests
         [Fact]
         public void ClosestUnitTargetsFallsBackToTheGameAndStillSeesEveryOtherTeam()
         {
+            StartBattleWith();
             Unit red = Spawn(Team.Red, 0f), blue = Spawn(Team.Blue, 10f), green = Spawn((Team)2, 3f, withData: false);
             var check = red.gameObject.AddComponent<CheckClosestUnitTargets>();
             string log = Harness.CaptureLog(() => Frames.Step(2));

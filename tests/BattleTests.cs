@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
-using System.Text.RegularExpressions;
 using Host;
 using Landfall.TABS;
 using Landfall.TABS.GameMode;
@@ -174,8 +172,8 @@ namespace MultiTeam.Tests
         [Fact]
         public void TimeLimitCountsDownAndLastTeamStandingWins()
         {
-            Team green = AddTeam();
-            Layout((Team.Red, 1), (Team.Blue, 1), (green, 1));
+            Team green = AddTeam(), yellow = AddTeam();
+            Layout((Team.Red, 1), (green, 1), (yellow, 1));
             var limit = new TimeLimitWinCondition { SecondsToSurvive = 1f };
             Game.GameMode.WinConditionPropagator.AddWinCondition(Team.Red, limit);
             try
@@ -189,11 +187,12 @@ namespace MultiTeam.Tests
 
                 Game.ReturnToPlacement();
                 Assert.True(Game.StartBattle());
-                Kill(Team.Blue);
-                Assert.False(Game.GameMode.MatchOver);
                 Kill(Team.Red);
+                Frames.RunSeconds(1.2f);
+                Assert.False(Game.GameMode.MatchOver);
+                Kill(green);
                 Assert.True(Game.GameMode.MatchOver);
-                Assert.Matches(WinText(green), Game.Curtains.SubText);
+                Assert.Matches(WinText(yellow), Game.Curtains.SubText);
             }
             finally
             {
@@ -242,18 +241,18 @@ namespace MultiTeam.Tests
             Team green = AddTeam();
             var mode = Game.UseGameMode<LocalMultiplayerGameMode>();
             Frames.Step();
-            Layout((Team.Red, 1), (Team.Blue, 1), (green, 1));
+            Layout((Team.Red, 1), (Team.Blue, 2), (green, 1));
             Assert.True(Game.StartBattle());
 
-            Unit red = UnitsOf(Team.Red).Single();
-            red.gameObject.AddComponent<Effect_IceArrow>().DoEffect();
-            object data = typeof(Effect_IceArrow).GetField("data", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(red.GetComponent<Effect_IceArrow>());
-            Assert.True((bool)data.GetType().GetField("dead", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(data));
-            Assert.True(red.dead);
-            Assert.Empty(Game.TeamSystem.GetWinConditionTeamUnits(Team.Red));
+            Kill(Team.Red);
             Assert.True(mode.SplitScreenHandler.IsSplitScreen);
-            Frames.Step();
-            Assert.True(red == null);
+
+            Unit blue = UnitsOf(Team.Blue).First();
+            DataHandler data = blue.data;
+            blue.gameObject.AddComponent<Effect_IceArrow>().DoEffect();
+            Assert.True(blue == null);
+            Assert.True(data.Dead && blue.dead);
+            Assert.Single(Game.TeamSystem.GetWinConditionTeamUnits(Team.Blue));
 
             Kill(Team.Blue);
             Assert.False(mode.SplitScreenHandler.IsSplitScreen);

@@ -89,28 +89,46 @@ namespace MultiTeam.Tests
         {
             Game.UseGameMode<SandboxGameMode>();
             Frames.Step();
-            TeamMenuUI.Instance.Show();
-            Click(TeamMenuUI.Instance.transform, "AddTeamButton");
-            Click(UnityEngine.Object.FindObjectOfType<MaterialReplacerColorPicker>().transform, "ConfirmButton");
-            TeamMenuUI.CustomTeamData data = TeamMenuUI.Instance.GetAllCustomTeams().Last();
+            TeamMenuUI.CustomTeamData data = AddTeam();
             BattleBudget budget = Game.GameMode.BattleBudget;
             Assert.False(Wallets(budget).ContainsKey(data.team));
 
-            string log = Harness.CaptureLog(() => Assert.True(budget.CanAfford(data.team, Game.StartingBudget)));
+            List<Unit> placed = null;
+            string log = Harness.CaptureLog(() => placed = PlaceArchers(data.team, 8));
             Assert.Contains($"[BattleBudgetPatches] 自动为扩展队伍 {data.name} 创建了钱包，类型: SandboxWallet, 预算: {Game.StartingBudget}", log);
-
-            var placed = new List<Unit>();
-            for (int i = 0; i < 8; i++)
-                placed.Add(Game.Brush.PlaceUnitInternal(Game.Archer, data.team, new Vector3(i, 0f, 0f), Quaternion.identity, true, null, true, false, 0));
             Assert.Equal(7, placed.Count(u => u != null));
             Assert.Null(placed[7]);
             Assert.Equal(Game.StartingBudget - 7 * 140, budget.GetBudget(data.team));
-            budget.ReturnAmount(data.team, 140);
-            Assert.Equal(Game.StartingBudget - 6 * 140, budget.GetBudget(data.team));
-            budget.ResetBudget(data.team);
-            Assert.Equal((Game.StartingBudget, Game.StartingBudget, false), (budget.GetBudget(data.team), budget.GetMaxBudget(data.team), budget.IsInfinite(data.team)));
-            budget.SetBudget(data.team, 50);
-            Assert.Equal(50, budget.GetBudget(data.team));
+        }
+
+        [Fact]
+        public void TeamAddedInACampaignGetsAnUnlimitedCampaignWallet()
+        {
+            Game.UseGameMode<CampaignGameMode>();
+            Frames.Step();
+            TeamMenuUI.CustomTeamData data = AddTeam();
+
+            Assert.All(PlaceArchers(data.team, 8), Assert.NotNull);
+            Assert.IsType<CampaignWallet>(Wallets(Game.GameMode.BattleBudget)[data.team]);
+            Assert.True(Game.GameMode.BattleBudget.IsInfinite(data.team));
+        }
+
+        /// <summary>A team added through the team menu.</summary>
+        private static TeamMenuUI.CustomTeamData AddTeam()
+        {
+            TeamMenuUI.Instance.Show();
+            Click(TeamMenuUI.Instance.transform, "AddTeamButton");
+            Click(UnityEngine.Object.FindObjectOfType<MaterialReplacerColorPicker>().transform, "ConfirmButton");
+            return TeamMenuUI.Instance.GetAllCustomTeams().Last();
+        }
+
+        /// <summary>Places archers (140 each) for the team as the brush does, paying from its budget.</summary>
+        private static List<Unit> PlaceArchers(Team team, int count)
+        {
+            var placed = new List<Unit>();
+            for (int i = 0; i < count; i++)
+                placed.Add(Game.Brush.PlaceUnitInternal(Game.Archer, team, new Vector3(i, 0f, 0f), Quaternion.identity, true, null, true, false, 0));
+            return placed;
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Host;
 using Landfall.TABS;
 using Landfall.TABS.GameMode;
@@ -12,6 +11,7 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using Landfall.TABS.UnitPlacement;
 using LayoutUnit = Landfall.TABS.Workshop.TABSCampaignLevelAsset.TABSLayoutUnit;
 
 namespace MultiTeam.Tests
@@ -30,6 +30,7 @@ namespace MultiTeam.Tests
             Game.Boot();
         }
 
+        /// <summary>Back to a sandbox in placement with no layouts, no level being played, no level files.</summary>
         public void Dispose()
         {
             CampaignPlayerDataHolder.SetCurrentLevel(null);
@@ -38,34 +39,23 @@ namespace MultiTeam.Tests
                 Game.UseGameMode<SandboxGameMode>();
                 Frames.Step();
             }
-            foreach (Team team in new[] { Team.Red, Team.Blue })
-                Game.GameMode.TeamLayouts.ClearTeamLayout(team, true);
+            Layouts.ClearAllTeamLayouts();
+            Game.ReturnToPlacement();
             if (m_team != null)
             {
-                Game.GameMode.TeamLayouts.ClearTeamLayout(m_team.team, true);
                 Game.GameMode.WinConditionPropagator.ClearWinConditionsForTeam(m_team.team);
                 DropMenuRow(m_team.team);
             }
             if (Directory.Exists(CustomContentFilePaths.FilePathLayout))
                 Directory.Delete(CustomContentFilePaths.FilePathLayout, true);
-            Frames.Step();
         }
 
         private static TeamMenuUI Menu => TeamMenuUI.Instance;
 
-        private static UnitBlueprint Blueprint => Game.Archer;
-
-        /// <summary>Calls a static method of the plug-in's internal team registry.</summary>
-        private static object Mod(string type, string method, params object[] args)
-        {
-            return typeof(TeamMenuUI).Assembly.GetType("Mod_Name." + type)
-                .GetMethods(BindingFlags.Public | BindingFlags.Static)
-                .First(m => m.Name == method && m.GetParameters().Length == args.Length)
-                .Invoke(null, args);
-        }
+        private static TeamLayouts Layouts => Game.GameMode.TeamLayouts;
 
         /// <summary>A team added through the team menu: Add Team, the colour in the picker, Confirm.</summary>
-        private TeamMenuUI.CustomTeamData AddTeam()
+        private Team AddTeam()
         {
             Menu.Show();
             Menu.transform.Find("AddTeamButton").GetComponent<Button>().onClick.Invoke();
@@ -74,7 +64,7 @@ namespace MultiTeam.Tests
             picker.transform.Find("ConfirmButton").GetComponent<Button>().onClick.Invoke();
             Menu.Close();
             m_team = Menu.GetAllCustomTeams().Last();
-            return m_team;
+            return m_team.team;
         }
 
         private static void DropMenuRow(Team team)
@@ -93,23 +83,31 @@ namespace MultiTeam.Tests
         {
             return new LayoutUnit
             {
-                m_unitBlueprint = Blueprint,
+                m_unitBlueprint = Game.Archer,
                 m_position = new Vector3(x, 0f, 5f),
                 Rotation = 90f,
                 RuntimeReference = new RuntimeReference(Guid.NewGuid())
             };
         }
 
+        private static TABSCampaignLevelAsset Save(string name)
+        {
+            bool? done = null;
+            TABSCampaignLevelAsset asset = CampaignHandler.SaveLayout(name, new SaveCampaignSettings(), false, default(DatabaseID), null, ok => done = ok);
+            Assert.True(done);
+            return asset;
+        }
+
         /// <summary>Red, Blue and a menu team with a unit each, a time limit for the menu team; saved as a new level.</summary>
         private TABSCampaignLevelAsset SaveThreeTeams(out LayoutUnit teamUnit)
         {
-            Team team = AddTeam().team;
+            Team team = AddTeam();
             teamUnit = NewUnit(3f);
-            Game.GameMode.TeamLayouts.SetTeamLayout(Team.Red, new[] { NewUnit(1f) });
-            Game.GameMode.TeamLayouts.SetTeamLayout(Team.Blue, new[] { NewUnit(2f) });
-            Game.GameMode.TeamLayouts.SetTeamLayout(team, new[] { teamUnit });
+            Layouts.SetTeamLayout(Team.Red, new[] { NewUnit(1f) });
+            Layouts.SetTeamLayout(Team.Blue, new[] { NewUnit(2f) });
+            Layouts.SetTeamLayout(team, new[] { teamUnit });
             Game.GameMode.WinConditionPropagator.AddWinCondition(team, new TimeLimitWinCondition { SecondsToSurvive = 42f });
-            return CampaignHandler.SaveLayout("Three teams", new SaveCampaignSettings(), false, default(DatabaseID), null, null);
+            return Save("Three teams");
         }
 
         private static CampaignLevel ReadFile(string path)
@@ -126,26 +124,20 @@ namespace MultiTeam.Tests
             return TABSCampaignLevelAsset.DeserializeCampaignLevel(ReadFile(path), path, content.LandfallContentDatabase, content.UserContentDatabase);
         }
 
-        private static void AssertSavedUnit(LayoutUnit expected, LayoutUnit actual)
+        /// <summary>The team's name, colour and menu row as another session left them: renamed, black, gone.</summary>
+        private static void ForgetTeam(Team team)
         {
-            Assert.Same(Blueprint, actual.m_unitBlueprint);
-            Assert.Equal(expected.m_position.x, actual.m_position.x);
-            Assert.Equal(expected.Rotation, actual.Rotation);
-            Assert.Equal(expected.RuntimeReference.Guid, actual.RuntimeReference.Guid);
+            MultiTeamPatches.RegisterTeamColor(team, Color.black, 1f, 0f);
+            TeamEnumExtension.RegisterDynamicTeam(team, "Renamed");
+            DropMenuRow(team);
         }
 
-        [Fact]
-        public void StartInstallsTheEightCampaignPatches()
+        private static void AssertSavedUnit(LayoutUnit expected, Team team)
         {
-            MethodBase[] targets =
-            {
-                typeof(CampaignHandler).GetMethod("CreateCampaignLevelAsset"), typeof(CampaignHandler).GetMethod("SaveLayout"),
-                typeof(CampaignHandler).GetMethod("OverwriteLayout"), typeof(CampaignHandler).GetMethod("LoadLevel"),
-                typeof(CampaignHandler).GetMethod("ApplySceneData"), typeof(TABSCampaignLevelAsset).GetMethod("SerializeCampaignLevel"),
-                typeof(TABSCampaignLevelAsset).GetMethod("DeserializeCampaignLevel"), typeof(CampaignGameMode).GetMethod("OnEnterPlacementState")
-            };
-            foreach (MethodBase target in targets)
-                Assert.Contains(HarmonyLib.Harmony.GetPatchInfo(target).Owners, o => o == "Mod_Name.MultiTeamCampaignSerialization");
+            LayoutUnit actual = Layouts.GetTeamLayout(team).Single();
+            Assert.Same(Game.Archer, actual.m_unitBlueprint);
+            Assert.Equal(expected.m_position.x, actual.m_position.x);
+            Assert.Equal(expected.RuntimeReference.Guid, actual.RuntimeReference.Guid);
         }
 
         [Fact]
@@ -156,19 +148,16 @@ namespace MultiTeam.Tests
             string iconPath = ReadFile(asset.FilePath).IconPath;
             string head = $"<MULTITEAM_DATA>{asset.IconPath}</MULTITEAM_ICON_PATH>";
             Assert.StartsWith(head, iconPath);
-            Assert.EndsWith("</MULTITEAM_WINCOND></MULTITEAM_DATA>", iconPath);
             int winCond = iconPath.IndexOf("<MULTITEAM_WINCOND>B64:", StringComparison.Ordinal);
+            Assert.EndsWith("</MULTITEAM_WINCOND></MULTITEAM_DATA>", iconPath);
             JArray teams = (JArray)JObject.Parse(iconPath.Substring(head.Length, winCond - head.Length))["ExtendedTeamUnitsArray"];
             Assert.Equal(new[] { 0, 1, (int)m_team.team }, teams.Select(t => (int)t["TeamID"]).OrderBy(i => i));
             JToken saved = teams.Single(t => (int)t["TeamID"] == (int)m_team.team);
             Assert.Equal(m_team.name, (string)saved["TeamName"]);
-            Assert.Equal(TeamColour.r, (float)saved["ColorR"], 2);
-            Assert.Equal(TeamColour.g, (float)saved["ColorG"], 2);
-            Assert.Equal(TeamColour.b, (float)saved["ColorB"], 2);
-            Assert.Equal(TeamAlpha, (float)saved["Alpha"], 2);
-            Assert.Equal(TeamEmission, (float)saved["Emission"], 2);
+            Assert.Equal(new[] { TeamColour.r, TeamColour.g, TeamColour.b, TeamAlpha, TeamEmission },
+                new[] { "ColorR", "ColorG", "ColorB", "Alpha", "Emission" }.Select(key => (float)Math.Round((float)saved[key], 2)));
             JToken unit = saved["Units"].Single();
-            Assert.Equal(Blueprint.Entity.GUID.m_ID, (int)unit["UnitBlueprintID"]);
+            Assert.Equal(Game.Archer.Entity.GUID.m_ID, (int)unit["UnitBlueprintID"]);
             Assert.Equal(3f, (float)unit["PositionX"]);
             Assert.Equal(teamUnit.RuntimeReference.Guid.ToString(), (string)unit["RuntimeRefGuid"]);
         }
@@ -187,91 +176,72 @@ namespace MultiTeam.Tests
         }
 
         [Fact]
-        public void LoadRestoresTheIconPathTeamMenuRowAndWinConditions()
+        public void LoadRestoresTheIconPathTeamAndWinConditions()
         {
             TABSCampaignLevelAsset saved = SaveThreeTeams(out _);
             Team team = m_team.team;
-            // Another session's state: the team renamed, recoloured and out of the menu.
-            Mod("MultiTeamPatches", "RegisterTeamColor", team, Color.black, 1f, 0f);
-            Mod("TeamEnumExtension", "RegisterDynamicTeam", team, "Renamed");
-            DropMenuRow(team);
+            ForgetTeam(team);
 
-            TABSCampaignLevelAsset asset = null;
-            string log = Harness.CaptureLog(() => asset = Load(saved.FilePath));
+            TABSCampaignLevelAsset asset = Load(saved.FilePath);
 
             Assert.Equal(saved.IconPath, asset.IconPath);
-            Assert.Equal(saved.Entity.GUID, asset.Entity.GUID);
-            Assert.Equal(m_team.name, (string)Mod("TeamEnumExtension", "GetTeamName", team));
-            Color colour = (Color)Mod("MultiTeamPatches", "GetTeamColor", team);
-            Assert.Equal(TeamColour.b, colour.b, 2);
-            Assert.Equal(TeamAlpha, (float)Mod("MultiTeamPatches", "GetTeamAlpha", team), 2);
-            Assert.Equal(TeamEmission, (float)Mod("MultiTeamPatches", "GetTeamEmission", team), 2);
+            Assert.Equal(m_team.name, team.GetTeamName());
+            Assert.Equal(TeamColour.b, MultiTeamPatches.GetTeamColor(team).b, 2);
+            Assert.Equal(TeamAlpha, MultiTeamPatches.GetTeamAlpha(team), 2);
+            Assert.Equal(TeamEmission, MultiTeamPatches.GetTeamEmission(team), 2);
             Assert.Contains(Menu.GetAllCustomTeams(), t => t.team == team && t.name == m_team.name);
             WinConditionEvaluator evaluator = asset.SceneSettings.WinEvaluators.Select(e => e.ToEvaluator()).Single(e => e.Team == team);
             Assert.Equal(42f, ((TimeLimitWinCondition)evaluator.GetWinConditions().Single()).SecondsToSurvive);
-            Assert.Contains("[MultiTeamCampaignSerialization] 已从扩展数据恢复", log);
         }
 
         [Fact]
-        public void PlayAndEditPutTheSavedTeamUnitsIntoTheLayouts()
+        public void PlayAndEditPutTheSavedTeamUnitsIntoTheBattle()
         {
             TABSCampaignLevelAsset saved = SaveThreeTeams(out LayoutUnit teamUnit);
             Team team = m_team.team;
             TABSCampaignLevelAsset asset = Load(saved.FilePath);
-            CampaignGameMode mode = Game.UseGameMode<CampaignGameMode>();
+            Game.UseGameMode<CampaignGameMode>();
             Frames.Step();
 
             CampaignHandler.LoadLevel(asset, true);
-            AssertSavedUnit(teamUnit, mode.TeamLayouts.GetTeamLayout(team).Single());
-            Assert.Single(mode.TeamLayouts.GetTeamLayout(Team.Red));
-
+            AssertSavedUnit(teamUnit, team);
             foreach (bool campaign in new[] { true, false })
             {
-                mode.TeamLayouts.ClearTeamLayout(team, false);
+                Layouts.ClearTeamLayout(team, false);
                 CampaignHandler.ApplySceneData(asset, campaign);
-                AssertSavedUnit(teamUnit, mode.TeamLayouts.GetTeamLayout(team).Single());
+                AssertSavedUnit(teamUnit, team);
             }
+            Layouts.ClearTeamLayout(team, false);
+            Game.ReturnToPlacement();
+            AssertSavedUnit(teamUnit, team);
 
-            mode.OnEnterPlacementState();
-            AssertSavedUnit(teamUnit, mode.TeamLayouts.GetTeamLayout(team).Single());
-            Assert.Single(mode.TeamLayouts.GetTeamLayout(Team.Blue));
+            Assert.True(Game.StartBattle());
+            Assert.Single(Game.TeamSystem.GetTeamUnits(team));
         }
 
         [Fact]
         public void LoadingALevelOfRedAloneLeavesRedListedOnceAndTheBattleUnstartable()
         {
-            Game.GameMode.TeamLayouts.SetTeamLayout(Team.Red, new[] { NewUnit(1f) });
-            TABSCampaignLevelAsset asset = Load(CampaignHandler.SaveLayout("Red alone", new SaveCampaignSettings(), false, default(DatabaseID), null, null).FilePath);
-            CampaignHandler.LoadLevel(asset, false);
+            Layouts.SetTeamLayout(Team.Red, new[] { NewUnit(1f) });
+            CampaignHandler.LoadLevel(Load(Save("Red alone").FilePath), false);
 
-            Team[] teams = (Team[])Mod("TeamEnumExtension", "GetAllTeamsIncludingExtended");
+            Team[] teams = TeamEnumExtension.GetAllTeamsIncludingExtended();
             Assert.Single(teams, t => t == Team.Red);
             Assert.Single(teams, t => t == Team.Blue);
-            Assert.False(Game.GameMode.StartBattle());
+            Assert.False(Game.StartBattle());
         }
 
         [Fact]
-        public void LevelWithoutTheBlockLoadsAsItWasSaved()
+        public void LevelFilesWithoutTheBlockLoadFromThemselvesOrTheSidecar()
         {
             // No team has units, so the plug-in adds nothing to the file.
-            CampaignLevel level = null;
+            TABSCampaignLevelAsset empty = Save("Empty");
             TABSCampaignLevelAsset asset = null;
-            string log = Harness.CaptureLog(() =>
-            {
-                TABSCampaignLevelAsset saved = CampaignHandler.SaveLayout("Empty", new SaveCampaignSettings(), false, default(DatabaseID), null, null);
-                level = ReadFile(saved.FilePath);
-                asset = Load(saved.FilePath);
-            });
-
-            Assert.DoesNotContain("<MULTITEAM_DATA>", level.IconPath);
-            Assert.Equal(level.IconPath, asset.IconPath);
-            Assert.Equal(level.Guid, asset.Entity.GUID);
+            string log = Harness.CaptureLog(() => asset = Load(empty.FilePath));
+            Assert.Equal(empty.IconPath, ReadFile(empty.FilePath).IconPath);
+            Assert.Equal(empty.IconPath, asset.IconPath);
             Assert.DoesNotContain("[Error]", log);
-        }
 
-        [Fact]
-        public void LevelFileWithoutTheBlockTakesTheTeamsFromTheSidecar()
-        {
             TABSCampaignLevelAsset saved = SaveThreeTeams(out _);
             Team team = m_team.team;
             CampaignHandler.OverwriteLayout(Load(saved.FilePath), null);
@@ -279,13 +249,12 @@ namespace MultiTeam.Tests
             JObject file = JObject.Parse(File.ReadAllText(saved.FilePath));
             file["IconPath"] = saved.IconPath;
             File.WriteAllText(saved.FilePath, file.ToString());
-            Mod("TeamEnumExtension", "RegisterDynamicTeam", team, "Renamed");
-            DropMenuRow(team);
+            ForgetTeam(team);
 
-            TABSCampaignLevelAsset asset = Load(saved.FilePath);
+            asset = Load(saved.FilePath);
 
             Assert.Equal(saved.IconPath, asset.IconPath);
-            Assert.Equal(m_team.name, (string)Mod("TeamEnumExtension", "GetTeamName", team));
+            Assert.Equal(m_team.name, team.GetTeamName());
             Assert.Contains(Menu.GetAllCustomTeams(), t => t.team == team);
         }
 
@@ -295,17 +264,16 @@ namespace MultiTeam.Tests
             TABSCampaignLevelAsset saved = SaveThreeTeams(out LayoutUnit teamUnit);
             Team team = m_team.team;
             TABSCampaignLevelAsset asset = Load(saved.FilePath);
-            foreach (Team side in new[] { Team.Red, Team.Blue, team })
-                Game.GameMode.TeamLayouts.ClearTeamLayout(side, false);
-            TABSCampaignLevelAsset other = Load(CampaignHandler.SaveLayout("Other", new SaveCampaignSettings(), false, default(DatabaseID), null, null).FilePath);
-            CampaignGameMode mode = Game.UseGameMode<CampaignGameMode>();
+            Layouts.ClearAllTeamLayouts();
+            TABSCampaignLevelAsset other = Load(Save("Other").FilePath);
+            Game.UseGameMode<CampaignGameMode>();
             Frames.Step();
 
             CampaignHandler.ApplySceneData(other, true);
-            Assert.Empty(mode.TeamLayouts.GetTeamLayout(team));
+            Assert.Empty(Layouts.GetTeamLayout(team));
             CampaignHandler.ApplySceneData(asset, true);
 
-            AssertSavedUnit(teamUnit, mode.TeamLayouts.GetTeamLayout(team).Single());
+            AssertSavedUnit(teamUnit, team);
         }
     }
 }

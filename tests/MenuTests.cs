@@ -24,6 +24,10 @@ namespace MultiTeam.Tests
 
         private static GameStateManager States => ServiceLocator.GetService<GameStateManager>();
 
+        private static Button TeamsButton => Game.ButtonContainer.Find("MultiTeamOpenButton").GetComponent<Button>();
+
+        private static MaterialReplacerColorPicker Picker => Object.FindObjectOfType<MaterialReplacerColorPicker>();
+
         private static void Click(Transform root, string path)
         {
             root.Find(path).GetComponent<Button>().onClick.Invoke();
@@ -39,19 +43,26 @@ namespace MultiTeam.Tests
             return Menu.transform.Find($"ScrollView/Viewport/Content/TeamItem_{team}");
         }
 
-        private static MaterialReplacerColorPicker Picker => Object.FindObjectOfType<MaterialReplacerColorPicker>();
-
-        /// <summary>The screen point at (nx, ny) of the rect, 0..1 from its lower-left corner.</summary>
-        private static Vector2 ScreenPoint(RectTransform rt, float nx, float ny)
+        private static Toggle RowToggle(Team team)
         {
-            RectTransformUtility.ScreenPointToLocalPointInRectangle(rt, Vector2.zero, null, out Vector2 origin);
-            Rect r = rt.rect;
-            return new Vector2(r.xMin + nx * r.width - origin.x, r.yMin + ny * r.height - origin.y);
+            return Row(team).Find("Toggle").GetComponent<Toggle>();
         }
 
+        /// <summary>Opens the menu with the Teams button unless it is open.</summary>
+        private static void Open()
+        {
+            if (!Menu.IsOpen())
+                TeamsButton.onClick.Invoke();
+        }
+
+        /// <summary>The screen point at (nx, ny) of the rect, 0..1 from its lower-left corner.</summary>
         private static PointerEventData Pointer(Transform target, float nx, float ny)
         {
-            return new PointerEventData(EventSystem.current) { position = ScreenPoint((RectTransform)target, nx, ny) };
+            RectTransform rt = (RectTransform)target;
+            RectTransformUtility.ScreenPointToLocalPointInRectangle(rt, Vector2.zero, null, out Vector2 origin);
+            Rect r = rt.rect;
+            Vector2 point = new Vector2(r.xMin + nx * r.width - origin.x, r.yMin + ny * r.height - origin.y);
+            return new PointerEventData(EventSystem.current) { position = point };
         }
 
         /// <summary>Add Team, then Confirm with whatever the picker holds.</summary>
@@ -64,16 +75,9 @@ namespace MultiTeam.Tests
 
         private static void DeleteTeam(Team team)
         {
-            Row(team).Find("Toggle").GetComponent<Toggle>().isOn = true;
+            RowToggle(team).isOn = true;
             Click(Menu.transform, "DeleteButton");
             Frames.Step();
-        }
-
-        /// <summary>MultiTeamPatches is internal to the plug-in: its colour registry is read by name.</summary>
-        private static object Registry(string method, Team team)
-        {
-            return typeof(TeamMenuUI).Assembly.GetType("Mod_Name.MultiTeamPatches")
-                .GetMethod(method, new[] { typeof(Team) }).Invoke(null, new object[] { team });
         }
 
         private static void AssertColor(Color expected, Color actual)
@@ -86,16 +90,14 @@ namespace MultiTeam.Tests
         [Fact]
         public void TeamsButtonOpensAndClosesTheMenuOnlyInPlacement()
         {
-            Button open = Game.ButtonContainer.Find("MultiTeamOpenButton").GetComponent<Button>();
-
-            open.onClick.Invoke();
+            TeamsButton.onClick.Invoke();
             Assert.True(Menu.IsOpen());
             Assert.Equal("ConsoleGameUI", Menu.transform.parent.name);
-            open.onClick.Invoke();
+            TeamsButton.onClick.Invoke();
             Assert.False(Menu.IsOpen());
 
             States.EnterBattleState();
-            string log = Harness.CaptureLog(() => open.onClick.Invoke());
+            string log = Harness.CaptureLog(() => TeamsButton.onClick.Invoke());
             States.EnterPlacementState();
 
             Assert.False(Menu.IsOpen());
@@ -105,7 +107,7 @@ namespace MultiTeam.Tests
         [Fact]
         public void ColorPickerAddsTeamsAndCancelAddsNothing()
         {
-            Menu.Show();
+            Open();
             Click(Menu.transform, "AddTeamButton");
             MaterialReplacerColorPicker picker = Picker;
             Assert.NotNull(picker.transform.Find("ConfirmButton"));
@@ -125,9 +127,9 @@ namespace MultiTeam.Tests
             TeamMenuUI.CustomTeamData first = Menu.GetAllCustomTeams().Last();
             int id = (int)first.team;
             Assert.Equal($"Team {id - 5}", first.name);
-            AssertColor(new Color(0f, 0.5f, 0f), (Color)Registry("GetTeamColor", first.team));
-            Assert.Equal(0.5f, (float)Registry("GetTeamAlpha", first.team), 3);
-            Assert.Equal(1.5f, (float)Registry("GetTeamEmission", first.team), 3);
+            AssertColor(new Color(0f, 0.5f, 0f), MultiTeamPatches.GetTeamColor(first.team));
+            Assert.Equal(0.5f, MultiTeamPatches.GetTeamAlpha(first.team), 3);
+            Assert.Equal(1.5f, MultiTeamPatches.GetTeamEmission(first.team), 3);
             Transform row = Row(first.team);
             foreach (string child in new[] { "ColorDisplay", "Name", "Stats", "ClearButton", "WinConButton", "Toggle" })
                 Assert.NotNull(row.Find(child));
@@ -136,19 +138,23 @@ namespace MultiTeam.Tests
             Assert.False(picker.gameObject.activeSelf);
 
             // Only the square touched (hue 0 from the white SetColor shows): red, with the sliders back at 1 and 0.
+            // A drag after the mouse button is released moves nothing.
             Click(Menu.transform, "AddTeamButton");
             square.OnPointerDown(Pointer(square.transform, 1f, 1f));
+            Input.SetMouseButtonUp(0);
+            Frames.Step();
+            square.OnDrag(Pointer(square.transform, 0f, 0f));
             Click(picker.transform, "ConfirmButton");
             TeamMenuUI.CustomTeamData second = Menu.GetAllCustomTeams().Last();
             Assert.Equal((Team)(id + 1), second.team);
             Assert.Equal($"Team {id - 4}", second.name);
-            AssertColor(new Color(1f, 0f, 0f), (Color)Registry("GetTeamColor", second.team));
-            Assert.Equal(1f, (float)Registry("GetTeamAlpha", second.team), 3);
-            Assert.Equal(0f, (float)Registry("GetTeamEmission", second.team), 3);
+            AssertColor(new Color(1f, 0f, 0f), MultiTeamPatches.GetTeamColor(second.team));
+            Assert.Equal(1f, MultiTeamPatches.GetTeamAlpha(second.team), 3);
+            Assert.Equal(0f, MultiTeamPatches.GetTeamEmission(second.team), 3);
 
             // Untouched, the picker gives the white it shows, not the previous team's colour.
             TeamMenuUI.CustomTeamData third = AddTeam();
-            AssertColor(Color.white, (Color)Registry("GetTeamColor", third.team));
+            AssertColor(Color.white, MultiTeamPatches.GetTeamColor(third.team));
 
             // The picker's close button, then Escape, cancel.
             int count = Menu.GetAllCustomTeams().Count;
@@ -165,33 +171,32 @@ namespace MultiTeam.Tests
             DeleteTeam(first.team);
             DeleteTeam(second.team);
             DeleteTeam(third.team);
-            Menu.Close();
+            Click(Menu.transform, "CloseButton");
         }
 
         [Fact]
         public void TickingARowSelectsItsTeamAlone()
         {
-            Menu.Show();
+            Open();
             Team a = AddTeam().team, b = AddTeam().team;
-            Toggle toggleA = Row(a).Find("Toggle").GetComponent<Toggle>();
-            Toggle toggleB = Row(b).Find("Toggle").GetComponent<Toggle>();
 
-            toggleA.isOn = true;
+            RowToggle(a).isOn = true;
             Assert.Equal(a, Menu.GetSelectedTeamForPlacement());
-            toggleB.isOn = true;
-            Assert.False(toggleA.isOn);
+            RowToggle(b).isOn = true;
+            Assert.False(RowToggle(a).isOn);
             Assert.Equal(b, Menu.GetSelectedTeamForPlacement());
-            toggleB.isOn = false;
+            RowToggle(b).isOn = false;
             Assert.False(Menu.HasSelectedTeam());
 
             DeleteTeam(a);
             DeleteTeam(b);
-            Menu.Close();
+            Click(Menu.transform, "CloseButton");
         }
 
         [Fact]
-        public void DeleteRemovesTheTickedTeamOnly()
+        public void DeleteRemovesTheTickedTeamAndItsIdIsNotReused()
         {
+            Open();
             Team team = AddTeam().team;
 
             string log = Harness.CaptureLog(() => Click(Menu.transform, "DeleteButton"));
@@ -202,29 +207,31 @@ namespace MultiTeam.Tests
             Assert.Null(Row(team));
             Assert.DoesNotContain(Menu.GetAllCustomTeams(), t => t.team == team);
             Assert.False(Menu.HasSelectedTeam());
+
+            Team next = AddTeam().team;
+            Assert.Equal((Team)((int)team + 1), next);
+            DeleteTeam(next);
+            Click(Menu.transform, "CloseButton");
         }
 
         [Fact]
-        public void DeletedIdsAreNotReused()
+        public void FreeForAllButtonTogglesTheModeAndDropsTheSelection()
         {
-            Team first = AddTeam().team;
-            DeleteTeam(first);
-            TeamMenuUI.CustomTeamData next = AddTeam();
+            Open();
+            Team team = AddTeam().team;
+            RowToggle(team).isOn = true;
 
-            Assert.Equal((Team)((int)first + 1), next.team);
-            DeleteTeam(next.team);
-        }
-
-        [Fact]
-        public void FreeForAllButtonTogglesTheMode()
-        {
             Click(Menu.transform, "FreeForAllButton");
             Assert.True(Menu.GetFreeForAllMode());
+            Assert.False(Menu.HasSelectedTeam());
             Assert.Equal("Free-for-All [ON]", Label(Menu.transform, "FreeForAllButton/Text"));
 
             Click(Menu.transform, "FreeForAllButton");
             Assert.False(Menu.GetFreeForAllMode());
             Assert.Equal("Free-for-All", Label(Menu.transform, "FreeForAllButton/Text"));
+
+            DeleteTeam(team);
+            Click(Menu.transform, "CloseButton");
         }
 
         /// <summary>Hovers the Red zone and left-clicks; returns the unit placed.</summary>
@@ -242,9 +249,9 @@ namespace MultiTeam.Tests
         [Fact]
         public void RowsShowStatsAndClearButtonsRemoveUnits()
         {
-            Menu.Show();
+            Open();
             Team team = AddTeam().team;
-            Row(team).Find("Toggle").GetComponent<Toggle>().isOn = true;
+            RowToggle(team).isOn = true;
             Unit farmer = PlaceInRedZone(Game.Farmer), archer = PlaceInRedZone(Game.Archer);
             Frames.Step(30);
             Assert.Equal("Units: 2 / Total: 210", Label(Row(team), "Stats"));
@@ -255,7 +262,7 @@ namespace MultiTeam.Tests
             Assert.True(farmer == null && archer == null);
 
             // Clear All Units only warns outside placement, and removes every unit in it.
-            Row(team).Find("Toggle").GetComponent<Toggle>().isOn = false;
+            RowToggle(team).isOn = false;
             Unit red = PlaceInRedZone(Game.Farmer);
             States.EnterBattleState();
             string log = Harness.CaptureLog(() => Click(Menu.transform, "ClearAllUnitsButton"));
@@ -269,18 +276,19 @@ namespace MultiTeam.Tests
             Assert.Empty(Game.GameMode.TeamLayouts.GetTeamLayout(Team.Red));
 
             DeleteTeam(team);
-            Menu.Close();
+            Click(Menu.transform, "CloseButton");
         }
 
         [Fact]
         public void LanguageSwitchesEveryLabel()
         {
+            Open();
             try
             {
                 Localizer.SetLanguage(Localizer.Language.SimplifiedChinese);
                 Assert.Equal("队伍菜单", Label(Menu.transform, "Title"));
                 Assert.Equal("关闭", Label(Menu.transform, "CloseButton/Text"));
-                Assert.Equal("队伍", Game.ButtonContainer.Find("MultiTeamOpenButton").GetComponentInChildren<TextMeshProUGUI>().text);
+                Assert.Equal("队伍", TeamsButton.GetComponentInChildren<TextMeshProUGUI>().text);
                 Click(Menu.transform, "AddTeamButton");
                 Assert.Equal("确认", Label(Picker.transform, "ConfirmButton/Text"));
                 Assert.Equal("不透明度: 100%", Label(Picker.transform, "AlphaSliderLabel"));
@@ -291,7 +299,8 @@ namespace MultiTeam.Tests
                 Localizer.SetLanguage(Localizer.Language.English);
             }
             Assert.Equal("Team Menu", Label(Menu.transform, "Title"));
-            Assert.Equal("Teams", Game.ButtonContainer.Find("MultiTeamOpenButton").GetComponentInChildren<TextMeshProUGUI>().text);
+            Assert.Equal("Teams", TeamsButton.GetComponentInChildren<TextMeshProUGUI>().text);
+            Click(Menu.transform, "CloseButton");
         }
     }
 }

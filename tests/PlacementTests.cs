@@ -23,12 +23,6 @@ namespace MultiTeam.Tests
             Game.Boot();
         }
 
-        /// <summary>Calls a static method of the plug-in's internal classes (Mod_Name.{type}).</summary>
-        private static object Plugin(string type, string method, params object[] args)
-        {
-            return typeof(TeamMenuUI).Assembly.GetType("Mod_Name." + type).GetMethod(method).Invoke(null, args);
-        }
-
         private static BaseGameMode GameMode => ServiceLocator.GetService<GameModeService>().CurrentGameMode;
 
         private static void Click(string buttonName)
@@ -79,6 +73,7 @@ namespace MultiTeam.Tests
             Assert.Equal(team, inBlue.Team);
             Assert.Equal(PlacementCursorState.Normal, Game.Brush.Cursor.State);
             Assert.Equal(team, Game.Brush.GetTeamAtCursorPosition());
+            Assert.Equal(team, Game.Brush.BrushBehaviour.GetTeamAreaAtPosition(RedZone, out _));
             Assert.Equal(2, GameMode.TeamLayouts.GetTeamLayout(team).Count);
 
             tick.isOn = false;
@@ -102,8 +97,8 @@ namespace MultiTeam.Tests
             Click("FreeForAllButton");
             Game.Brush.CursorPosition = RedZone;
 
-            Assert.Equal((Team)TeamMenuUI.FFA_PLACEHOLDER_TEAM_ID, Game.Brush.GetTeamAtCursorPosition());
-            Assert.Equal((Team)TeamMenuUI.FFA_PLACEHOLDER_TEAM_ID, Game.Brush.BrushBehaviour.GetTeamAreaAtPosition(BlueZone, out _));
+            Assert.Equal(TeamEnumExtension.FFA_TEAM, Game.Brush.GetTeamAtCursorPosition());
+            Assert.Equal(TeamEnumExtension.FFA_TEAM, Game.Brush.BrushBehaviour.GetTeamAreaAtPosition(BlueZone, out _));
 
             Unit first = ClickAt(RedZone);
             Unit second = ClickAt(BlueZone);
@@ -111,9 +106,9 @@ namespace MultiTeam.Tests
 
             Assert.True((int)first.Team >= 1000);
             Assert.Equal((int)first.Team + 1, (int)second.Team);
-            Assert.Equal($"FFA_{first.Team}", Plugin("TeamEnumExtension", "GetTeamName", first.Team));
-            Assert.Contains(second.Team, (Team[])Plugin("TeamEnumExtension", "GetDynamicTeams"));
-            Assert.NotEqual(Color.white, Plugin("MultiTeamPatches", "GetTeamColor", second.Team));
+            Assert.Equal($"FFA_{first.Team}", TeamEnumExtension.GetTeamName(first.Team));
+            Assert.Contains(second.Team, TeamEnumExtension.GetDynamicTeams());
+            Assert.NotEqual(Color.white, MultiTeamPatches.GetTeamColor(second.Team));
             Assert.Null(outside);
 
             Remove(first, second);

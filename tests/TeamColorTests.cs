@@ -6,6 +6,7 @@ using Landfall.TABS;
 using Landfall.TABS.WinConditions;
 using Mod_Name;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace MultiTeam.Tests
@@ -14,29 +15,46 @@ namespace MultiTeam.Tests
     public class TeamColorTests
     {
         private static readonly Color Green = new Color(0.2f, 0.8f, 0.2f, 1f);
+        private static readonly Color Cyan = new Color(0f, 1f, 1f, 1f);
+        private static readonly Vector3 RedZone = new Vector3(-10f, 0f, 0f);
+        private static readonly Vector3 NoZone = new Vector3(0f, 0f, 0f);
 
         public TeamColorTests()
         {
             Game.Boot();
         }
 
-        /// <summary>Calls a static method of the plug-in's internal classes (Mod_Name.{type}).</summary>
-        private static object Plugin(string type, string method, params object[] args)
+        /// <summary>A player adds a team in the team menu (opened through its button) and ticks it for placement.</summary>
+        private static Team TickNewTeam()
         {
-            return typeof(MultiTeamUsageExample).Assembly.GetType("Mod_Name." + type).GetMethods()
-                .First(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(null, args);
+            if (TeamMenuUI.Instance != null && TeamMenuUI.Instance.IsOpen())
+                TeamMenuUI.Instance.Close();
+            Game.ButtonContainer.Find("MultiTeamOpenButton").GetComponent<Button>().onClick.Invoke();
+            TeamMenuUI menu = TeamMenuUI.Instance;
+            menu.transform.Find("AddTeamButton").GetComponent<Button>().onClick.Invoke();
+            Object.FindObjectOfType<MaterialReplacerColorPicker>().transform.Find("ConfirmButton").GetComponent<Button>().onClick.Invoke();
+            Team team = menu.GetAllCustomTeams().Last().team;
+            menu.transform.Find($"ScrollView/Viewport/Content/TeamItem_{team}/Toggle").GetComponent<Toggle>().isOn = true;
+            return team;
         }
 
-        /// <summary>Spawns a unit the way the game places a layout unit.</summary>
-        private static Unit Spawn(Team team)
+        /// <summary>Hovers the ground at the position and left-clicks; returns the unit the brush placed.</summary>
+        private static Unit ClickAt(Vector3 position)
         {
-            return Game.Brush.PlaceUnitInternal(Game.Farmer, team, new Vector3(0f, 0f, 40f), Quaternion.identity, false, null, false, false, 0);
+            var before = new HashSet<Unit>(Object.FindObjectsOfType<Unit>());
+            Game.Brush.CursorPosition = position;
+            Input.SetMouseButtonDown(0);
+            Frames.Step();
+            return Object.FindObjectsOfType<Unit>().First(u => !before.Contains(u));
         }
 
-        private static void Destroy(params Object[] objects)
+        /// <summary>Takes the units off the field, deletes the ticked team and closes the menu.</summary>
+        private static void Remove(params Unit[] units)
         {
-            foreach (Object o in objects)
-                Object.Destroy(o is Component c ? c.gameObject : o);
+            foreach (Unit unit in units)
+                Game.Brush.RemoveUnitInternal(unit, unit.Team);
+            TeamMenuUI.Instance.transform.Find("DeleteButton").GetComponent<Button>().onClick.Invoke();
+            TeamMenuUI.Instance.Close();
             Frames.Step();
         }
 
@@ -49,15 +67,16 @@ namespace MultiTeam.Tests
         [Fact]
         public void ExtendedTeamsGetHueShiftedCopiesOfTheRedMaterial()
         {
-            Color cyan = new Color(0f, 1f, 1f, 1f);
-            Plugin("MultiTeamPatches", "RegisterTeamColor", (Team)6, cyan);
-            Unit unit = Spawn((Team)6);
-            Unit red = Spawn(Team.Red);
+            Unit red = ClickAt(RedZone);
+            Team team = TickNewTeam();
+            MultiTeamPatches.RegisterTeamColor(team, Cyan);
+            Unit unit = ClickAt(NoZone);
             Material material = unit.GetComponentInChildren<Renderer>().sharedMaterial;
 
-            Assert.Equal("UnitRed_6", material.name);
+            Assert.Equal(team, unit.Team);
+            Assert.Equal($"UnitRed_{(int)team}", material.name);
             Assert.Same(Game.RedUnitMaterial.shader, material.shader);
-            Assert.Equal(Hue(cyan), Hue(material.color), 3);
+            Assert.Equal(Hue(Cyan), Hue(material.color), 3);
             Assert.Equal("Opaque", material.GetTag("RenderType", false));
             Assert.Same(Game.RedUnitMaterial, red.GetComponentInChildren<Renderer>().sharedMaterial);
             Assert.Equal(Green, Game.Palette.GetColor((Team)2));
@@ -69,21 +88,21 @@ namespace MultiTeam.Tests
             Assert.Same(palette2, Game.Palette.GetMaterial((Team)2));
             Assert.Same(Game.BlueUnitMaterial, Game.Palette.GetMaterial(Team.Blue));
 
-            Destroy(unit, red);
+            Remove(red, unit);
         }
 
         [Fact]
         public void GlowAndTransparencyUseTheStandardShaderAndAMissingBaseWarns()
         {
             Color purple = new Color(0.6f, 0.2f, 0.8f, 1f);
-            Plugin("MultiTeamPatches", "RegisterTeamColor", (Team)4, purple, 0.5f, 1f);
+            MultiTeamPatches.RegisterTeamColor((Team)4, purple, 0.5f, 1f);
             Material glowing = Game.Palette.GetMaterial((Team)4);
             var bare = new TeamColorPaletteData();
             Material none = null;
             string log = Harness.CaptureLog(() => none = bare.GetMaterial((Team)4));
             bare.m_materialBlue = Game.BlueUnitMaterial;
             Material fromBlue = bare.GetMaterial((Team)4);
-            Plugin("MultiTeamPatches", "RegisterTeamColor", (Team)4, purple, 1f, 0f);
+            MultiTeamPatches.RegisterTeamColor((Team)4, purple, 1f, 0f);
 
             Assert.Same(Shader.Find("Standard"), glowing.shader);
             Assert.Equal(0.5f, glowing.color.a);
@@ -101,15 +120,17 @@ namespace MultiTeam.Tests
         [Fact]
         public void HealthBarAndColouredTextTakeTheTeamColour()
         {
-            Unit green = Spawn((Team)2);
-            Unit red = Spawn(Team.Red);
-            var condition = new TimeLimitWinCondition { OwningTeam = (Team)2 };
+            Unit red = ClickAt(RedZone);
+            Team team = TickNewTeam();
+            MultiTeamPatches.RegisterTeamColor(team, Cyan);
+            Unit unit = ClickAt(NoZone);
+            TABCUnitUI redUI = red.GetComponentInChildren<TABCUnitUI>();
 
-            Assert.Equal(Green, green.GetComponentInChildren<TABCUnitUI>().m_HealthBar.color);
-            Assert.Equal(red.GetComponentInChildren<TABCUnitUI>().redColor, red.GetComponentInChildren<TABCUnitUI>().m_HealthBar.color);
-            Assert.StartsWith("<color=#33CC33>", condition.GetWinDescription());
+            Assert.Equal(Cyan, unit.GetComponentInChildren<TABCUnitUI>().m_HealthBar.color);
+            Assert.Equal(redUI.redColor, redUI.m_HealthBar.color);
+            Assert.StartsWith("<color=#00FFFF>", new TimeLimitWinCondition { OwningTeam = team }.GetWinDescription());
 
-            Destroy(green, red);
+            Remove(red, unit);
         }
 
         [Fact]
@@ -117,15 +138,15 @@ namespace MultiTeam.Tests
         {
             GlobalSettingsHandler.SettingsInstance setting = Game.Settings.GetSettingsInstance("GAMEPLAY_FLIP_COLORS");
             Game.Settings.RemoveSetting(setting);
-            Unit unit = Spawn((Team)2);
+            TickNewTeam();
+            Unit unit = ClickAt(NoZone);
             Game.Settings.AddSetting(setting.key, setting.currentValue);
-            var condition = new TimeLimitWinCondition { OwningTeam = (Team)77 };
 
             TABCUnitUI ui = unit.GetComponentInChildren<TABCUnitUI>();
             Assert.Equal(ui.blueColor, ui.m_HealthBar.color);
-            Assert.StartsWith("<color=#FFFFFF>", condition.GetWinDescription());
+            Assert.StartsWith("<color=#FFFFFF>", new TimeLimitWinCondition { OwningTeam = (Team)77 }.GetWinDescription());
 
-            Destroy(unit);
+            Remove(unit);
         }
 
         [Fact]
@@ -146,7 +167,8 @@ namespace MultiTeam.Tests
             Assert.Equal(Team.Blue, TeamUtlity.GetOtherTeam((Team)2));
             Assert.Equal(Team.Red, TeamUtlity.GetOtherTeam(Team.Blue));
 
-            Destroy(holder);
+            Object.Destroy(holder.gameObject);
+            Frames.Step();
         }
 
         [Fact]
@@ -163,25 +185,26 @@ namespace MultiTeam.Tests
                 MultiTeamUsageExample.Example6_GetOtherTeam();
                 MultiTeamUsageExample.Example7_UseExtendedTeamInBudget();
                 MultiTeamUsageExample.Example8_IterateAllTeams();
-                Plugin("TeamEnumExtension", "RegisterDynamicTeam", (Team)90, "Ninety");
-                Plugin("TeamEnumExtension", "RegisterDynamicTeam", (Team)90, "Nonante");
+                TeamEnumExtension.RegisterDynamicTeam((Team)90, "Ninety");
+                TeamEnumExtension.RegisterDynamicTeam((Team)90, "Nonante");
             });
 
             Assert.Contains("创建队伍: Green", log);
             Assert.Contains($"队伍颜色: {Green}", log);
             Assert.Contains("7 是扩展队伍", log);
-            Assert.Contains($"已注册自定义队伍 6 的颜色: {new Color(0f, 1f, 1f, 1f)}", log);
-            Assert.Equal(new Color(0f, 1f, 1f, 1f), Plugin("MultiTeamPatches", "GetTeamColor", (Team)6));
+            Assert.Contains($"已注册自定义队伍 6 的颜色: {Cyan}", log);
+            Assert.Equal(Cyan, MultiTeamPatches.GetTeamColor((Team)6));
             Assert.Contains("当前队伍: Red\n", log);
             Assert.Contains("当前队伍: 2, 下一个队伍: Blue", log);
             Assert.Contains("标准队伍数量: 2", log);
             Assert.Contains("手动定义队伍数量: 6", log);
             Assert.Contains("[TeamEnumExtension] 已更新动态队伍名称: Nonante (Team: 90)", log);
-            Assert.Contains((Team)90, (Team[])Plugin("TeamEnumExtension", "GetAllTeamsIncludingExtended"));
-            Assert.Equal("Nonante", Plugin("TeamEnumExtension", "GetTeamName", (Team)90));
-            Assert.Equal("Team_91", Plugin("TeamEnumExtension", "GetTeamName", (Team)91));
+            Assert.Contains((Team)90, TeamEnumExtension.GetAllTeamsIncludingExtended());
+            Assert.Equal("Nonante", TeamEnumExtension.GetTeamName((Team)90));
+            Assert.Equal("Team_91", TeamEnumExtension.GetTeamName((Team)91));
 
-            Destroy(holder);
+            Object.Destroy(holder.gameObject);
+            Frames.Step();
         }
 
         [Fact]

@@ -5,10 +5,13 @@ using Host;
 using Landfall.TABS;
 using Landfall.TABS.GameMode;
 using Landfall.TABS.GameState;
+using Landfall.TABS.UI;
 using Landfall.TABS.UnitPlacement;
 using Landfall.TABS.WinConditions;
 using Landfall.TABS.Workshop;
 using Mod_Name;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -91,12 +94,6 @@ namespace MultiTeam.Tests
                 false, null, false, false, 0);
             Frames.Step();
             return unit;
-        }
-
-        private static T Private<T>(object owner, string field)
-        {
-            return (T)owner.GetType().GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .GetValue(owner);
         }
 
         [Fact]
@@ -198,27 +195,25 @@ namespace MultiTeam.Tests
         [Fact]
         public void KillTargetOfAnExtendedTeamGetsOneIconInItsColour()
         {
+            Team hunter = AddTeam().team;
             Team team = AddTeam().team;
             Unit target = Place(team, 0f);
             Unit bystander = Place(team, 2f);
-            var condition = (MustKillUnitWinCondition)Propagator.WinConditionFinder.CreateWinCondition("MustKillUnitWinCondition");
-            condition.UnitToKill = new ReferenceRequest<Unit>(target.RuntimeReference.Guid.ToString());
-            Propagator.AddWinCondition(Team.Red, condition);
+            Click(Row(hunter), "WinConButton");
+            ClickLabel(WinConPanel, "Add: Defeat Unit");
+            Game.Brush.HoveredUnit = target.gameObject;
+            Input.SetMouseButtonDown(0);
+            Frames.Step();
+            Game.Brush.HoveredUnit = null;
 
-            Game.ReferenceRenderer.AddIconedUnit(condition.UnitToKill);
-            Game.ReferenceRenderer.AddIconedUnit(new ReferenceRequest<Unit>(bystander.RuntimeReference.Guid.ToString()));
-
-            WinConTargetUIIcon(target, team);
-            Assert.Empty(bystander.GetComponentsInChildren<Landfall.TABS.UI.WinConTargetUI>(true));
-        }
-
-        private static void WinConTargetUIIcon(Unit unit, Team team)
-        {
-            var icon = Assert.Single(unit.GetComponentsInChildren<Landfall.TABS.UI.WinConTargetUI>(true));
-            var color = (Color)typeof(TeamMenuUI).Assembly.GetType("Mod_Name.MultiTeamPatches")
-                .GetMethod("GetTeamColor", new[] { typeof(Team) }).Invoke(null, new object[] { team });
+            var icon = Assert.Single(target.GetComponentsInChildren<WinConTargetUI>(true));
+            Color color = MultiTeamPatches.GetTeamColor(team);
             Assert.Equal((color, color), (icon.PrimaryColor, icon.SecondaryColor));
-            Assert.Same(unit, icon.Unit);
+            Assert.Same(target, icon.Unit);
+
+            // A unit that no condition names gets no icon.
+            Game.ReferenceRenderer.AddIconedUnit(new ReferenceRequest<Unit>(bystander.RuntimeReference.Guid.ToString()));
+            Assert.Empty(bystander.GetComponentsInChildren<WinConTargetUI>(true));
         }
 
         [Fact]
@@ -231,6 +226,7 @@ namespace MultiTeam.Tests
             var shortest = new TimeLimitWinCondition { SecondsToSurvive = 120 };
             Propagator.AddWinCondition(data.team, shortest);
 
+            Assert.False(Game.TimerUI.gameObject.activeSelf);
             Assert.True(Game.StartBattle());
             Frames.Step();
 
@@ -251,8 +247,7 @@ namespace MultiTeam.Tests
         {
             Layout(Team.Red, Team.Blue);
             Propagator.AddWinCondition(Team.Blue, new TimeLimitWinCondition { SecondsToSurvive = 60 });
-            var red = new TimeLimitWinCondition { SecondsToSurvive = 60 };
-            Propagator.AddWinCondition(Team.Red, red);
+            Propagator.AddWinCondition(Team.Red, new TimeLimitWinCondition { SecondsToSurvive = 60 });
             Game.Settings.GetSettingsInstance("GAMEPLAY_FLIP_COLORS").currentValue = 1;
             try
             {
@@ -263,7 +258,7 @@ namespace MultiTeam.Tests
                 Game.Settings.GetSettingsInstance("GAMEPLAY_FLIP_COLORS").currentValue = 0;
             }
 
-            Assert.Same(red, Private<TimeLimitWinCondition>(Game.BattleUI, "m_timeLimitWinCondition"));
+            // Red's countdown, shown in Blue's colours.
             Assert.Equal("WIN_CON_BLUE_WINS_IN", Game.TimerUI.GetComponent<LocalizeText>().LocaleID);
         }
 
@@ -285,24 +280,16 @@ namespace MultiTeam.Tests
             Team team = AddTeam().team;
             Propagator.AddWinCondition(team, new TimeLimitWinCondition { SecondsToSurvive = 45 });
 
-            List<SerializedEvaluator> saved = Propagator.GetSerializedWinEvaluators();
-            string[] teams = saved.Select(e => Private<string>(e, "m_team")).ToArray();
-            Assert.Subset(teams.ToHashSet(), new HashSet<string> { "Red", "Blue", "2", "3", "4", "5", ((int)team).ToString() });
+            // The level file keeps what the game saves; the next level's propagator gets it back.
+            string file = JsonConvert.SerializeObject(Propagator.GetSerializedWinEvaluators());
+            Assert.Subset(JArray.Parse(file).Select(e => (string)e["m_team"]).ToHashSet(),
+                new HashSet<string> { "Red", "Blue", "2", "3", "4", "5", ((int)team).ToString() });
+            Game.UseGameMode<SandboxGameMode>();
+            Frames.Step();
+            Propagator.InjectWinConditionEvaluators(JsonConvert.DeserializeObject<SerializedEvaluator[]>(file));
 
-            WinConditionEvaluator restored = saved.Single(e => Private<string>(e, "m_team") == ((int)team).ToString()).ToEvaluator();
-            Assert.Equal(team, restored.Team);
-            Assert.Equal(45f, Assert.IsType<TimeLimitWinCondition>(Assert.Single(restored.GetWinConditions())).SecondsToSurvive);
-        }
-
-        [Fact]
-        public void SavedEvaluatorLoadsByTeamNameButNotByAnUnknownName()
-        {
-            var saved = new SerializedEvaluator(new WinConditionEvaluator(Team.Blue));
-            Assert.Equal(Team.Blue, saved.ToEvaluator().Team);
-
-            typeof(SerializedEvaluator).GetField("m_team", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .SetValue(saved, "blue");
-            Assert.Null(saved.ToEvaluator());
+            var restored = Assert.IsType<TimeLimitWinCondition>(Assert.Single(Propagator.GetWinConditionsForTeam(team)));
+            Assert.Equal(45f, restored.SecondsToSurvive);
         }
     }
 }

@@ -9,19 +9,12 @@ namespace BepInEx
     {
     }
 
-    /// <summary>Names a plug-in class; the loader finds plug-ins by it.</summary>
+    /// <summary>Marks a plug-in class with its id, name and version; the loader finds plug-ins by it.</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
     public partial class BepInPlugin : Attribute
     {
-        public string GUID { get; }
-        public string Name { get; }
-        public Version Version { get; }
-
         public BepInPlugin(string GUID, string Name, string Version)
         {
-            this.GUID = GUID;
-            this.Name = Name;
-            this.Version = System.Version.Parse(Version);
         }
     }
 }

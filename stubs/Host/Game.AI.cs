@@ -9,26 +9,21 @@ namespace Host
 {
     public static partial class Game
     {
-        public static World World;
         /// <summary>Gives each unit its ECS entity (GetEntity) and keeps the entity's team and position current.</summary>
         public static UnitEntitySystem UnitEntities;
-        public static FindEnemyTargetSystem FindEnemyTargets;
-        public static FindFriendlyHighestPriceTargetSystem FindFriendlyHighestPriceTargets;
-        public static FindFriendlyTargetSystem FindFriendlyTargets;
-        public static FindNearestFriendTargetSystem FindNearestFriendTargets;
         /// <summary>An effect with one automatic Explosion child, kept under an inactive "Prefabs" object.</summary>
         public static UnitEffectBase ExplosionEffectPrefab;
 
-        public static EntityManager EntityManager => World.EntityManager;
+        public static EntityManager EntityManager => World.Active.EntityManager;
 
         static partial void BuildAI()
         {
-            World = World.Active ?? (World.Active = new World("Default World"));
-            UnitEntities = World.GetOrCreateManager<UnitEntitySystem>();
-            FindEnemyTargets = World.GetOrCreateManager<FindEnemyTargetSystem>();
-            FindFriendlyHighestPriceTargets = World.GetOrCreateManager<FindFriendlyHighestPriceTargetSystem>();
-            FindFriendlyTargets = World.GetOrCreateManager<FindFriendlyTargetSystem>();
-            FindNearestFriendTargets = World.GetOrCreateManager<FindNearestFriendTargetSystem>();
+            World world = World.Active = new World("Default World");
+            UnitEntities = world.GetOrCreateManager<UnitEntitySystem>();
+            world.GetOrCreateManager<FindEnemyTargetSystem>();
+            world.GetOrCreateManager<FindFriendlyHighestPriceTargetSystem>();
+            world.GetOrCreateManager<FindFriendlyTargetSystem>();
+            world.GetOrCreateManager<FindNearestFriendTargetSystem>();
 
             var prefabs = new GameObject("Prefabs");
             prefabs.SetActive(false);

@@ -1,5 +1,5 @@
-// Stand-in for the game's battle scene (game mode service, team system, placement screen, curtains, network
-// controller), written from the plug-in's calls.
+// Stand-in for the game's battle scene (game mode service, team system, placement screen, curtains), written
+// from the plug-in's calls.
 using DM;
 using Landfall.TABS;
 using Landfall.TABS.AI.Systems;
@@ -13,16 +13,15 @@ namespace Host
 {
     public static partial class Game
     {
-        public static GameModeService GameModeService;
+        private static GameModeService GameModeService;
         public static PlacementUI PlacementUI;
         public static CurtainController Curtains;
-        public static NetworkBattleController NetworkBattleController;
 
         public static BaseGameMode GameMode => GameModeService.CurrentGameMode;
 
         public static TeamSystem TeamSystem => World.Active.GetOrCreateManager<TeamSystem>();
 
-        public static GameState State => ServiceLocator.GetService<GameStateManager>().GameState;
+        private static GameState State => ServiceLocator.GetService<GameStateManager>().GameState;
 
         static partial void BuildGame()
         {
@@ -31,7 +30,6 @@ namespace Host
             AddService<FixedTimeStepService>();
             PlacementUI = new GameObject("PlacementUI").AddComponent<PlacementUI>();
             Curtains = new GameObject("Curtains").AddComponent<CurtainController>();
-            NetworkBattleController = new GameObject("NetworkBattleController").AddComponent<NetworkBattleController>();
             UseGameMode<SandboxGameMode>();
         }
 

@@ -12,8 +12,6 @@ namespace Host
     public static partial class Game
     {
         public static UnitPlacementBrush Brush;
-        /// <summary>The ground the brush hovers.</summary>
-        public static GameObject Ground;
         public static UnitBlueprint Farmer;
         public static UnitBlueprint Archer;
         /// <summary>The Red and Blue unit materials (the unit shader carries _Color and _MainTex).</summary>
@@ -36,7 +34,6 @@ namespace Host
             Settings.AddSetting("GAMEPLAY_FLIP_COLORS", 0);
             Achievements = new SteamTabsAchievements();
 
-            Ground = new GameObject("Ground");
             Brush = new GameObject("UnitPlacementBrush").AddComponent<UnitPlacementBrush>();
             Brush.DeploymentZones.Add(new DeploymentZone
             {
@@ -46,7 +43,8 @@ namespace Host
             {
                 Team = Team.Blue, Min = new Vector3(5f, 0f, -20f), Max = new Vector3(30f, 0f, 20f), Facing = Quaternion.Euler(0f, -90f, 0f)
             });
-            Brush.HoveredObject = Ground;
+            // The ground the brush hovers.
+            Brush.HoveredObject = new GameObject("Ground");
 
             Farmer = NewBlueprint(1, "Farmer", 70);
             Archer = NewBlueprint(2, "Archer", 140);

@@ -9,14 +9,12 @@ namespace Host
 {
     public static partial class Game
     {
-        public static RuntimeReferenceService ReferenceService;
         public static ReferenceRenderer ReferenceRenderer;
-        public static BattleUIController BattleUI;
         public static WinConditionTimerUI TimerUI;
 
         static partial void BuildWinConditions()
         {
-            ReferenceService = AddService<RuntimeReferenceService>();
+            AddService<RuntimeReferenceService>();
 
             var renderer = new GameObject("ReferenceRenderer");
             GameObject icon = new GameObject("UnitIcon");
@@ -31,7 +29,7 @@ namespace Host
             TimerUI = timer.AddComponent<WinConditionTimerUI>();
             timer.AddComponent<CodeAnimation>();
             timer.SetActive(false);
-            BattleUI = battleUI.AddComponent<BattleUIController>();
+            battleUI.AddComponent<BattleUIController>();
         }
     }
 }

@@ -19,11 +19,11 @@ namespace Host
         public static Canvas Canvas;
         /// <summary>The additional-settings button container the plug-in adds its "Teams" button to.</summary>
         public static Transform ButtonContainer;
-        public static BaseUnityPlugin Plugin;
+        private static BaseUnityPlugin s_plugin;
 
         public static void Boot(Localizer.Language language = Localizer.Language.English)
         {
-            if (Plugin != null)
+            if (s_plugin != null)
                 return;
             Localizer.SetLanguage(language);
             BuildCore();
@@ -32,7 +32,7 @@ namespace Host
             BuildWinConditions();
             BuildCampaign();
             BuildAI();
-            Plugin = LoadPlugin(Path.Combine(AppContext.BaseDirectory, "MultiTeam.dll"));
+            s_plugin = LoadPlugin(Path.Combine(AppContext.BaseDirectory, "MultiTeam.dll"));
             // The plug-in waits for the ServiceLocator and half a second of real time, then the team menu
             // waits another half second: two seconds of frames cover both.
             Frames.RunSeconds(2f);

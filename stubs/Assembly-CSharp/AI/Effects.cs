@@ -12,14 +12,7 @@ namespace Landfall.TABS
         public float health = 100f;
 
         /// <summary>Whether the unit this data belongs to has died.</summary>
-        public bool Dead
-        {
-            get
-            {
-                Unit unit = GetComponentInParent<Unit>();
-                return unit != null && unit.dead;
-            }
-        }
+        public bool Dead => dead;
 
         private void Awake()
         {

@@ -18,6 +18,15 @@ namespace Landfall.TABS
             return team == Team.Red ? Team.Blue : Team.Red;
         }
 
+        /// <summary>The poof: unit vanishes and reappears at the nearest unit of own's opponent, which it returns (or null).</summary>
+        internal static Unit Poof(Unit unit, Team own, Vector3 position)
+        {
+            Unit target = Closest(TeamSystem.GetTeamUnits(Opponent(own)), position);
+            if (target != null)
+                unit.transform.position = target.transform.position;
+            return target;
+        }
+
         /// <summary>The unit of the list nearest to position, or null.</summary>
         internal static Unit Closest(List<Unit> units, Vector3 position)
         {
@@ -76,9 +85,7 @@ namespace Landfall.TABS
         {
             yield return null;
             Unit unit = GetComponentInParent<Unit>();
-            target = EnemyLookup.Closest(EnemyLookup.TeamSystem.GetTeamUnits(EnemyLookup.Opponent(unit.Team)), transform.position);
-            if (target != null)
-                unit.transform.position = target.transform.position;
+            target = EnemyLookup.Poof(unit, unit.Team, transform.position);
         }
     }
 
@@ -100,10 +107,7 @@ namespace Landfall.TABS
         {
             yield return null;
             Unit unit = GetComponentInParent<Unit>();
-            Team own = useUnitTeam ? unit.Team : team;
-            target = EnemyLookup.Closest(EnemyLookup.TeamSystem.GetTeamUnits(EnemyLookup.Opponent(own)), transform.position);
-            if (target != null)
-                unit.transform.position = target.transform.position;
+            target = EnemyLookup.Poof(unit, useUnitTeam ? unit.Team : team, transform.position);
         }
     }
 

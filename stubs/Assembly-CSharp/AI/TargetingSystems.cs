@@ -2,6 +2,7 @@
 // OnUpdate is the game's own two-team version: it looks at Red (0) and Blue (1) only and queues its picks through
 // the end-of-frame barrier.
 using System;
+using System.Linq;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Jobs;
@@ -18,54 +19,83 @@ namespace Landfall.TABS.AI.Systems
         public int GroupIndex;
     }
 
-    /// <summary>Every unit entity can be a target of every targeting system.</summary>
+    /// <summary>What the four targeting systems share: their groups and their frame.</summary>
     internal static class TeamTargeting
     {
         /// <summary>The game's own teams: Red and Blue.</summary>
-        internal static readonly int[] GameTeams = { (int)Landfall.TABS.Team.Red, (int)Landfall.TABS.Team.Blue };
+        private static readonly int[] GameTeams = { (int)Landfall.TABS.Team.Red, (int)Landfall.TABS.Team.Blue };
 
-        internal static readonly Type[] TargetComponents =
+        /// <summary>Every unit entity can be a target of every targeting system.</summary>
+        private static readonly Type[] TargetComponents =
         {
             typeof(Landfall.TABS.AI.Components.Team), typeof(HipPosition), typeof(TargetPriority), typeof(TargetThickness),
             typeof(BeingTargetedBy), typeof(IsTarget), typeof(UnitCost), typeof(Range), typeof(UnitType), typeof(Health)
         };
 
-        internal static void Filter(ComponentGroup group, int team)
+        /// <summary>
+        /// The system's barrier and its two groups: group 0 its units (their team, target and attack thickness and the
+        /// given components), group 1 every target.
+        /// </summary>
+        internal static void Create(World world, Func<Type[], ComponentGroup> getComponentGroup, out EndFrameBarrier barrier,
+            out TeamFilterSystemFilter filter, out TeamFilterSystemFilter targetFilter, params Type[] unitComponents)
         {
-            group.ResetFilter();
-            group.SetFilter(new Landfall.TABS.AI.Components.Team { Value = team });
+            barrier = world.GetOrCreateManager<EndFrameBarrier>();
+            getComponentGroup(unitComponents.Concat(new[] { typeof(Landfall.TABS.AI.Components.Team), typeof(HasTargetTag), typeof(AttackThickness) }).ToArray());
+            getComponentGroup(TargetComponents);
+            filter = new TeamFilterSystemFilter { GroupIndex = 0 };
+            targetFilter = new TeamFilterSystemFilter { GroupIndex = 1 };
         }
 
         /// <summary>
-        /// Gives each unit the target (not itself) with the highest score: queues AttackThickness 0, HasTargetTag and
-        /// the target's IsTarget. counts, if given, counts the picks per target.
+        /// One frame, Red's units then Blue's: each unit gets the target (not itself) of its own team, or of the other
+        /// team for enemies, with the highest score(units, targets)(unit, target), queued as AttackThickness 0,
+        /// HasTargetTag and the target's IsTarget; for enemies each target's BeingTargetedBy counts its picks.
         /// </summary>
-        internal static void Assign(NativeArray<Entity> units, NativeArray<Entity> targets, EntityCommandBuffer buffer,
-            Func<int, int, float> score, float[] counts = null)
+        internal static void Update(ComponentGroup units, ComponentGroup targets, EndFrameBarrier barrier, bool enemies,
+            Func<ComponentGroup, ComponentGroup, Func<int, int, float>> score)
         {
-            for (int u = 0; u < units.Length; u++)
+            EntityCommandBuffer buffer = barrier.CreateCommandBuffer();
+            foreach (int team in GameTeams)
             {
-                int best = -1;
-                float bestScore = float.NegativeInfinity;
-                for (int t = 0; t < targets.Length; t++)
+                Filter(units, team);
+                Filter(targets, enemies ? 1 - team : team);
+                NativeArray<Entity> unitEntities = units.GetEntityArray();
+                NativeArray<Entity> targetEntities = targets.GetEntityArray();
+                Func<int, int, float> scoreOf = score(units, targets);
+                var counts = new float[targetEntities.Length];
+                for (int u = 0; u < unitEntities.Length; u++)
                 {
-                    if (targets[t].Equals(units[u]))
-                        continue;
-                    float s = score(u, t);
-                    if (s > bestScore)
+                    int best = -1;
+                    float bestScore = float.NegativeInfinity;
+                    for (int t = 0; t < targetEntities.Length; t++)
                     {
-                        bestScore = s;
-                        best = t;
+                        if (targetEntities[t].Equals(unitEntities[u]))
+                            continue;
+                        float s = scoreOf(u, t);
+                        if (s > bestScore)
+                        {
+                            bestScore = s;
+                            best = t;
+                        }
                     }
-                }
-                buffer.SetComponent(units[u], new AttackThickness { Value = 0f });
-                if (best < 0)
-                    continue;
-                buffer.SetComponent(units[u], new HasTargetTag { Target = targets[best] });
-                buffer.SetComponent(targets[best], new IsTarget { Targetee = units[u] });
-                if (counts != null)
+                    buffer.SetComponent(unitEntities[u], new AttackThickness { Value = 0f });
+                    if (best < 0)
+                        continue;
+                    buffer.SetComponent(unitEntities[u], new HasTargetTag { Target = targetEntities[best] });
+                    buffer.SetComponent(targetEntities[best], new IsTarget { Targetee = unitEntities[u] });
                     counts[best]++;
+                }
+                for (int t = 0; enemies && t < targetEntities.Length; t++)
+                    buffer.SetComponent(targetEntities[t], new BeingTargetedBy { Value = counts[t] });
             }
+            units.ResetFilter();
+            targets.ResetFilter();
+        }
+
+        private static void Filter(ComponentGroup group, int team)
+        {
+            group.ResetFilter();
+            group.SetFilter(new Landfall.TABS.AI.Components.Team { Value = team });
         }
     }
 
@@ -78,35 +108,20 @@ namespace Landfall.TABS.AI.Systems
 
         protected override void OnCreateManager()
         {
-            m_barrier = World.GetOrCreateManager<EndFrameBarrier>();
-            GetComponentGroup(typeof(Landfall.TABS.AI.Components.Team), typeof(FindEnemyTargeting), typeof(Range),
-                typeof(PredictedPosition), typeof(HasTargetTag), typeof(AttackThickness));
-            GetComponentGroup(TeamTargeting.TargetComponents);
-            m_filter = new TeamFilterSystemFilter { GroupIndex = 0 };
-            m_targetFilter = new TeamFilterSystemFilter { GroupIndex = 1 };
+            TeamTargeting.Create(World, GetComponentGroup, out m_barrier, out m_filter, out m_targetFilter,
+                typeof(FindEnemyTargeting), typeof(Range), typeof(PredictedPosition));
         }
 
         protected override JobHandle OnUpdate(JobHandle inputDeps)
         {
-            ComponentGroup units = ComponentGroups[m_filter.GroupIndex];
-            ComponentGroup targets = ComponentGroups[m_targetFilter.GroupIndex];
-            EntityCommandBuffer buffer = m_barrier.CreateCommandBuffer();
-            foreach (int team in TeamTargeting.GameTeams)
-            {
-                TeamTargeting.Filter(units, team);
-                TeamTargeting.Filter(targets, 1 - team);
-                var positions = units.GetComponentDataArray<PredictedPosition>();
-                var hips = targets.GetComponentDataArray<HipPosition>();
-                var priorities = targets.GetComponentDataArray<TargetPriority>();
-                var targetEntities = targets.GetEntityArray();
-                var counts = new float[targetEntities.Length];
-                TeamTargeting.Assign(units.GetEntityArray(), targetEntities, buffer,
-                    (u, t) => -math.length(hips[t].Value - positions[u].Value) / priorities[t].Value, counts);
-                for (int t = 0; t < targetEntities.Length; t++)
-                    buffer.SetComponent(targetEntities[t], new BeingTargetedBy { Value = counts[t] });
-            }
-            units.ResetFilter();
-            targets.ResetFilter();
+            TeamTargeting.Update(ComponentGroups[m_filter.GroupIndex], ComponentGroups[m_targetFilter.GroupIndex], m_barrier, true,
+                (units, targets) =>
+                {
+                    var positions = units.GetComponentDataArray<PredictedPosition>();
+                    var hips = targets.GetComponentDataArray<HipPosition>();
+                    var priorities = targets.GetComponentDataArray<TargetPriority>();
+                    return (u, t) => -math.length(hips[t].Value - positions[u].Value) / priorities[t].Value;
+                });
             return inputDeps;
         }
     }
@@ -120,28 +135,18 @@ namespace Landfall.TABS.AI.Systems
 
         protected override void OnCreateManager()
         {
-            m_barrier = World.GetOrCreateManager<EndFrameBarrier>();
-            GetComponentGroup(typeof(Landfall.TABS.AI.Components.Team), typeof(FindFriendlyHighestPriceTargeting),
-                typeof(PredictedPosition), typeof(UnitType), typeof(HasTargetTag), typeof(AttackThickness));
-            GetComponentGroup(TeamTargeting.TargetComponents);
-            m_filter = new TeamFilterSystemFilter { GroupIndex = 0 };
-            m_targetFilter = new TeamFilterSystemFilter { GroupIndex = 1 };
+            TeamTargeting.Create(World, GetComponentGroup, out m_barrier, out m_filter, out m_targetFilter,
+                typeof(FindFriendlyHighestPriceTargeting), typeof(PredictedPosition), typeof(UnitType));
         }
 
         protected override JobHandle OnUpdate(JobHandle inputDeps)
         {
-            ComponentGroup units = ComponentGroups[m_filter.GroupIndex];
-            ComponentGroup targets = ComponentGroups[m_targetFilter.GroupIndex];
-            EntityCommandBuffer buffer = m_barrier.CreateCommandBuffer();
-            foreach (int team in TeamTargeting.GameTeams)
-            {
-                TeamTargeting.Filter(units, team);
-                TeamTargeting.Filter(targets, team);
-                var costs = targets.GetComponentDataArray<UnitCost>();
-                TeamTargeting.Assign(units.GetEntityArray(), targets.GetEntityArray(), buffer, (u, t) => costs[t].Value);
-            }
-            units.ResetFilter();
-            targets.ResetFilter();
+            TeamTargeting.Update(ComponentGroups[m_filter.GroupIndex], ComponentGroups[m_targetFilter.GroupIndex], m_barrier, false,
+                (units, targets) =>
+                {
+                    var costs = targets.GetComponentDataArray<UnitCost>();
+                    return (u, t) => costs[t].Value;
+                });
             return inputDeps;
         }
     }
@@ -155,29 +160,18 @@ namespace Landfall.TABS.AI.Systems
 
         protected override void OnCreateManager()
         {
-            m_barrier = World.GetOrCreateManager<EndFrameBarrier>();
-            GetComponentGroup(typeof(Landfall.TABS.AI.Components.Team), typeof(FindFriendlyTargeting),
-                typeof(PredictedPosition), typeof(HasTargetTag), typeof(AttackThickness));
-            GetComponentGroup(TeamTargeting.TargetComponents);
-            m_filter = new TeamFilterSystemFilter { GroupIndex = 0 };
-            m_targetFilter = new TeamFilterSystemFilter { GroupIndex = 1 };
+            TeamTargeting.Create(World, GetComponentGroup, out m_barrier, out m_filter, out m_targetFilter,
+                typeof(FindFriendlyTargeting), typeof(PredictedPosition));
         }
 
         protected override JobHandle OnUpdate(JobHandle inputDeps)
         {
-            ComponentGroup units = ComponentGroups[m_filter.GroupIndex];
-            ComponentGroup targets = ComponentGroups[m_targetFilter.GroupIndex];
-            EntityCommandBuffer buffer = m_barrier.CreateCommandBuffer();
-            foreach (int team in TeamTargeting.GameTeams)
-            {
-                TeamTargeting.Filter(units, team);
-                TeamTargeting.Filter(targets, team);
-                var healths = targets.GetComponentDataArray<Health>();
-                TeamTargeting.Assign(units.GetEntityArray(), targets.GetEntityArray(), buffer,
-                    (u, t) => healths[t].MaxHealth - healths[t].CurrentHealth);
-            }
-            units.ResetFilter();
-            targets.ResetFilter();
+            TeamTargeting.Update(ComponentGroups[m_filter.GroupIndex], ComponentGroups[m_targetFilter.GroupIndex], m_barrier, false,
+                (units, targets) =>
+                {
+                    var healths = targets.GetComponentDataArray<Health>();
+                    return (u, t) => healths[t].MaxHealth - healths[t].CurrentHealth;
+                });
             return inputDeps;
         }
     }
@@ -191,30 +185,19 @@ namespace Landfall.TABS.AI.Systems
 
         protected override void OnCreateManager()
         {
-            m_barrier = World.GetOrCreateManager<EndFrameBarrier>();
-            GetComponentGroup(typeof(Landfall.TABS.AI.Components.Team), typeof(FindNearestFriendTargeting),
-                typeof(PredictedPosition), typeof(UnitType), typeof(HasTargetTag), typeof(AttackThickness));
-            GetComponentGroup(TeamTargeting.TargetComponents);
-            m_filter = new TeamFilterSystemFilter { GroupIndex = 0 };
-            m_targetFilter = new TeamFilterSystemFilter { GroupIndex = 1 };
+            TeamTargeting.Create(World, GetComponentGroup, out m_barrier, out m_filter, out m_targetFilter,
+                typeof(FindNearestFriendTargeting), typeof(PredictedPosition), typeof(UnitType));
         }
 
         protected override JobHandle OnUpdate(JobHandle inputDeps)
         {
-            ComponentGroup units = ComponentGroups[m_filter.GroupIndex];
-            ComponentGroup targets = ComponentGroups[m_targetFilter.GroupIndex];
-            EntityCommandBuffer buffer = m_barrier.CreateCommandBuffer();
-            foreach (int team in TeamTargeting.GameTeams)
-            {
-                TeamTargeting.Filter(units, team);
-                TeamTargeting.Filter(targets, team);
-                var positions = units.GetComponentDataArray<PredictedPosition>();
-                var hips = targets.GetComponentDataArray<HipPosition>();
-                TeamTargeting.Assign(units.GetEntityArray(), targets.GetEntityArray(), buffer,
-                    (u, t) => -math.length(hips[t].Value - positions[u].Value));
-            }
-            units.ResetFilter();
-            targets.ResetFilter();
+            TeamTargeting.Update(ComponentGroups[m_filter.GroupIndex], ComponentGroups[m_targetFilter.GroupIndex], m_barrier, false,
+                (units, targets) =>
+                {
+                    var positions = units.GetComponentDataArray<PredictedPosition>();
+                    var hips = targets.GetComponentDataArray<HipPosition>();
+                    return (u, t) => -math.length(hips[t].Value - positions[u].Value);
+                });
             return inputDeps;
         }
     }

@@ -1,5 +1,5 @@
 // Stand-in for the game's ice-arrow effect and the part of a unit's DataHandler it uses, written from the
-// plug-in's calls: the frozen unit dies once and is removed.
+// plug-in's calls: the frozen unit is removed at once and only then is its death reported through data.unit.
 using Landfall.TABS;
 using Landfall.TABS.AI.Systems;
 using Unity.Entities;
@@ -20,15 +20,12 @@ public partial class Effect_IceArrow : MonoBehaviour
         StandardDeath();
     }
 
-    /// <summary>Marks the unit dead and reports its death, unless it was dead already; then removes it.</summary>
+    /// <summary>Removes the unit at once; then, unless it is dead already, reports the death of data.unit.</summary>
     private void StandardDeath()
     {
+        DestroyImmediate(data.unit.gameObject);
         if (!data.dead)
-        {
-            data.dead = true;
             World.Active?.GetExistingManager<TeamSystem>()?.TriggerUnitDeathAction(data.unit);
-        }
-        Destroy(data.unit.gameObject);
     }
 }
 
@@ -36,6 +33,7 @@ namespace Landfall.TABS
 {
     public partial class DataHandler
     {
+        /// <summary>Set as the unit dies; Dead reads it.</summary>
         internal bool dead;
 
         public Unit unit;

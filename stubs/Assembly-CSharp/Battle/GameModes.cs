@@ -33,15 +33,15 @@ namespace Landfall.TABS.GameMode
 
         public TeamLayouts TeamLayouts { get; } = new TeamLayouts();
 
-        public UnitPlacementBrush Brush { get; set; }
+        public UnitPlacementBrush Brush { get; private set; }
 
         public TaskSequencer EnterPlacementStateSequencer => m_enterPlacementStateSequencer;
 
-        public BattleBudget BattleBudget { get; set; }
+        public BattleBudget BattleBudget { get; private set; }
 
-        public WinConditionPropagator WinConditionPropagator { get; set; }
+        public WinConditionPropagator WinConditionPropagator { get; private set; }
 
-        public CurtainController CurtainController { get; set; }
+        public CurtainController CurtainController { get; private set; }
 
         public OnDonePlacingAllUnitsDelegate OnDonePlacingUnitsCallback { get; set; }
 
@@ -53,12 +53,9 @@ namespace Landfall.TABS.GameMode
         protected virtual void Start()
         {
             m_fixedTimeStepService = ServiceLocator.GetService<FixedTimeStepService>();
-            if (WinConditionPropagator == null)
-                WinConditionPropagator = new WinConditionPropagator(this);
-            if (Brush == null)
-                Brush = FindObjectOfType<UnitPlacementBrush>();
-            if (CurtainController == null)
-                CurtainController = FindObjectOfType<CurtainController>();
+            WinConditionPropagator = new WinConditionPropagator(this);
+            Brush = FindObjectOfType<UnitPlacementBrush>();
+            CurtainController = FindObjectOfType<CurtainController>();
         }
 
         /// <summary>The kind of wallet each team gets in this mode.</summary>
@@ -159,6 +156,8 @@ namespace Landfall.TABS.GameMode
         public void OnUnitDied(Unit unit)
         {
             unit.dead = true;
+            if (unit.data != null)
+                unit.data.dead = true;
             World.Active?.GetExistingManager<TeamSystem>()?.RemoveUnit(unit);
             WinConditionPropagator?.OnUnitDied(unit);
         }

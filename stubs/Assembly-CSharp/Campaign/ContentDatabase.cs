@@ -42,11 +42,6 @@ namespace Landfall.TABS
     {
         private readonly Dictionary<DatabaseID, UnitBlueprint> m_unitBlueprints = new Dictionary<DatabaseID, UnitBlueprint>();
 
-        public void AddUnitBlueprint(UnitBlueprint blueprint)
-        {
-            m_unitBlueprints[blueprint.Entity.GUID] = blueprint;
-        }
-
         public UnitBlueprint GetUnitBlueprint(DatabaseID id)
         {
             return m_unitBlueprints.TryGetValue(id, out UnitBlueprint blueprint) ? blueprint : null;

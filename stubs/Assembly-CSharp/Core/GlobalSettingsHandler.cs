@@ -17,11 +17,9 @@ namespace Landfall.TABS
         private readonly List<SettingsInstance> m_settings = new List<SettingsInstance>();
 
         /// <summary>Adds a setting (the game loads these from its settings list).</summary>
-        public SettingsInstance AddSetting(string key, int value)
+        public void AddSetting(string key, int value)
         {
-            var setting = new SettingsInstance { key = key, currentValue = value };
-            m_settings.Add(setting);
-            return setting;
+            m_settings.Add(new SettingsInstance { key = key, currentValue = value });
         }
 
         public void RemoveSetting(SettingsInstance setting)

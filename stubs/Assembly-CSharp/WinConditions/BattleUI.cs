@@ -24,13 +24,6 @@ namespace Landfall.TABS.UI.BattleUI
             ServiceLocator.GetService<GameStateManager>().GameStateChanged += OnGameStateChanged;
         }
 
-        private void OnDestroy()
-        {
-            GameStateManager manager = ServiceLocator.GetService<GameStateManager>();
-            if (manager != null)
-                manager.GameStateChanged -= OnGameStateChanged;
-        }
-
         private void OnGameStateChanged(Landfall.TABS.GameState.GameState state)
         {
             if (state == Landfall.TABS.GameState.GameState.BattleState)

@@ -2,10 +2,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using System.Text;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Serialization;
 
 namespace UnityEngine
 {
@@ -76,7 +74,7 @@ namespace UnityEngine
                     loaded = Blank(asset);
                     if (loaded != null)
                     {
-                        loaded.m_name = Path.GetFileNameWithoutExtension(bare);
+                        loaded.m_name = bare;
                         m_loaded[asset] = loaded;
                     }
                 }
@@ -112,47 +110,12 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>JSON of public fields (and [SerializeField] ones), handed on to Newtonsoft.Json.</summary>
+    /// <summary>JSON of public fields, handed on to Newtonsoft.Json.</summary>
     public static partial class JsonUtility
     {
-        private static readonly JsonSerializerSettings s_settings = new JsonSerializerSettings
-        {
-            ContractResolver = new FieldsOnlyResolver()
-        };
-
         public static T FromJson<T>(string json)
         {
-            return JsonConvert.DeserializeObject<T>(json, s_settings);
+            return JsonConvert.DeserializeObject<T>(json);
         }
-
-        private sealed class FieldsOnlyResolver : DefaultContractResolver
-        {
-            protected override List<MemberInfo> GetSerializableMembers(Type objectType)
-            {
-                List<MemberInfo> members = new List<MemberInfo>();
-                foreach (FieldInfo f in objectType.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                {
-                    if (f.IsNotSerialized)
-                        continue;
-                    if (f.IsPublic || f.GetCustomAttribute<SerializeField>() != null)
-                        members.Add(f);
-                }
-                return members;
-            }
-
-            protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
-            {
-                JsonProperty property = base.CreateProperty(member, memberSerialization);
-                property.Readable = true;
-                property.Writable = true;
-                return property;
-            }
-        }
-    }
-
-    /// <summary>Marks a non-public field as serialized.</summary>
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed partial class SerializeField : Attribute
-    {
     }
 }

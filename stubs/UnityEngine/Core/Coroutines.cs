@@ -5,13 +5,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    /// <summary>Base of the objects a coroutine yields to wait.</summary>
-    public partial class YieldInstruction
-    {
-    }
-
     /// <summary>A running coroutine; yielding it waits until it has finished.</summary>
-    public sealed partial class Coroutine : YieldInstruction
+    public sealed partial class Coroutine
     {
         internal MonoBehaviour m_owner;
         internal readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
@@ -26,7 +21,7 @@ namespace UnityEngine
     }
 
     /// <summary>Waits the given seconds of scaled game time.</summary>
-    public sealed partial class WaitForSeconds : YieldInstruction
+    public sealed partial class WaitForSeconds
     {
         internal readonly float m_seconds;
 

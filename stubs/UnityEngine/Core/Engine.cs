@@ -14,8 +14,8 @@ namespace UnityEngine
     /// </summary>
     internal static class Engine
     {
-        internal static readonly List<GameObject> s_gameObjects = new List<GameObject>();
-        internal static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
+        private static readonly List<GameObject> s_gameObjects = new List<GameObject>();
+        private static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
         private static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
         private static readonly List<Object> s_pendingDestroy = new List<Object>();
         private static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
@@ -33,8 +33,6 @@ namespace UnityEngine
 
         internal static Component AddComponent(GameObject go, Type type)
         {
-            if (go.m_destroyed)
-                throw new InvalidOperationException("AddComponent on a destroyed GameObject");
             if (typeof(Transform).IsAssignableFrom(type))
                 return ReplaceTransform(go, type);
             Component c = (Component)Activator.CreateInstance(type, true);
@@ -59,7 +57,7 @@ namespace UnityEngine
             t.m_parent = old.m_parent;
             t.m_children = old.m_children;
             t.m_localPosition = old.m_localPosition;
-            t.m_localRotation = old.m_localRotation;
+            t.rotation = old.rotation;
             foreach (Transform child in t.m_children)
                 child.m_parent = t;
             if (t.m_parent != null)
@@ -112,7 +110,7 @@ namespace UnityEngine
             }
         }
 
-        internal static List<GameObject> Subtree(GameObject go)
+        private static List<GameObject> Subtree(GameObject go)
         {
             List<GameObject> list = new List<GameObject>();
             AddSubtree(go, list);
@@ -319,11 +317,6 @@ namespace UnityEngine
             }
             else if (obj is Component component)
             {
-                if (component is Transform)
-                {
-                    Debug.LogError("A Transform can't be destroyed; destroy its GameObject instead.");
-                    return;
-                }
                 if (component is MonoBehaviour mb)
                 {
                     if (mb.m_onEnableCalled)
@@ -401,7 +394,7 @@ namespace UnityEngine
                 if (yielded is WaitForSeconds seconds)
                     c.m_resumeAt = Time.s_time + seconds.m_seconds;
                 else if (yielded is WaitForSecondsRealtime realtime)
-                    c.m_resumeAt = Time.s_unscaledTime + realtime.m_seconds;
+                    c.m_resumeAt = Time.s_time + realtime.m_seconds;
                 return;
             }
             c.m_done = true;
@@ -414,9 +407,8 @@ namespace UnityEngine
             switch (c.m_wait)
             {
                 case WaitForSeconds _:
-                    return Time.s_time + 1e-6 >= c.m_resumeAt;
                 case WaitForSecondsRealtime _:
-                    return Time.s_unscaledTime + 1e-6 >= c.m_resumeAt;
+                    return Time.s_time + 1e-6 >= c.m_resumeAt;
                 case WaitUntil until:
                     return until.m_predicate();
                 case Coroutine other:
@@ -462,16 +454,7 @@ namespace UnityEngine
             if (original == null)
                 throw new ArgumentException("The Object you want to instantiate is null.");
             Dictionary<object, object> map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
-            GameObject source = original as GameObject ?? (original as Component)?.m_gameObject;
-            if (source == null)
-            {
-                Object copy = (Object)s_memberwiseClone.Invoke(original, null);
-                copy.m_instanceId = Object.NewInstanceId();
-                CopyFields(copy, map);
-                copy.m_name = original.m_name + "(Clone)";
-                return copy;
-            }
-
+            GameObject source = original as GameObject ?? ((Component)original).m_gameObject;
             GameObject root = CloneTree(source, null, map);
             foreach (object clone in map.Values.ToArray())
             {
@@ -554,8 +537,8 @@ namespace UnityEngine
 
         /// <summary>
         /// Gives the copy its own copies of the fields' arrays, List&lt;T&gt;s and [Serializable] objects of
-        /// non-System assemblies (other objects stay shared), and points references and delegate targets
-        /// that are originals inside the copied hierarchy at their copies.
+        /// non-System assemblies (other objects and delegates stay shared), and points references that are
+        /// originals inside the copied hierarchy at their copies.
         /// </summary>
         private static void CopyFields(object target, Dictionary<object, object> map)
         {
@@ -580,21 +563,8 @@ namespace UnityEngine
             if (map.TryGetValue(value, out object mapped))
                 return mapped;
             Type type = value.GetType();
-            if (value is Object || type.IsValueType || value is string || value is MemberInfo)
+            if (value is Object || type.IsValueType || value is string || value is MemberInfo || value is Delegate)
                 return value;
-            if (value is Delegate d)
-            {
-                Delegate result = null;
-                foreach (Delegate part in d.GetInvocationList())
-                {
-                    Delegate rebound = part;
-                    if (part.Target is Object target && map.TryGetValue(target, out object newTarget))
-                        rebound = Delegate.CreateDelegate(d.GetType(), newTarget, part.Method);
-                    result = Delegate.Combine(result, rebound);
-                }
-                map[value] = result;
-                return result;
-            }
             if (value is Array array && array.Rank == 1)
             {
                 Array copy = (Array)array.Clone();

@@ -11,19 +11,14 @@ namespace UnityEngine
     /// </summary>
     public static partial class Frames
     {
-        private static bool s_inFrame;
-
         /// <summary>Simulated length of one frame in seconds.</summary>
-        public static float DeltaTime { get; set; } = 1f / 30f;
+        internal const float DeltaTime = 1f / 30f;
 
         /// <summary>Raised each frame after the coroutines (ECS worlds update here).</summary>
         public static event Action SystemsUpdate;
 
         public static void Step()
         {
-            if (s_inFrame)
-                throw new InvalidOperationException("Frames.Step was called inside a frame.");
-            s_inFrame = true;
             try
             {
                 Time.BeginFrame();
@@ -52,7 +47,6 @@ namespace UnityEngine
             finally
             {
                 Input.EndFrame();
-                s_inFrame = false;
             }
         }
 
@@ -69,21 +63,18 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Simulated time: every clock advances by Frames.DeltaTime a frame (the game clock scaled by timeScale).</summary>
+    /// <summary>Simulated time: one clock that advances by Frames.DeltaTime a frame (game and unscaled time alike).</summary>
     public static partial class Time
     {
         internal static double s_time;
-        internal static double s_unscaledTime;
 
         public static float time => (float)s_time;
 
-        public static float deltaTime { get; private set; }
+        public static float deltaTime => Frames.DeltaTime;
 
-        public static float unscaledTime => (float)s_unscaledTime;
+        public static float unscaledTime => (float)s_time;
 
         public static int frameCount { get; private set; }
-
-        public static float timeScale { get; set; } = 1f;
 
         /// <summary>Stored only: frames keep the simulated Frames.DeltaTime.</summary>
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
@@ -91,9 +82,7 @@ namespace UnityEngine
         internal static void BeginFrame()
         {
             frameCount++;
-            deltaTime = Frames.DeltaTime * timeScale;
-            s_time += deltaTime;
-            s_unscaledTime += Frames.DeltaTime;
+            s_time += Frames.DeltaTime;
         }
     }
 
@@ -106,8 +95,6 @@ namespace UnityEngine
         private static readonly bool[] s_nextMouseUp = new bool[3];
         private static readonly bool[] s_mouseDown = new bool[3];
         private static readonly bool[] s_mouseUp = new bool[3];
-
-        public static Vector3 mousePosition { get; set; }
 
         public static bool GetKeyDown(KeyCode key)
         {

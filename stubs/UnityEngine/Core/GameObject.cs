@@ -53,8 +53,6 @@ namespace UnityEngine
             }
         }
 
-        public SceneManagement.Scene scene => new SceneManagement.Scene(m_scene);
-
         public void SetActive(bool value)
         {
             if (m_activeSelf == value)

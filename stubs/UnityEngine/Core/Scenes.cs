@@ -3,11 +3,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine.SceneManagement
 {
-    /// <summary>The stored state of one scene: its name, whether it is loaded, its root objects.</summary>
+    /// <summary>The stored state of one scene: its root objects.</summary>
     internal sealed class SceneData
     {
-        internal string name;
-        internal bool loaded = true;
         internal readonly List<GameObject> roots = new List<GameObject>();
     }
 
@@ -21,7 +19,7 @@ namespace UnityEngine.SceneManagement
             m_data = data;
         }
 
-        public bool isLoaded => m_data != null && m_data.loaded;
+        public bool isLoaded => m_data != null;
 
         public GameObject[] GetRootGameObjects()
         {
@@ -30,26 +28,16 @@ namespace UnityEngine.SceneManagement
     }
 
     /// <summary>
-    /// The loaded scenes. One scene, "Main", is loaded and active from the start; the scene that
+    /// The loaded scenes. One scene is loaded and active from the start; the scene that
     /// DontDestroyOnLoad moves objects to is kept apart and is not counted among the loaded scenes.
     /// </summary>
     public static partial class SceneManager
     {
-        private static readonly List<SceneData> s_scenes = new List<SceneData> { new SceneData { name = "Main" } };
+        private static readonly List<SceneData> s_scenes = new List<SceneData> { new SceneData() };
 
-        internal static readonly SceneData DontDestroyOnLoadScene = new SceneData { name = "DontDestroyOnLoad" };
+        internal static readonly SceneData DontDestroyOnLoadScene = new SceneData();
 
         internal static SceneData ActiveSceneData => s_scenes[0];
-
-        internal static IEnumerable<SceneData> AllScenes
-        {
-            get
-            {
-                foreach (SceneData s in s_scenes)
-                    yield return s;
-                yield return DontDestroyOnLoadScene;
-            }
-        }
 
         public static int sceneCount => s_scenes.Count;
 

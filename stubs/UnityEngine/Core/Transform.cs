@@ -5,16 +5,14 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     /// <summary>
-    /// The place of a GameObject in the hierarchy: parent, ordered children, local position and
-    /// rotation. The world position is the parent's position plus the local one; the world
-    /// rotation is the parent's rotation times the local one.
+    /// The place of a GameObject in the hierarchy: parent, ordered children, local position and a
+    /// stored rotation. The world position is the parent's position plus the local one.
     /// </summary>
     public partial class Transform : Component, IEnumerable
     {
         internal Transform m_parent;
         internal List<Transform> m_children = new List<Transform>();
         internal Vector3 m_localPosition;
-        internal Quaternion m_localRotation = Quaternion.identity;
 
         public Transform parent => m_parent;
 
@@ -42,11 +40,7 @@ namespace UnityEngine
             set => m_localPosition = m_parent == null ? value : value - m_parent.position;
         }
 
-        public Quaternion rotation
-        {
-            get => m_parent == null ? m_localRotation : m_parent.rotation * m_localRotation;
-            set => m_localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value;
-        }
+        public Quaternion rotation { get; set; } = Quaternion.identity;
 
         /// <summary>
         /// Moves this transform under the new parent (or to the scene root), as the last child.

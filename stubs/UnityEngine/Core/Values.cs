@@ -85,11 +85,6 @@ namespace UnityEngine
             return new Quaternion(ax * s, ay * s, az * s, (float)Math.Cos(half));
         }
 
-        public static Quaternion Inverse(Quaternion rotation)
-        {
-            return new Quaternion(-rotation.x, -rotation.y, -rotation.z, rotation.w);
-        }
-
         public static Quaternion operator *(Quaternion a, Quaternion b)
         {
             return new Quaternion(
@@ -117,8 +112,6 @@ namespace UnityEngine
 
         public float xMin => x;
         public float yMin => y;
-        public float xMax => x + width;
-        public float yMax => y + height;
     }
 
     /// <summary>An RGBA colour with float channels (not clamped).</summary>
@@ -149,7 +142,6 @@ namespace UnityEngine
         public static Color clear => new Color(0f, 0f, 0f, 0f);
 
         public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
-        public static Color operator *(float d, Color c) => c * d;
         public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
         public static bool operator !=(Color x, Color y) => !(x == y);
 

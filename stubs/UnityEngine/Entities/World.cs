@@ -49,17 +49,17 @@ namespace Unity.Entities
         }
 
         /// <summary>One frame: the systems in creation order, then the barriers (their command buffers).</summary>
-        public void Update()
+        private void Update()
         {
             foreach (ScriptBehaviourManager manager in m_managers.ToArray())
             {
                 if (!(manager is BarrierSystem))
-                    manager.Update();
+                    manager.InternalUpdate();
             }
             foreach (ScriptBehaviourManager manager in m_managers.ToArray())
             {
                 if (manager is BarrierSystem)
-                    manager.Update();
+                    manager.InternalUpdate();
             }
         }
 
@@ -81,11 +81,6 @@ namespace Unity.Entities
 
         protected virtual void OnCreateManager()
         {
-        }
-
-        public void Update()
-        {
-            InternalUpdate();
         }
 
         internal abstract void InternalUpdate();

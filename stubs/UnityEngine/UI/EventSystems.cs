@@ -60,7 +60,6 @@ namespace UnityEngine.EventSystems
         }
 
         [System.Serializable]
-
         public partial class Entry
         {
             public EventTriggerType eventID;

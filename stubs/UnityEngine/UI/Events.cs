@@ -6,7 +6,7 @@ namespace UnityEngine.Events
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
 
-    /// <summary>A list of listeners called in order; a listener may change the list while it runs.</summary>
+    /// <summary>A list of listeners called in order; a listener may add to the list while it runs.</summary>
     [System.Serializable]
     public partial class UnityEvent
     {
@@ -15,16 +15,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction call)
         {
             m_Calls.Add(call);
-        }
-
-        public void RemoveListener(UnityAction call)
-        {
-            m_Calls.Remove(call);
-        }
-
-        public void RemoveAllListeners()
-        {
-            m_Calls.Clear();
         }
 
         public void Invoke()
@@ -42,16 +32,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction<T0> call)
         {
             m_Calls.Add(call);
-        }
-
-        public void RemoveListener(UnityAction<T0> call)
-        {
-            m_Calls.Remove(call);
-        }
-
-        public void RemoveAllListeners()
-        {
-            m_Calls.Clear();
         }
 
         public void Invoke(T0 arg0)

@@ -6,8 +6,6 @@ namespace UnityEngine.UI
     {
         public enum MovementType
         {
-            Unrestricted = 0,
-            Elastic = 1,
             Clamped = 2
         }
 
@@ -15,7 +13,7 @@ namespace UnityEngine.UI
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
-        public MovementType movementType { get; set; } = MovementType.Elastic;
+        public MovementType movementType { get; set; }
         public float elasticity { get; set; } = 0.1f;
         public float scrollSensitivity { get; set; } = 1f;
         public float verticalNormalizedPosition { get; set; }
@@ -25,7 +23,7 @@ namespace UnityEngine.UI
     public partial class LayoutGroup : MonoBehaviour
     {
         public RectOffset padding { get; set; } = new RectOffset(0, 0, 0, 0);
-        public TextAnchor childAlignment { get; set; } = TextAnchor.UpperLeft;
+        public TextAnchor childAlignment { get; set; }
     }
 
     public partial class HorizontalOrVerticalLayoutGroup : LayoutGroup

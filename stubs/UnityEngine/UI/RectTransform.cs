@@ -113,7 +113,6 @@ namespace UnityEngine
     }
 
     [System.Serializable]
-
     public partial class RectOffset
     {
         public int left { get; set; }
@@ -132,7 +131,6 @@ namespace UnityEngine
 
     public enum TextAnchor
     {
-        UpperLeft = 0,
         UpperCenter = 1
     }
 }

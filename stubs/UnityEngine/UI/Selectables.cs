@@ -57,7 +57,6 @@ namespace UnityEngine.UI
         }
 
         [System.Serializable]
-
         public partial class SliderEvent : UnityEvent<float>
         {
         }

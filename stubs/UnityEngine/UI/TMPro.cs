@@ -36,13 +36,11 @@ namespace TMPro
         }
 
         [System.Serializable]
-
         public partial class OnChangeEvent : UnityEvent<string>
         {
         }
 
         [System.Serializable]
-
         public partial class SubmitEvent : UnityEvent<string>
         {
         }

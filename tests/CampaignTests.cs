@@ -182,8 +182,10 @@ namespace MultiTeam.Tests
             Team team = m_team.team;
             ForgetTeam(team);
 
-            TABSCampaignLevelAsset asset = Load(saved.FilePath);
+            TABSCampaignLevelAsset asset = null;
+            string log = Harness.CaptureLog(() => asset = Load(saved.FilePath));
 
+            Assert.DoesNotContain("[Error]", log);
             Assert.Equal(saved.IconPath, asset.IconPath);
             Assert.Equal(m_team.name, team.GetTeamName());
             Assert.Equal(TeamColour.b, MultiTeamPatches.GetTeamColor(team).b, 2);

@@ -41,16 +41,14 @@ namespace MultiTeam.Tests
                 }
                 TeamEnumExtension.ClearCachedTeams();
                 // The AI reads the team list anew when a battle starts.
-                if (States.GameState == GameState.BattleState)
-                    States.EnterPlacementState();
-                States.EnterBattleState();
+                if (Harness.States.GameState == GameState.BattleState)
+                    Harness.States.EnterPlacementState();
+                Harness.States.EnterBattleState();
             }
-            if (States.GameState != GameState.PlacementState)
-                States.EnterPlacementState();
+            if (Harness.States.GameState != GameState.PlacementState)
+                Harness.States.EnterPlacementState();
             Frames.Step(2);
         }
-
-        private static GameStateManager States => ServiceLocator.GetService<GameStateManager>();
 
         private static EntityManager Entities => Game.EntityManager;
 
@@ -67,7 +65,7 @@ namespace MultiTeam.Tests
                 TeamEnumExtension.RegisterDynamicTeam(team, $"Team {(int)team}");
                 m_registered.Add(team);
             }
-            States.EnterBattleState();
+            Harness.States.EnterBattleState();
         }
 
         /// <summary>A unit of the team at x (far from the rest of the scene), with its body data.</summary>
@@ -171,7 +169,7 @@ namespace MultiTeam.Tests
         [Fact]
         public void BattleStartRefreshesTheAITeamList()
         {
-            string log = Harness.CaptureLog(() => States.EnterBattleState());
+            string log = Harness.CaptureLog(() => Harness.States.EnterBattleState());
 
             int count = TeamEnumExtension.GetAllTeamsIncludingExtended().Length;
             Assert.Contains($"[MultiTeamAIPatches] 战斗开始 - 队伍数: {count}", log);

@@ -39,25 +39,18 @@ namespace MultiTeam.Tests
             {
                 TeamMenuUI.Instance.Show();
                 TeamMenuUI.Instance.transform.Find($"ScrollView/Viewport/Content/TeamItem_{team.team}/Toggle").GetComponent<Toggle>().isOn = true;
-                Click(TeamMenuUI.Instance.transform, "DeleteButton");
+                Harness.Click(TeamMenuUI.Instance.transform, "DeleteButton");
                 Frames.Step();
             }
             TeamMenuUI.Instance.Close();
         }
 
-        private static void Click(Transform root, string path)
-        {
-            root.Find(path).GetComponent<Button>().onClick.Invoke();
-        }
-
         /// <summary>A team added through the team menu ("Team N").</summary>
         private static Team AddTeam()
         {
-            TeamMenuUI.Instance.Show();
-            Click(TeamMenuUI.Instance.transform, "AddTeamButton");
-            Click(UnityEngine.Object.FindObjectOfType<MaterialReplacerColorPicker>().transform, "ConfirmButton");
+            Team team = Harness.AddTeam().team;
             TeamMenuUI.Instance.Close();
-            return TeamMenuUI.Instance.GetAllCustomTeams().Last().team;
+            return team;
         }
 
         /// <summary>A soldier whose body has one tintable material.</summary>

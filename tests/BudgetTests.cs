@@ -37,15 +37,10 @@ namespace MultiTeam.Tests
             foreach (TeamMenuUI.CustomTeamData team in menu.GetAllCustomTeams())
             {
                 menu.transform.Find($"ScrollView/Viewport/Content/TeamItem_{team.team}/Toggle").GetComponent<Toggle>().isOn = true;
-                Click(menu.transform, "DeleteButton");
+                Harness.Click(menu.transform, "DeleteButton");
                 Frames.Step();
             }
             menu.Close();
-        }
-
-        private static void Click(Transform root, string path)
-        {
-            root.Find(path).GetComponent<Button>().onClick.Invoke();
         }
 
         private static Dictionary<Team, BaseWallet> Wallets(BattleBudget budget)
@@ -89,7 +84,7 @@ namespace MultiTeam.Tests
         {
             Game.UseGameMode<SandboxGameMode>();
             Frames.Step();
-            TeamMenuUI.CustomTeamData data = AddTeam();
+            TeamMenuUI.CustomTeamData data = Harness.AddTeam();
             BattleBudget budget = Game.GameMode.BattleBudget;
             Assert.False(Wallets(budget).ContainsKey(data.team));
 
@@ -106,20 +101,11 @@ namespace MultiTeam.Tests
         {
             Game.UseGameMode<CampaignGameMode>();
             Frames.Step();
-            TeamMenuUI.CustomTeamData data = AddTeam();
+            TeamMenuUI.CustomTeamData data = Harness.AddTeam();
 
             Assert.All(PlaceArchers(data.team, 8), Assert.NotNull);
             Assert.IsType<CampaignWallet>(Wallets(Game.GameMode.BattleBudget)[data.team]);
             Assert.True(Game.GameMode.BattleBudget.IsInfinite(data.team));
-        }
-
-        /// <summary>A team added through the team menu.</summary>
-        private static TeamMenuUI.CustomTeamData AddTeam()
-        {
-            TeamMenuUI.Instance.Show();
-            Click(TeamMenuUI.Instance.transform, "AddTeamButton");
-            Click(UnityEngine.Object.FindObjectOfType<MaterialReplacerColorPicker>().transform, "ConfirmButton");
-            return TeamMenuUI.Instance.GetAllCustomTeams().Last();
         }
 
         /// <summary>Places archers (140 each) for the team as the brush does, paying from its budget.</summary>

@@ -1,5 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
+using Landfall.TABS.GameState;
+using Mod_Name;
+using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 // One engine per process: the tests share the booted game and run one at a time.
@@ -9,6 +14,8 @@ namespace MultiTeam.Tests
 {
     public static class Harness
     {
+        public static GameStateManager States => ServiceLocator.GetService<GameStateManager>();
+
         /// <summary>Runs the action and returns what it wrote to the log (standard output).</summary>
         public static string CaptureLog(Action action)
         {
@@ -24,6 +31,21 @@ namespace MultiTeam.Tests
                 Console.SetOut(original);
             }
             return writer.ToString();
+        }
+
+        /// <summary>Clicks the button at the path under root.</summary>
+        public static void Click(Transform root, string path)
+        {
+            root.Find(path).GetComponent<Button>().onClick.Invoke();
+        }
+
+        /// <summary>A team added through the team menu: Add Team, then Confirm with the picker's colour.</summary>
+        public static TeamMenuUI.CustomTeamData AddTeam()
+        {
+            TeamMenuUI.Instance.Show();
+            Click(TeamMenuUI.Instance.transform, "AddTeamButton");
+            Click(UnityEngine.Object.FindObjectOfType<MaterialReplacerColorPicker>().transform, "ConfirmButton");
+            return TeamMenuUI.Instance.GetAllCustomTeams().Last();
         }
     }
 }

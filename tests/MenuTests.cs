@@ -1,7 +1,6 @@
 using System.Linq;
 using Host;
 using Landfall.TABS;
-using Landfall.TABS.GameState;
 using Mod_Name;
 using TMPro;
 using UnityEngine;
@@ -22,16 +21,9 @@ namespace MultiTeam.Tests
 
         private static TeamMenuUI Menu => TeamMenuUI.Instance;
 
-        private static GameStateManager States => ServiceLocator.GetService<GameStateManager>();
-
         private static Button TeamsButton => Game.ButtonContainer.Find("MultiTeamOpenButton").GetComponent<Button>();
 
         private static MaterialReplacerColorPicker Picker => Object.FindObjectOfType<MaterialReplacerColorPicker>();
-
-        private static void Click(Transform root, string path)
-        {
-            root.Find(path).GetComponent<Button>().onClick.Invoke();
-        }
 
         private static string Label(Transform root, string path)
         {
@@ -68,15 +60,15 @@ namespace MultiTeam.Tests
         /// <summary>Add Team, then Confirm with whatever the picker holds.</summary>
         private static TeamMenuUI.CustomTeamData AddTeam()
         {
-            Click(Menu.transform, "AddTeamButton");
-            Click(Picker.transform, "ConfirmButton");
+            Harness.Click(Menu.transform, "AddTeamButton");
+            Harness.Click(Picker.transform, "ConfirmButton");
             return Menu.GetAllCustomTeams().Last();
         }
 
         private static void DeleteTeam(Team team)
         {
             RowToggle(team).isOn = true;
-            Click(Menu.transform, "DeleteButton");
+            Harness.Click(Menu.transform, "DeleteButton");
             Frames.Step();
         }
 
@@ -96,9 +88,9 @@ namespace MultiTeam.Tests
             TeamsButton.onClick.Invoke();
             Assert.False(Menu.IsOpen());
 
-            States.EnterBattleState();
+            Harness.States.EnterBattleState();
             string log = Harness.CaptureLog(() => TeamsButton.onClick.Invoke());
-            States.EnterPlacementState();
+            Harness.States.EnterPlacementState();
 
             Assert.False(Menu.IsOpen());
             Assert.Contains("[Warning] [TeamMenuUI] 只能在放置阶段打开队伍菜单", log);
@@ -108,7 +100,7 @@ namespace MultiTeam.Tests
         public void ColorPickerAddsTeamsAndCancelAddsNothing()
         {
             Open();
-            Click(Menu.transform, "AddTeamButton");
+            Harness.Click(Menu.transform, "AddTeamButton");
             MaterialReplacerColorPicker picker = Picker;
             Assert.NotNull(picker.transform.Find("ConfirmButton"));
 
@@ -122,7 +114,7 @@ namespace MultiTeam.Tests
             picker.transform.Find("EmissionSlider").GetComponent<Slider>().value = 1.5f;
             Assert.Equal("Opacity: 50%", Label(picker.transform, "AlphaSliderLabel"));
             Assert.Equal("Emission: 150%", Label(picker.transform, "EmissionSliderLabel"));
-            Click(picker.transform, "ConfirmButton");
+            Harness.Click(picker.transform, "ConfirmButton");
 
             TeamMenuUI.CustomTeamData first = Menu.GetAllCustomTeams().Last();
             int id = (int)first.team;
@@ -139,12 +131,12 @@ namespace MultiTeam.Tests
 
             // Only the square touched (hue 0 from the white SetColor shows): red, with the sliders back at 1 and 0.
             // A drag after the mouse button is released moves nothing.
-            Click(Menu.transform, "AddTeamButton");
+            Harness.Click(Menu.transform, "AddTeamButton");
             square.OnPointerDown(Pointer(square.transform, 1f, 1f));
             Input.SetMouseButtonUp(0);
             Frames.Step();
             square.OnDrag(Pointer(square.transform, 0f, 0f));
-            Click(picker.transform, "ConfirmButton");
+            Harness.Click(picker.transform, "ConfirmButton");
             TeamMenuUI.CustomTeamData second = Menu.GetAllCustomTeams().Last();
             Assert.Equal((Team)(id + 1), second.team);
             Assert.Equal($"Team {id - 4}", second.name);
@@ -158,10 +150,10 @@ namespace MultiTeam.Tests
 
             // The picker's close button, then Escape, cancel.
             int count = Menu.GetAllCustomTeams().Count;
-            Click(Menu.transform, "AddTeamButton");
-            Click(picker.transform, "CloseButton");
+            Harness.Click(Menu.transform, "AddTeamButton");
+            Harness.Click(picker.transform, "CloseButton");
             Assert.False(picker.gameObject.activeSelf);
-            Click(Menu.transform, "AddTeamButton");
+            Harness.Click(Menu.transform, "AddTeamButton");
             Input.SetKeyDown(KeyCode.Escape);
             string log = Harness.CaptureLog(() => Frames.Step());
             Assert.Contains("[TeamMenuUI] 用户取消了颜色选择", log);
@@ -171,7 +163,7 @@ namespace MultiTeam.Tests
             DeleteTeam(first.team);
             DeleteTeam(second.team);
             DeleteTeam(third.team);
-            Click(Menu.transform, "CloseButton");
+            Harness.Click(Menu.transform, "CloseButton");
         }
 
         [Fact]
@@ -190,7 +182,7 @@ namespace MultiTeam.Tests
 
             DeleteTeam(a);
             DeleteTeam(b);
-            Click(Menu.transform, "CloseButton");
+            Harness.Click(Menu.transform, "CloseButton");
         }
 
         [Fact]
@@ -199,7 +191,7 @@ namespace MultiTeam.Tests
             Open();
             Team team = AddTeam().team;
 
-            string log = Harness.CaptureLog(() => Click(Menu.transform, "DeleteButton"));
+            string log = Harness.CaptureLog(() => Harness.Click(Menu.transform, "DeleteButton"));
             Assert.Contains("[Warning] [TeamMenuUI] 没有选中的队伍，无法删除", log);
             Assert.NotNull(Row(team));
 
@@ -211,7 +203,7 @@ namespace MultiTeam.Tests
             Team next = AddTeam().team;
             Assert.Equal((Team)((int)team + 1), next);
             DeleteTeam(next);
-            Click(Menu.transform, "CloseButton");
+            Harness.Click(Menu.transform, "CloseButton");
         }
 
         [Fact]
@@ -221,17 +213,17 @@ namespace MultiTeam.Tests
             Team team = AddTeam().team;
             RowToggle(team).isOn = true;
 
-            Click(Menu.transform, "FreeForAllButton");
+            Harness.Click(Menu.transform, "FreeForAllButton");
             Assert.True(Menu.GetFreeForAllMode());
             Assert.False(Menu.HasSelectedTeam());
             Assert.Equal("Free-for-All [ON]", Label(Menu.transform, "FreeForAllButton/Text"));
 
-            Click(Menu.transform, "FreeForAllButton");
+            Harness.Click(Menu.transform, "FreeForAllButton");
             Assert.False(Menu.GetFreeForAllMode());
             Assert.Equal("Free-for-All", Label(Menu.transform, "FreeForAllButton/Text"));
 
             DeleteTeam(team);
-            Click(Menu.transform, "CloseButton");
+            Harness.Click(Menu.transform, "CloseButton");
         }
 
         /// <summary>Hovers the Red zone and left-clicks; returns the unit placed.</summary>
@@ -256,7 +248,7 @@ namespace MultiTeam.Tests
             Frames.Step(30);
             Assert.Equal("Units: 2 / Total: 210", Label(Row(team), "Stats"));
 
-            Click(Row(team), "ClearButton");
+            Harness.Click(Row(team), "ClearButton");
             Frames.Step();
             Assert.Equal("Units: 0 / Total: 0", Label(Row(team), "Stats"));
             Assert.True(farmer == null && archer == null);
@@ -264,19 +256,19 @@ namespace MultiTeam.Tests
             // Clear All Units only warns outside placement, and removes every unit in it.
             RowToggle(team).isOn = false;
             Unit red = PlaceInRedZone(Game.Farmer);
-            States.EnterBattleState();
-            string log = Harness.CaptureLog(() => Click(Menu.transform, "ClearAllUnitsButton"));
-            States.EnterPlacementState();
+            Harness.States.EnterBattleState();
+            string log = Harness.CaptureLog(() => Harness.Click(Menu.transform, "ClearAllUnitsButton"));
+            Harness.States.EnterPlacementState();
             Frames.Step();
             Assert.Contains("[Warning] [TeamMenuUI] 一键清空仅在放置阶段可用", log);
             Assert.True(red != null);
-            Click(Menu.transform, "ClearAllUnitsButton");
+            Harness.Click(Menu.transform, "ClearAllUnitsButton");
             Frames.Step();
             Assert.True(red == null);
             Assert.Empty(Game.GameMode.TeamLayouts.GetTeamLayout(Team.Red));
 
             DeleteTeam(team);
-            Click(Menu.transform, "CloseButton");
+            Harness.Click(Menu.transform, "CloseButton");
         }
 
         [Fact]
@@ -289,10 +281,10 @@ namespace MultiTeam.Tests
                 Assert.Equal("队伍菜单", Label(Menu.transform, "Title"));
                 Assert.Equal("关闭", Label(Menu.transform, "CloseButton/Text"));
                 Assert.Equal("队伍", TeamsButton.GetComponentInChildren<TextMeshProUGUI>().text);
-                Click(Menu.transform, "AddTeamButton");
+                Harness.Click(Menu.transform, "AddTeamButton");
                 Assert.Equal("确认", Label(Picker.transform, "ConfirmButton/Text"));
                 Assert.Equal("不透明度: 100%", Label(Picker.transform, "AlphaSliderLabel"));
-                Click(Picker.transform, "CloseButton");
+                Harness.Click(Picker.transform, "CloseButton");
             }
             finally
             {
@@ -300,7 +292,7 @@ namespace MultiTeam.Tests
             }
             Assert.Equal("Team Menu", Label(Menu.transform, "Title"));
             Assert.Equal("Teams", TeamsButton.GetComponentInChildren<TextMeshProUGUI>().text);
-            Click(Menu.transform, "CloseButton");
+            Harness.Click(Menu.transform, "CloseButton");
         }
     }
 }

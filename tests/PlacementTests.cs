@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Host;
 using Landfall.TABS;
-using Landfall.TABS.GameMode;
 using Landfall.TABS.UnitPlacement;
 using Mod_Name;
 using UnityEngine;
@@ -22,8 +21,6 @@ namespace MultiTeam.Tests
         {
             Game.Boot();
         }
-
-        private static BaseGameMode GameMode => ServiceLocator.GetService<GameModeService>().CurrentGameMode;
 
         private static void Click(string buttonName)
         {
@@ -74,7 +71,7 @@ namespace MultiTeam.Tests
             Assert.Equal(PlacementCursorState.Normal, Game.Brush.Cursor.State);
             Assert.Equal(team, Game.Brush.GetTeamAtCursorPosition());
             Assert.Equal(team, Game.Brush.BrushBehaviour.GetTeamAreaAtPosition(RedZone, out _));
-            Assert.Equal(2, GameMode.TeamLayouts.GetTeamLayout(team).Count);
+            Assert.Equal(2, Game.GameMode.TeamLayouts.GetTeamLayout(team).Count);
 
             tick.isOn = false;
             Unit blue = ClickAt(BlueZone);

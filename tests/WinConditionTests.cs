@@ -4,7 +4,6 @@ using System.Linq;
 using Host;
 using Landfall.TABS;
 using Landfall.TABS.GameMode;
-using Landfall.TABS.GameState;
 using Landfall.TABS.UI;
 using Landfall.TABS.UnitPlacement;
 using Landfall.TABS.WinConditions;
@@ -40,15 +39,13 @@ namespace MultiTeam.Tests
             foreach (TeamMenuUI.CustomTeamData team in Menu.GetAllCustomTeams())
             {
                 Row(team.team).Find("Toggle").GetComponent<Toggle>().isOn = true;
-                Click(Menu.transform, "DeleteButton");
+                Harness.Click(Menu.transform, "DeleteButton");
                 Frames.Step();
             }
             Menu.Close();
         }
 
         private static TeamMenuUI Menu => TeamMenuUI.Instance;
-
-        private static GameStateManager States => ServiceLocator.GetService<GameStateManager>();
 
         private static WinConditionPropagator Propagator => Game.GameMode.WinConditionPropagator;
 
@@ -57,11 +54,6 @@ namespace MultiTeam.Tests
         private static Transform Row(Team team)
         {
             return Menu.transform.Find($"ScrollView/Viewport/Content/TeamItem_{team}");
-        }
-
-        private static void Click(Transform root, string path)
-        {
-            root.Find(path).GetComponent<Button>().onClick.Invoke();
         }
 
         /// <summary>Clicks the button under root whose label reads text.</summary>
@@ -79,15 +71,6 @@ namespace MultiTeam.Tests
             return content.Cast<Transform>().Select(row => row.GetComponentInChildren<TextMeshProUGUI>(true).text).ToArray();
         }
 
-        /// <summary>A team added through the team menu ("Team N").</summary>
-        private static TeamMenuUI.CustomTeamData AddTeam()
-        {
-            Menu.Show();
-            Click(Menu.transform, "AddTeamButton");
-            Click(UnityEngine.Object.FindObjectOfType<MaterialReplacerColorPicker>().transform, "ConfirmButton");
-            return Menu.GetAllCustomTeams().Last();
-        }
-
         private static Unit Place(Team team, float x)
         {
             Unit unit = Game.Brush.PlaceUnitInternal(Game.Farmer, team, new Vector3(x, 0f, 0f), Quaternion.identity,
@@ -99,7 +82,7 @@ namespace MultiTeam.Tests
         [Fact]
         public void EachTeamKeepsItsOwnWinConditions()
         {
-            Team team = AddTeam().team;
+            Team team = Harness.AddTeam().team;
             var red = new TimeLimitWinCondition { SecondsToSurvive = 60 };
             var mine = new TimeLimitWinCondition { SecondsToSurvive = 90 };
 
@@ -126,8 +109,8 @@ namespace MultiTeam.Tests
         [Fact]
         public void SurviveTimeConditionIsAddedListedAndDeletedInTheMenu()
         {
-            Team team = AddTeam().team;
-            Click(Row(team), "WinConButton");
+            Team team = Harness.AddTeam().team;
+            Harness.Click(Row(team), "WinConButton");
             Assert.True(WinConPanel.gameObject.activeSelf);
             Assert.Equal(new[] { "No win conditions" }, ListRows());
 
@@ -159,9 +142,9 @@ namespace MultiTeam.Tests
         [Fact]
         public void DefeatUnitConditionIsPickedOnTheField()
         {
-            Team team = AddTeam().team;
+            Team team = Harness.AddTeam().team;
             Unit target = Place(Team.Blue, 10f);
-            Click(Row(team), "WinConButton");
+            Harness.Click(Row(team), "WinConButton");
 
             ClickLabel(WinConPanel, "Add: Defeat Unit");
             var picker = Assert.IsType<BrushBehaviourReferencePicker>(Game.Brush.BrushBehaviour);
@@ -186,20 +169,20 @@ namespace MultiTeam.Tests
             Assert.True(WinConPanel.gameObject.activeSelf);
 
             ClickLabel(WinConPanel, "Add: Defeat Unit");
-            States.EnterBattleState();
+            Harness.States.EnterBattleState();
             Frames.Step();
-            States.EnterPlacementState();
+            Harness.States.EnterPlacementState();
             Assert.IsType<BrushBehaviourUnitPlacer>(Game.Brush.BrushBehaviour);
         }
 
         [Fact]
         public void KillTargetOfAnExtendedTeamGetsOneIconInItsColour()
         {
-            Team hunter = AddTeam().team;
-            Team team = AddTeam().team;
+            Team hunter = Harness.AddTeam().team;
+            Team team = Harness.AddTeam().team;
             Unit target = Place(team, 0f);
             Unit bystander = Place(team, 2f);
-            Click(Row(hunter), "WinConButton");
+            Harness.Click(Row(hunter), "WinConButton");
             ClickLabel(WinConPanel, "Add: Defeat Unit");
             Game.Brush.HoveredUnit = target.gameObject;
             Input.SetMouseButtonDown(0);
@@ -219,7 +202,7 @@ namespace MultiTeam.Tests
         [Fact]
         public void CountdownShowsTheTeamWithLeastTimeAndStopsWhenItHasNoUnits()
         {
-            TeamMenuUI.CustomTeamData data = AddTeam();
+            TeamMenuUI.CustomTeamData data = Harness.AddTeam();
             Menu.Close();
             Layout(Team.Red, data.team);
             Propagator.AddWinCondition(Team.Red, new TimeLimitWinCondition { SecondsToSurvive = 300 });
@@ -277,7 +260,7 @@ namespace MultiTeam.Tests
         [Fact]
         public void WinConditionsOfEveryTeamAreSavedAndRestored()
         {
-            Team team = AddTeam().team;
+            Team team = Harness.AddTeam().team;
             Propagator.AddWinCondition(team, new TimeLimitWinCondition { SecondsToSurvive = 45 });
 
             // The level file keeps what the game saves; the next level's propagator gets it back.

@@ -32,7 +32,6 @@ namespace Landfall.TABS.AI.Components
 
     public partial struct TargetThickness : IComponentData
     {
-        public float Value;
     }
 
     public partial struct AttackThickness : IComponentData

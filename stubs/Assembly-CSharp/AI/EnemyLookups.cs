@@ -1,6 +1,6 @@
 // Stand-in for the game's components that look up enemy units through the TeamSystem, written from the plug-in's
-// calls: CheckClosestUnitTargets, AssassinPoofEffect, EmperorPoofEffect and DarkPHands. Each asks for the one
-// opposing team of the two-team game (Red against Blue, every other team against Red).
+// calls: CheckClosestUnitTargets, AssassinPoofEffect, EmperorPoofEffect and DarkPHands. Each asks
+// TeamUtlity.GetOtherTeam for the one opposing team of the two-team game.
 using System.Collections;
 using System.Collections.Generic;
 using Landfall.TABS.AI.Systems;
@@ -13,15 +13,10 @@ namespace Landfall.TABS
     {
         internal static TeamSystem TeamSystem => World.Active?.GetExistingManager<TeamSystem>();
 
-        internal static Team Opponent(Team team)
-        {
-            return team == Team.Red ? Team.Blue : Team.Red;
-        }
-
         /// <summary>The poof: unit vanishes and reappears at the nearest unit of own's opponent, which it returns (or null).</summary>
         internal static Unit Poof(Unit unit, Team own, Vector3 position)
         {
-            Unit target = Closest(TeamSystem.GetTeamUnits(Opponent(own)), position);
+            Unit target = Closest(TeamSystem.GetTeamUnits(TeamUtlity.GetOtherTeam(own)), position);
             if (target != null)
                 unit.transform.position = target.transform.position;
             return target;
@@ -64,7 +59,7 @@ namespace Landfall.TABS
 
         private List<Unit> GetUnitsAndSort()
         {
-            var units = new List<Unit>(m_teamSystem.GetTeamUnits(EnemyLookup.Opponent(GetTeam())));
+            var units = new List<Unit>(m_teamSystem.GetTeamUnits(TeamUtlity.GetOtherTeam(GetTeam())));
             Vector3 position = transform.position;
             units.Sort((x, y) => Vector3.Distance(position, x.transform.position).CompareTo(Vector3.Distance(position, y.transform.position)));
             return units;
@@ -130,7 +125,7 @@ namespace Landfall.TABS
 
         private Unit GetClosestOtherUnit()
         {
-            return EnemyLookup.Closest(EnemyLookup.TeamSystem.GetTeamUnits(EnemyLookup.Opponent(unit.Team)), transform.position);
+            return EnemyLookup.Closest(EnemyLookup.TeamSystem.GetTeamUnits(TeamUtlity.GetOtherTeam(unit.Team)), transform.position);
         }
     }
 }

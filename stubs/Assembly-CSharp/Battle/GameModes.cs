@@ -237,14 +237,6 @@ namespace Landfall.TABS.GameMode
         }
     }
 
-    public partial class OnlineMultiplayerGameMode : BaseGameMode
-    {
-        protected override BaseWallet NewWallet()
-        {
-            return new LocalMultiplayerWallet();
-        }
-    }
-
     /// <summary>Split screen of the local multiplayer mode: on until ended.</summary>
     public partial class SplitScreenHandler
     {

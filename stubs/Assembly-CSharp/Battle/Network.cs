@@ -1,5 +1,6 @@
 // Stand-in for the game's online battle start, Photon Bolt's network state and the fixed time step setting,
 // written from the plug-in's calls.
+using Photon.Bolt;
 using UnityEngine;
 
 namespace Photon.Bolt
@@ -32,8 +33,11 @@ namespace Landfall.TABS
             ServerStartBattle();
         }
 
+        /// <summary>The game's two-team start: on the server, once, when Red and Blue are both ready.</summary>
         private void ServerStartBattle()
         {
+            if (!BoltNetwork.IsServer || m_battleStarted || !m_redIsReady || !m_blueIsReady)
+                return;
             m_battleStarted = true;
         }
     }

@@ -30,10 +30,7 @@ namespace Landfall.TABS.WinConditions
         {
         }
 
-        public virtual string GetWinDescription()
-        {
-            return GetColoredText(OwningTeam) + GetTeamText(OwningTeam) + "</color>" + GetWhiteColor() + " wins</color>";
-        }
+        public abstract string GetWinDescription();
 
         public virtual ReferenceRequest<Unit> GetUnitToKill()
         {
@@ -63,11 +60,6 @@ namespace Landfall.TABS.WinConditions
         protected string GetTeamText(Team team)
         {
             return team == Team.Red ? "Red" : "Blue";
-        }
-
-        protected static Team GetOtherTeam(Team team)
-        {
-            return team == Team.Red ? Team.Blue : Team.Red;
         }
     }
 
@@ -137,7 +129,7 @@ namespace Landfall.TABS.WinConditions
             if (GameMode == null || TeamSystem == null || GameMode.MatchOver)
                 return;
             if (TeamSystem.GetWinConditionTeamUnits(OwningTeam).Count == 0)
-                GameMode.DecideWinner(GetOtherTeam(OwningTeam), GetNoUnitsLeftWinDescription());
+                GameMode.DecideWinner(TeamUtlity.GetOtherTeam(OwningTeam), GetNoUnitsLeftWinDescription());
         }
 
         public override string GetWinDescription()
@@ -147,7 +139,7 @@ namespace Landfall.TABS.WinConditions
 
         private string GetNoUnitsLeftWinDescription()
         {
-            Team winner = GetOtherTeam(OwningTeam);
+            Team winner = TeamUtlity.GetOtherTeam(OwningTeam);
             return GetColoredText(winner) + GetTeamText(winner) + "</color>" + GetWhiteColor() + " wins: no units left to survive</color>";
         }
 

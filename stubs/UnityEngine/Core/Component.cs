@@ -44,23 +44,8 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>A component that can be enabled and disabled.</summary>
     public partial class Behaviour : Component
     {
-        internal bool m_enabled = true;
-
-        public bool enabled
-        {
-            get => m_enabled;
-            set
-            {
-                if (m_enabled == value)
-                    return;
-                m_enabled = value;
-                if (this is MonoBehaviour mb && m_gameObject != null && !m_destroyed)
-                    Engine.RefreshBehaviour(mb);
-            }
-        }
     }
 
     /// <summary>

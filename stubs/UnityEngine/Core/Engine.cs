@@ -69,7 +69,7 @@ namespace UnityEngine
             return t;
         }
 
-        /// <summary>Calls Awake, OnEnable or OnDisable as the behaviour's active and enabled state now asks.</summary>
+        /// <summary>Calls Awake, OnEnable or OnDisable as the behaviour's active state now asks.</summary>
         internal static void RefreshBehaviour(MonoBehaviour mb)
         {
             if (mb.m_destroyed)
@@ -82,7 +82,7 @@ namespace UnityEngine
                     return;
             }
             bool active = mb.m_gameObject.activeInHierarchy;
-            bool want = mb.m_awoken && active && mb.m_enabled;
+            bool want = mb.m_awoken && active;
             if (want && !mb.m_onEnableCalled)
             {
                 mb.m_onEnableCalled = true;

@@ -98,13 +98,12 @@ namespace Unity.Entities
 
         public Concurrent ToConcurrent()
         {
-            return new Concurrent { m_buffer = this };
+            return new Concurrent();
         }
 
         /// <summary>The buffer's form for parallel jobs.</summary>
         public partial struct Concurrent
         {
-            internal EntityCommandBuffer m_buffer;
         }
     }
 }

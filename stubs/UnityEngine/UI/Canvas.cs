@@ -4,8 +4,7 @@ namespace UnityEngine
     public enum RenderMode
     {
         ScreenSpaceOverlay = 0,
-        ScreenSpaceCamera = 1,
-        WorldSpace = 2
+        ScreenSpaceCamera = 1
     }
 
     /// <summary>A canvas; a root canvas's RectTransform covers the screen. Nothing is drawn.</summary>

@@ -1,6 +1,7 @@
 // Stand-in for TMPro text and input (TMP_Text, TextMeshProUGUI, TMP_InputField), written from the plug-in's calls.
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace TMPro
@@ -24,8 +25,8 @@ namespace TMPro
     }
 
     /// <summary>
-    /// Setting text to a new value raises onValueChanged. There is no keyboard focus, so the
-    /// field is never focused and onEndEdit is raised by whoever ends an edit.
+    /// Setting text to a new value raises onValueChanged. The field is focused while it is the event
+    /// system's selected object; onEndEdit is raised by whoever ends an edit.
     /// </summary>
     public partial class TMP_InputField : Selectable
     {
@@ -51,7 +52,7 @@ namespace TMPro
         public TMP_Text textComponent { get; set; }
         public ContentType contentType { get; set; } = ContentType.Standard;
         public int characterLimit { get; set; }
-        public bool isFocused => false;
+        public bool isFocused => EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject;
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
 

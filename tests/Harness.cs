@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Host;
+using Landfall.TABS;
 using Landfall.TABS.GameState;
 using Mod_Name;
 using UnityEngine;
@@ -46,6 +49,16 @@ namespace MultiTeam.Tests
             Click(TeamMenuUI.Instance.transform, "AddTeamButton");
             Click(UnityEngine.Object.FindObjectOfType<MaterialReplacerColorPicker>().transform, "ConfirmButton");
             return TeamMenuUI.Instance.GetAllCustomTeams().Last();
+        }
+
+        /// <summary>Hovers the ground at the position and left-clicks; returns the unit the brush placed, if any.</summary>
+        public static Unit ClickAt(Vector3 position)
+        {
+            var before = new HashSet<Unit>(UnityEngine.Object.FindObjectsOfType<Unit>());
+            Game.Brush.CursorPosition = position;
+            Input.SetMouseButtonDown(0);
+            Frames.Step();
+            return UnityEngine.Object.FindObjectsOfType<Unit>().FirstOrDefault(u => !before.Contains(u));
         }
     }
 }

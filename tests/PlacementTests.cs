@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using Host;
 using Landfall.TABS;
@@ -36,16 +35,6 @@ namespace MultiTeam.Tests
             return TeamMenuUI.Instance;
         }
 
-        /// <summary>Hovers the ground at the position and left-clicks; returns the unit placed, if any.</summary>
-        private static Unit ClickAt(Vector3 position)
-        {
-            var before = new HashSet<Unit>(Object.FindObjectsOfType<Unit>());
-            Game.Brush.CursorPosition = position;
-            Input.SetMouseButtonDown(0);
-            Frames.Step();
-            return Object.FindObjectsOfType<Unit>().FirstOrDefault(u => !before.Contains(u));
-        }
-
         private static void Remove(params Unit[] units)
         {
             foreach (Unit unit in units.Where(u => u != null))
@@ -63,8 +52,8 @@ namespace MultiTeam.Tests
             Toggle tick = Object.FindObjectsOfType<Toggle>().First(t => t.transform.parent.name == $"TeamItem_{team}");
             tick.isOn = true;
 
-            Unit outside = ClickAt(NoZone);
-            Unit inBlue = ClickAt(BlueZone);
+            Unit outside = Harness.ClickAt(NoZone);
+            Unit inBlue = Harness.ClickAt(BlueZone);
 
             Assert.Equal(team, outside.Team);
             Assert.Equal(team, inBlue.Team);
@@ -74,8 +63,8 @@ namespace MultiTeam.Tests
             Assert.Equal(2, Game.GameMode.TeamLayouts.GetTeamLayout(team).Count);
 
             tick.isOn = false;
-            Unit blue = ClickAt(BlueZone);
-            Unit none = ClickAt(NoZone);
+            Unit blue = Harness.ClickAt(BlueZone);
+            Unit none = Harness.ClickAt(NoZone);
 
             Assert.Equal(Team.Blue, blue.Team);
             Assert.Null(none);
@@ -97,9 +86,9 @@ namespace MultiTeam.Tests
             Assert.Equal(TeamEnumExtension.FFA_TEAM, Game.Brush.GetTeamAtCursorPosition());
             Assert.Equal(TeamEnumExtension.FFA_TEAM, Game.Brush.BrushBehaviour.GetTeamAreaAtPosition(BlueZone, out _));
 
-            Unit first = ClickAt(RedZone);
-            Unit second = ClickAt(BlueZone);
-            Unit outside = ClickAt(NoZone);
+            Unit first = Harness.ClickAt(RedZone);
+            Unit second = Harness.ClickAt(BlueZone);
+            Unit outside = Harness.ClickAt(NoZone);
 
             Assert.True((int)first.Team >= 1000);
             Assert.Equal((int)first.Team + 1, (int)second.Team);

@@ -38,16 +38,6 @@ namespace MultiTeam.Tests
             return team;
         }
 
-        /// <summary>Hovers the ground at the position and left-clicks; returns the unit the brush placed.</summary>
-        private static Unit ClickAt(Vector3 position)
-        {
-            var before = new HashSet<Unit>(Object.FindObjectsOfType<Unit>());
-            Game.Brush.CursorPosition = position;
-            Input.SetMouseButtonDown(0);
-            Frames.Step();
-            return Object.FindObjectsOfType<Unit>().First(u => !before.Contains(u));
-        }
-
         /// <summary>Takes the units off the field, deletes the ticked team and closes the menu.</summary>
         private static void Remove(params Unit[] units)
         {
@@ -67,10 +57,10 @@ namespace MultiTeam.Tests
         [Fact]
         public void ExtendedTeamsGetHueShiftedCopiesOfTheRedMaterial()
         {
-            Unit red = ClickAt(RedZone);
+            Unit red = Harness.ClickAt(RedZone);
             Team team = TickNewTeam();
             MultiTeamPatches.RegisterTeamColor(team, Cyan);
-            Unit unit = ClickAt(NoZone);
+            Unit unit = Harness.ClickAt(NoZone);
             Material material = unit.GetComponentInChildren<Renderer>().sharedMaterial;
 
             Assert.Equal(team, unit.Team);
@@ -120,10 +110,10 @@ namespace MultiTeam.Tests
         [Fact]
         public void HealthBarAndColouredTextTakeTheTeamColour()
         {
-            Unit red = ClickAt(RedZone);
+            Unit red = Harness.ClickAt(RedZone);
             Team team = TickNewTeam();
             MultiTeamPatches.RegisterTeamColor(team, Cyan);
-            Unit unit = ClickAt(NoZone);
+            Unit unit = Harness.ClickAt(NoZone);
             TABCUnitUI redUI = red.GetComponentInChildren<TABCUnitUI>();
 
             Assert.Equal(Cyan, unit.GetComponentInChildren<TABCUnitUI>().m_HealthBar.color);
@@ -139,7 +129,7 @@ namespace MultiTeam.Tests
             GlobalSettingsHandler.SettingsInstance setting = Game.Settings.GetSettingsInstance("GAMEPLAY_FLIP_COLORS");
             Game.Settings.RemoveSetting(setting);
             TickNewTeam();
-            Unit unit = ClickAt(NoZone);
+            Unit unit = Harness.ClickAt(NoZone);
             Game.Settings.AddSetting(setting.key, setting.currentValue);
 
             TABCUnitUI ui = unit.GetComponentInChildren<TABCUnitUI>();

@@ -1001,8 +1001,8 @@ namespace Mod_Name
                 if (gameModeService != null && rootsToDestroy.Count > 0)
                 {
                     // Destruction and the win check are deferred to the coroutine: a 0.4 s tint
-                    // fade, then a 1 s dissolve. The winner is therefore decided at least 1.4 s
-                    // after the kill.
+                    // fade, then a 1 s dissolve. Unless the deaths above already decided it, the
+                    // winner is decided 1.4 s after the kill.
                     gameModeService.StartCoroutine(TransitionThenDissolveCoroutine(rootsToDestroy, teamSystem, __instance, targetTeam));
                 }
                 else
@@ -1385,6 +1385,9 @@ namespace Mod_Name
         /// </summary>
         private static void CheckMustKillWinAndDecideWinner(MustKillUnitWinCondition instance, TeamSystem teamSystem, Team defeatedTeam)
         {
+            // 如果对局已结束，直接返回
+            if (s_matchOverField != null && (bool)s_matchOverField.GetValue(instance.GameMode))
+                return;
             List<Team> aliveTeams = GetAliveTeams(teamSystem);
             // No team alive decides nothing; more than one lets the match continue.
             if (aliveTeams.Count == 1)

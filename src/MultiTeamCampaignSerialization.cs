@@ -951,6 +951,8 @@ namespace Mod_Name
                     // 保存到文件
                     UnityEngine.Debug.Log($"[MultiTeamCampaignSerialization] 找到扩展数据，准备保存到文件");
                     SaveExtendedDataToFile(campaignLevelAsset.FilePath, campaignLevel, campaignLevelAsset);
+                    // 编辑模式再次布置时读取的是文件路径映射，需更新为刚保存的数据
+                    s_filePathToExtendedData[campaignLevelAsset.FilePath] = s_campaignLevelExtendedData[campaignLevel];
                 }
                 else
                 {

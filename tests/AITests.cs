@@ -68,16 +68,12 @@ namespace MultiTeam.Tests
             Harness.States.EnterBattleState();
         }
 
-        /// <summary>A unit of the team at x (far from the rest of the scene), with its body data.</summary>
-        private Unit Spawn(Team team, float x, bool withData = true)
+        /// <summary>A Farmer (or a unit of the blueprint) of the team at x, far from the rest of the scene, placed as the brush places it.</summary>
+        private Unit Spawn(Team team, float x, UnitBlueprint blueprint = null)
         {
-            var go = new GameObject($"AI {team} {x}");
-            go.transform.position = new Vector3(1000f + x, 0f, 1000f);
-            if (withData)
-                go.AddComponent<DataHandler>();
-            Unit unit = go.AddComponent<Unit>();
-            unit.Team = team;
-            m_objects.Add(go);
+            Unit unit = Game.Brush.PlaceUnitInternal(blueprint ?? Game.Farmer, team, new Vector3(1000f + x, 0f, 1000f), Quaternion.identity,
+                false, null, false, false, 0);
+            m_objects.Add(unit.gameObject);
             return unit;
         }
 
@@ -106,7 +102,8 @@ namespace MultiTeam.Tests
             Unit red = Spawn(Team.Red, 0f), six = Spawn(Six, 3f), blue = Spawn(Team.Blue, 10f);
             var units = new[] { red, six, blue };
 
-            Frames.Step();
+            // Enough frames for a count that carried over from frame to frame to show.
+            Frames.Step(10);
 
             Assert.Same(six, TargetOf(red, units));
             Assert.Same(six, TargetOf(blue, units));
@@ -124,7 +121,7 @@ namespace MultiTeam.Tests
             Unit a = Spawn(ffa[0], 0f), b = Spawn(ffa[1], 2f), c = Spawn(ffa[2], 5f);
             var units = new[] { a, b, c };
 
-            Frames.Step();
+            Frames.Step(10);
 
             Assert.Same(b, TargetOf(a, units));
             Assert.Same(a, TargetOf(b, units));
@@ -138,13 +135,13 @@ namespace MultiTeam.Tests
         public void ExtendedTeamsGetFriendlyTargetsByEachSystemsScore()
         {
             StartBattleWith(Six);
-            Unit pricey = Spawn(Six, 0f), healer = Spawn(Six, 1f), nearest = Spawn(Six, 2.6f), rich = Spawn(Six, 20f), near = Spawn(Six, 3f);
+            Unit pricey = Spawn(Six, 0f), healer = Spawn(Six, 1f), nearest = Spawn(Six, 2.6f), rich = Spawn(Six, 20f, Game.Archer), near = Spawn(Six, 3f);
             var units = new[] { pricey, healer, nearest, rich, near };
             Retarget(pricey, new FindFriendlyHighestPriceTargeting());
             Retarget(healer, new FindFriendlyTargeting());
             Retarget(nearest, new FindNearestFriendTargeting());
-            Entities.SetComponentData(Game.UnitEntities.GetEntity(rich), new UnitCost { Value = 100f });
-            Entities.SetComponentData(Game.UnitEntities.GetEntity(rich), new Health { MaxHealth = 100f, CurrentHealth = 10f });
+            Frames.Step();
+            rich.data.health = 10f;
 
             Frames.Step();
 
@@ -161,8 +158,9 @@ namespace MultiTeam.Tests
             Unit red = Spawn(Team.Red, 0f), blue = Spawn(Team.Blue, 10f), green = Spawn((Team)2, 3f), yellow = Spawn((Team)3, 6f);
             var check = red.gameObject.AddComponent<CheckClosestUnitTargets>();
 
-            Frames.Step(2);
+            string log = Harness.CaptureLog(() => Frames.Step(2));
 
+            Assert.DoesNotContain("CheckClosestUnitTargets补丁执行失败", log);
             Assert.Equal(new[] { green, yellow, blue }, check.closestUnits.Where(new[] { blue, green, yellow }.Contains));
         }
 
@@ -203,7 +201,7 @@ namespace MultiTeam.Tests
             hands.transform.SetParent(red.transform, false);
             var assassin = new GameObject("Assassin").AddComponent<AssassinPoofEffect>();
             assassin.transform.SetParent(red.transform, false);
-            var emperorUnit = Spawn(Team.Red, -5f);
+            var emperorUnit = Spawn((Team)2, -5f);
             var emperor = emperorUnit.gameObject.AddComponent<EmperorPoofEffect>();
             Frames.Step(2);
 
@@ -213,14 +211,15 @@ namespace MultiTeam.Tests
 
             Assert.Same(green, hands.target);
             Assert.Same(green, assassin.target);
-            Assert.Same(green, emperor.target);
+            Assert.Same(red, emperor.target);
         }
 
         [Fact]
         public void ClosestUnitTargetsFallsBackToTheGameAndStillSeesEveryOtherTeam()
         {
             StartBattleWith();
-            Unit red = Spawn(Team.Red, 0f), blue = Spawn(Team.Blue, 10f), green = Spawn((Team)2, 3f, withData: false);
+            Unit red = Spawn(Team.Red, 0f), blue = Spawn(Team.Blue, 10f), green = Spawn((Team)2, 3f);
+            green.data.mainRig = null;
             var check = red.gameObject.AddComponent<CheckClosestUnitTargets>();
             string log = Harness.CaptureLog(() => Frames.Step(2));
 

@@ -17,8 +17,6 @@ namespace MultiTeam.Tests
     /// <summary>A battle of many teams (issue 7): start checks, placement, deaths, the winner and its announcement.</summary>
     public class BattleTests : IDisposable
     {
-        private static UnitBlueprint s_blueprint;
-
         public BattleTests()
         {
             Game.Boot();
@@ -53,31 +51,14 @@ namespace MultiTeam.Tests
             return team;
         }
 
-        /// <summary>A soldier whose body has one tintable material.</summary>
-        private static UnitBlueprint Blueprint()
-        {
-            if (s_blueprint != null)
-                return s_blueprint;
-            var prefab = new GameObject("Soldier");
-            prefab.SetActive(false);
-            prefab.AddComponent<Unit>();
-            prefab.AddComponent<DataHandler>();
-            var body = new GameObject("Body");
-            body.transform.SetParent(prefab.transform, false);
-            Shader shader = Shader.Register("Unit", "_MainTex", "_Color", "_TintColor", "_TintLerp");
-            body.AddComponent<Renderer>().sharedMaterials = new[] { new Material(shader) };
-            s_blueprint = new UnitBlueprint { Entity = new DatabaseEntity(new DatabaseID(0, 900), "Soldier"), Cost = 10, UnitBase = prefab };
-            return s_blueprint;
-        }
-
-        /// <summary>Gives each team a layout of that many soldiers.</summary>
+        /// <summary>Gives each team a layout of that many of the start's Farmers.</summary>
         private static void Layout(params (Team team, int count)[] teams)
         {
             foreach ((Team team, int count) in teams)
             {
                 Game.GameMode.TeamLayouts.SetTeamLayout(team, Enumerable.Range(0, count).Select(i => new TABSCampaignLevelAsset.TABSLayoutUnit
                 {
-                    m_unitBlueprint = Blueprint(),
+                    m_unitBlueprint = Game.Farmer,
                     m_position = new Vector3((int)team * 10f, 0f, i * 2f),
                     RuntimeReference = new RuntimeReference(Guid.NewGuid())
                 }).ToArray());
@@ -207,10 +188,18 @@ namespace MultiTeam.Tests
                 Renderer body = red.First(u => u.RuntimeReference.Guid != target).GetComponentInChildren<Renderer>();
 
                 Game.TeamSystem.TriggerUnitDeathAction(red.First(u => u.RuntimeReference.Guid == target));
+                // The deaths decide the winner at once; the dissolve's end decides nothing more.
+                Assert.True(Game.GameMode.MatchOver);
+                string decided = Game.Curtains.SubText;
                 Frames.Step(6);
-                var block = new MaterialPropertyBlock();
-                body.GetPropertyBlock(block, 0);
-                Assert.InRange(block.GetFloat("_TintLerp"), 0.1f, 0.9f);
+                float TintLerp(Renderer renderer)
+                {
+                    var block = new MaterialPropertyBlock();
+                    renderer.GetPropertyBlock(block, 0);
+                    return block.GetFloat("_TintLerp");
+                }
+                Assert.InRange(TintLerp(body), 0.1f, 0.9f);
+                Assert.Equal(0f, TintLerp(UnitsOf(Team.Blue).Single().GetComponentInChildren<Renderer>()));
 
                 Frames.RunSeconds(0.4f);
                 Assert.Equal("Dissolve", body.sharedMaterials[0].shader.name);
@@ -218,9 +207,8 @@ namespace MultiTeam.Tests
 
                 Frames.RunSeconds(1.2f);
                 Assert.All(red, u => Assert.True(u == null));
-                Assert.True(Game.GameMode.MatchOver);
                 Assert.Equal("LABEL_BLUE_VICTORY", Game.Curtains.Header);
-                Assert.Matches("^<color=#[0-9A-F]{6}>Blue</color> <color=#FFFFFF> 获得胜利</color>$", Game.Curtains.SubText);
+                Assert.Equal(decided, Game.Curtains.SubText);
             }
             finally
             {

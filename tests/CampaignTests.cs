@@ -176,6 +176,23 @@ namespace MultiTeam.Tests
         }
 
         [Fact]
+        public void EditingAgainAfterAnOverwriteLaysOutTheSavedEdit()
+        {
+            TABSCampaignLevelAsset asset = Load(SaveThreeTeams(out _).FilePath);
+            Team team = m_team.team;
+            CampaignHandler.LoadLevel(asset, false);
+            CampaignHandler.ApplySceneData(asset, false);
+            Game.Brush.PlaceUnitInternal(Game.Archer, team, new Vector3(4f, 0f, 5f), Quaternion.identity, true, null, false, false, 0);
+
+            CampaignHandler.OverwriteLayout(asset, null);
+            Layouts.ClearAllTeamLayouts();
+            CampaignHandler.LoadLevel(asset, false);
+            CampaignHandler.ApplySceneData(asset, false);
+
+            Assert.Equal(2, Layouts.GetTeamLayout(team).Count);
+        }
+
+        [Fact]
         public void LoadRestoresTheIconPathTeamAndWinConditions()
         {
             TABSCampaignLevelAsset saved = SaveThreeTeams(out _);

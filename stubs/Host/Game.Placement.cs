@@ -14,7 +14,7 @@ namespace Host
         public static UnitPlacementBrush Brush;
         public static UnitBlueprint Farmer;
         public static UnitBlueprint Archer;
-        /// <summary>The Red and Blue unit materials (the unit shader carries _Color and _MainTex).</summary>
+        /// <summary>The Red and Blue unit materials (the unit shader carries _Color, _MainTex and the tint a defeat fades).</summary>
         public static Material RedUnitMaterial;
         public static Material BlueUnitMaterial;
         public static TeamColorPaletteData Palette;
@@ -25,7 +25,7 @@ namespace Host
         {
             Shader.Register("Standard", "_Color", "_MainTex", "_BumpMap", "_BumpScale", "_MetallicGlossMap",
                 "_EmissionColor", "_SrcBlend", "_DstBlend", "_Mode");
-            Shader unitShader = Shader.Register("Custom/Unit", "_Color", "_MainTex");
+            Shader unitShader = Shader.Register("Custom/Unit", "_Color", "_MainTex", "_TintColor", "_TintLerp");
             RedUnitMaterial = new Material(unitShader) { name = "UnitRed", color = new Color(0.8f, 0.2f, 0.2f, 1f) };
             BlueUnitMaterial = new Material(unitShader) { name = "UnitBlue", color = new Color(0.2f, 0.3f, 0.8f, 1f) };
             Palette = new TeamColorPaletteData { m_materialRed = RedUnitMaterial, m_materialBlue = BlueUnitMaterial };
@@ -51,12 +51,13 @@ namespace Host
             Brush.SelectedBlueprint = Farmer;
         }
 
-        /// <summary>A blueprint whose unit has a team-coloured body and a health bar.</summary>
+        /// <summary>A blueprint whose unit has its data, a team-coloured body and a health bar.</summary>
         private static UnitBlueprint NewBlueprint(int id, string name, uint cost)
         {
             var unitBase = new GameObject(name);
             unitBase.SetActive(false);
             unitBase.AddComponent<Unit>();
+            unitBase.AddComponent<DataHandler>();
             TeamColor teamColor = unitBase.AddComponent<TeamColor>();
             teamColor.redMaterial = RedUnitMaterial;
             teamColor.blueMaterial = BlueUnitMaterial;

@@ -102,7 +102,9 @@ namespace Landfall.TABS
         {
             yield return null;
             Unit unit = GetComponentInParent<Unit>();
-            target = EnemyLookup.Poof(unit, useUnitTeam ? unit.Team : team, transform.position);
+            if (useUnitTeam)
+                team = unit.Team;
+            target = EnemyLookup.Poof(unit, team, transform.position);
         }
     }
 

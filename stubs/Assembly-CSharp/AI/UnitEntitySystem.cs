@@ -1,6 +1,7 @@
 // Stand-in for the game's link between unit objects and their ECS entities, written from the plug-in's calls: every
-// live Unit gets an entity with the targeting components, its team and position follow the unit each frame, and
-// the entity goes when the unit dies or is destroyed.
+// live Unit gets an entity with the targeting components and its blueprint's cost, its team, position and health
+// follow the unit each frame, a frame's targeting starts each count of attackers afresh, and the entity goes when
+// the unit dies or is destroyed.
 using System.Collections.Generic;
 using Unity.Entities;
 using Unity.Mathematics;
@@ -32,9 +33,10 @@ namespace Landfall.TABS.AI.Systems
             manager.AddComponentData(entity, new BeingTargetedBy());
             manager.AddComponentData(entity, new HasTargetTag { Target = Entity.Null });
             manager.AddComponentData(entity, new IsTarget { Targetee = Entity.Null });
-            manager.AddComponentData(entity, new UnitCost());
+            manager.AddComponentData(entity, new UnitCost { Value = unit.unitBlueprint.Cost });
             manager.AddComponentData(entity, new UnitType());
-            manager.AddComponentData(entity, new Health { MaxHealth = 100f, CurrentHealth = 100f });
+            // The health the unit has when its entity is made is its most.
+            manager.AddComponentData(entity, new Health { MaxHealth = unit.data.health, CurrentHealth = unit.data.health });
             m_entities[unit] = entity;
             return entity;
         }
@@ -58,6 +60,11 @@ namespace Landfall.TABS.AI.Systems
                 manager.SetSharedComponentData(entity, new Landfall.TABS.AI.Components.Team { Value = (int)unit.Team });
                 manager.SetComponentData(entity, new PredictedPosition { Value = Position(unit) });
                 manager.SetComponentData(entity, new HipPosition { Value = Position(unit) });
+                Health health = manager.GetComponentData<Health>(entity);
+                health.CurrentHealth = unit.data.health;
+                manager.SetComponentData(entity, health);
+                // This runs before the targeting systems: their picks of this frame are counted from none.
+                manager.SetComponentData(entity, new BeingTargetedBy());
             }
         }
 

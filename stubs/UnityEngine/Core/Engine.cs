@@ -536,7 +536,7 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Gives the copy its own copies of the fields' arrays, List&lt;T&gt;s and [Serializable] objects of
+        /// Gives the copy its own copies of the fields' arrays, List&lt;T&gt;s, Dictionary&lt;K, V&gt;s and [Serializable] objects of
         /// non-System assemblies (other objects and delegates stay shared), and points references that are
         /// originals inside the copied hierarchy at their copies.
         /// </summary>
@@ -579,6 +579,14 @@ namespace UnityEngine
                 map[value] = copy;
                 foreach (object item in (IList)value)
                     copy.Add(CopyValue(item, map));
+                return copy;
+            }
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Dictionary<,>))
+            {
+                IDictionary copy = (IDictionary)Activator.CreateInstance(type);
+                map[value] = copy;
+                foreach (DictionaryEntry entry in (IDictionary)value)
+                    copy[CopyValue(entry.Key, map)] = CopyValue(entry.Value, map);
                 return copy;
             }
             if (type.IsSerializable && !type.Assembly.GetName().Name.StartsWith("System"))

@@ -405,11 +405,8 @@ namespace Mod_Name
                     if (kvp.Value != null)
                     {
                         templateWallet = kvp.Value;
-                        // 记录找到的钱包类型，供后续使用
-                        if (s_lastWalletType == null)
-                        {
-                            s_lastWalletType = kvp.Value.GetType();
-                        }
+                        // 记录找到的钱包类型，供后续使用（每次按当前钱包更新，换模式后不沿用旧类型）
+                        s_lastWalletType = kvp.Value.GetType();
                         break;
                     }
                 }

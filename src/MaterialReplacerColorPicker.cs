@@ -84,9 +84,10 @@ namespace Mod_Name
                 canvas.sortingOrder = 9999;
                 canvasObj.AddComponent<CanvasScaler>();
                 // The square and hue bar receive pointer events through EventTrigger, which needs
-                // a GraphicRaycaster on the canvas and an EventSystem in the scene.
+                // a GraphicRaycaster on the canvas and an EventSystem with an input module.
                 canvasObj.AddComponent<GraphicRaycaster>();
                 canvasObj.AddComponent<UnityEngine.EventSystems.EventSystem>();
+                canvasObj.AddComponent<UnityEngine.EventSystems.StandaloneInputModule>();
             }
 
             // Create color picker panel as child of existing canvas
@@ -144,18 +145,19 @@ namespace Mod_Name
             m_colorIndicator.sizeDelta = new Vector2(12, 12);
             m_colorIndicator.anchoredPosition = Vector2.zero;
             var indicatorImage = indicatorObj.AddComponent<Image>();
-            indicatorImage.color = Color.white;
+            indicatorImage.color = Color.black;
 
-            // Black border image on the indicator
+            // A child is drawn over its parent, so the white marker sits 2 px inside the black
+            // indicator, whose edge shows as the marker's border.
             var outlineImage = new GameObject("Border");
             outlineImage.transform.SetParent(indicatorObj.transform, false);
             var outlayerRect = outlineImage.AddComponent<RectTransform>();
             outlayerRect.anchorMin = Vector2.zero;
             outlayerRect.anchorMax = Vector2.one;
-            outlayerRect.sizeDelta = new Vector2(2, 2);
+            outlayerRect.sizeDelta = new Vector2(-4, -4);
             outlayerRect.anchoredPosition = Vector2.zero;
             var border = outlineImage.AddComponent<Image>();
-            border.color = Color.black;
+            border.color = Color.white;
 
             // Hue slider (vertical)
             var hueObj = new GameObject("HueSlider");
@@ -264,9 +266,10 @@ namespace Mod_Name
             labelObj.transform.SetParent(transform, false);
             var labelRect = labelObj.AddComponent<RectTransform>();
             labelRect.anchorMin = new Vector2(xMin, yMin);
-            // The label fills the band from yMin to yMin + 0.05, and the slider is anchored from
-            // yMin + 0.05 up to yMax.
-            labelRect.anchorMax = new Vector2(xMax, yMin + 0.05f);
+            // The label fills the lower half of the band from yMin to yMax, and the slider the
+            // upper half.
+            float yMid = (yMin + yMax) / 2f;
+            labelRect.anchorMax = new Vector2(xMax, yMid);
             labelRect.offsetMin = Vector2.zero;
             labelRect.offsetMax = Vector2.zero;
             label = labelObj.AddComponent<TextMeshProUGUI>();
@@ -278,7 +281,7 @@ namespace Mod_Name
             var sliderObj = new GameObject(name);
             sliderObj.transform.SetParent(transform, false);
             var sliderRect = sliderObj.AddComponent<RectTransform>();
-            sliderRect.anchorMin = new Vector2(xMin, yMin + 0.05f);
+            sliderRect.anchorMin = new Vector2(xMin, yMid);
             sliderRect.anchorMax = new Vector2(xMax, yMax);
             sliderRect.offsetMin = Vector2.zero;
             sliderRect.offsetMax = Vector2.zero;

@@ -860,17 +860,18 @@ namespace Mod_Name
             Debug.Log($"[MultiTeamPatches] 新队伍实例已创建: {team} - {teamType.Name}");
         }
 
-        // 非红蓝队伍返回 null，跳过原始逻辑
-        private static bool TeamSingletons_GetTeamInstance_Prefix(Landfall.TABS.Team team, ref MonoBehaviour __result)
+        // 非红蓝队伍返回 Awake 中记录的实例（没有则为 null），跳过原始逻辑
+        private static bool TeamSingletons_GetTeamInstance_Prefix(Landfall.TABS.Team team, ref MonoBehaviour __result, MethodBase __originalMethod)
         {
             if (team == Landfall.TABS.Team.Red || team == Landfall.TABS.Team.Blue)
             {
                 return true;
             }
 
-            // Teams other than Red and Blue always get null here. The instances recorded in Awake
-            // are not returned by this prefix.
-            __result = null;
+            // Teams other than Red and Blue get the instance that Awake recorded for the declaring
+            // type, or null when none was.
+            __result = s_teamInstances.TryGetValue(__originalMethod.DeclaringType, out var instances)
+                && instances.TryGetValue(team, out var instance) ? instance : null;
             return false;
         }
 

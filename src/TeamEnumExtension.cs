@@ -62,15 +62,14 @@ namespace Mod_Name
             }
 
             // 对于未定义的值，尝试直接转换（可能是自定义扩展的队伍）
-            if (value >= 0 && value < TeamNames.Length)
+            if ((value >= 0 && value < TeamNames.Length) || s_dynamicTeams.Contains((Team)value))
             {
                 // Values 2 to 5 are not defined in Team but are still valid, because TeamNames
-                // covers 0 to 5.
+                // covers 0 to 5; so is any value registered through RegisterDynamicTeam.
                 return (Team)value;
             }
 
-            // Any value outside 0 to 5 becomes Red, even one registered through
-            // RegisterDynamicTeam.
+            // Any other value becomes Red.
             Debug.LogWarning($"[TeamEnumExtension] 无效的队伍值: {value}，返回Red");
             return Team.Red;
         }

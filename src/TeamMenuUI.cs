@@ -1723,6 +1723,8 @@ namespace Mod_Name
 
         public void Close()
         {
+            // Update stops with the menu, so unit picking is cancelled here and the brush restored.
+            CancelUnitPickMode();
             // Closing the menu also closes an open colour picker, which has its own Canvas and
             // sorting order.
             if (m_colorPicker != null && m_isColorPickerOpen)

@@ -175,9 +175,10 @@ namespace Mod_Name
             if (owner == null) return null;
 
             Type type = owner.GetType();
-            // Check the marker directly.
+            // With the useUnitTeam marker off, the effect's own team field decides; with it on,
+            // the unit's team below does.
             if (type.GetField("useUnitTeam", BindingFlags.Instance |
-                BindingFlags.Public | BindingFlags.NonPublic) != null)
+                BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(owner) is false)
             {
                 FieldInfo teamField = type.GetField("team", BindingFlags.Instance |
                     BindingFlags.Public | BindingFlags.NonPublic);

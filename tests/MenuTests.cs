@@ -103,6 +103,8 @@ namespace MultiTeam.Tests
             Harness.Click(Menu.transform, "AddTeamButton");
             MaterialReplacerColorPicker picker = Picker;
             Assert.NotNull(picker.transform.Find("ConfirmButton"));
+            foreach (string slider in new[] { "SmoothnessSlider", "AlphaSlider", "EmissionSlider" })
+                Assert.True(((RectTransform)picker.transform.Find(slider)).rect.height > 0f, slider);
 
             // Hue 1/3 (green) on the bar, then a press and a drag on the square to saturation 1, brightness 0.5.
             EventTrigger hue = picker.transform.Find("HueSlider").GetComponent<EventTrigger>();
@@ -119,6 +121,7 @@ namespace MultiTeam.Tests
             TeamMenuUI.CustomTeamData first = Menu.GetAllCustomTeams().Last();
             int id = (int)first.team;
             Assert.Equal($"Team {id - 5}", first.name);
+            Assert.Equal(first.team, TeamEnumExtension.IntToTeam(id));
             AssertColor(new Color(0f, 0.5f, 0f), MultiTeamPatches.GetTeamColor(first.team));
             Assert.Equal(0.5f, MultiTeamPatches.GetTeamAlpha(first.team), 3);
             Assert.Equal(1.5f, MultiTeamPatches.GetTeamEmission(first.team), 3);

@@ -173,6 +173,14 @@ namespace MultiTeam.Tests
             Frames.Step();
             Harness.States.EnterPlacementState();
             Assert.IsType<BrushBehaviourUnitPlacer>(Game.Brush.BrushBehaviour);
+
+            // Closing the menu while picking cancels the pick too.
+            Menu.Show();
+            ClickLabel(WinConPanel, "Add: Defeat Unit");
+            Harness.Click(Menu.transform, "CloseButton");
+            Frames.Step();
+            Assert.IsType<BrushBehaviourUnitPlacer>(Game.Brush.BrushBehaviour);
+            Assert.Null(UnitPickModePatches.OnUnitPicked);
         }
 
         [Fact]

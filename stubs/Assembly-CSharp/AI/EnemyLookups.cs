@@ -102,9 +102,7 @@ namespace Landfall.TABS
         {
             yield return null;
             Unit unit = GetComponentInParent<Unit>();
-            if (useUnitTeam)
-                team = unit.Team;
-            target = EnemyLookup.Poof(unit, team, transform.position);
+            target = EnemyLookup.Poof(unit, useUnitTeam ? unit.Team : team, transform.position);
         }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.EventSystems (EventSystem, EventTrigger, pointer data), written from the plug-in's calls.
+// Stand-in for UnityEngine.EventSystems (EventSystem, its input module, EventTrigger, pointer data), written from the plug-in's calls.
 using System.Collections.Generic;
 using UnityEngine.Events;
 
@@ -26,6 +26,11 @@ namespace UnityEngine.EventSystems
             if (current == this)
                 current = null;
         }
+    }
+
+    /// <summary>The input module an EventSystem needs; here pointer events reach EventTrigger directly.</summary>
+    public partial class StandaloneInputModule : MonoBehaviour
+    {
     }
 
     public partial class BaseEventData

@@ -288,10 +288,10 @@ namespace Mod_Name
                     BindingFlags.NonPublic | BindingFlags.Instance);
                 
                 // A missing m_battleStarted field counts as not started.
-                bool m_battleStarted = battleStartedField != null && (bool)battleStartedField.GetValue(__instance);
+                bool battleStarted = battleStartedField != null && (bool)battleStartedField.GetValue(__instance);
                 
                 // 如果不是服务器或战斗已开始，跳过原方法
-                if (!BoltNetwork.IsServer || m_battleStarted)
+                if (!BoltNetwork.IsServer || battleStarted)
                 {
                     return false;
                 }
@@ -1650,9 +1650,9 @@ namespace Mod_Name
                 // many-teams scan is not used, so the last deaths of a match are always recounted.
                 // GetTotalUnitCount returns -1 when it fails, which also lands here. The fresh
                 // result is still stored below.
-                bool useSmallTeamCache = currentUnitCount <= 2;
+                bool fewUnitsLeft = currentUnitCount <= 2;
 
-                if (!useSmallTeamCache && s_aliveTeamsCache.TryGetValue(teamSystem, out CachedAliveTeams cached))
+                if (!fewUnitsLeft && s_aliveTeamsCache.TryGetValue(teamSystem, out CachedAliveTeams cached))
                 {
                     float cachedInterval = cached.EffectiveCacheInterval > 0f ? cached.EffectiveCacheInterval : s_cacheUpdateInterval;
                     float timeSinceLastUpdate = currentTime - cached.LastUpdateTime;
@@ -1672,7 +1672,7 @@ namespace Mod_Name
                 // in the scene instead of one GetWinConditionTeamUnits call per team. In this path
                 // a team counts as alive if any non-dead Unit of it exists, which is a different
                 // test from the win-condition units used below.
-                if (allTeams != null && allTeams.Length > s_manyTeamsThreshold && !useSmallTeamCache)
+                if (allTeams != null && allTeams.Length > s_manyTeamsThreshold && !fewUnitsLeft)
                 {
                     // 队伍很多（复杂/战役地图）：对每队调 GetWinConditionTeamUnits 开销过大。
                     // 一次搜场上存活单位，只统计不为空的队伍，复杂度 O(单位数)。
@@ -2061,10 +2061,10 @@ namespace Mod_Name
                                 if (currentValueProperty != null)
                                 {
                                     // Yes = 1
-                                    int currentValueValue = (int)currentValueProperty.GetValue(setting);
+                                    int currentValue = (int)currentValueProperty.GetValue(setting);
                                     // The option's current value is read as an int. Any failure
                                     // leaves the colours unflipped.
-                                    flipColorsSetting = (currentValueValue == 1);
+                                    flipColorsSetting = (currentValue == 1);
                                 }
                             }
                         }

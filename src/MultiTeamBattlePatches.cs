@@ -1610,8 +1610,7 @@ namespace Mod_Name
                             BindingFlags.NonPublic | BindingFlags.Instance);
                         if (getNoUnitsLeftMethod != null)
                         {
-                            string originalDescription = (string)getNoUnitsLeftMethod.Invoke(timeLimit, null);
-                            return originalDescription;
+                            return (string)getNoUnitsLeftMethod.Invoke(timeLimit, null);
                         }
                     }
                     finally
@@ -1689,13 +1688,12 @@ namespace Mod_Name
                         // Callers in this file index the list only when it holds one team, or to
                         // pick the other of two.
                         aliveTeams.AddRange(teamsWithUnits);
-                        var cacheInterval = s_manyTeamsCacheInterval;
                         s_aliveTeamsCache[teamSystem] = new CachedAliveTeams
                         {
                             Teams = new List<Team>(aliveTeams),
                             LastUpdateTime = currentTime,
                             LastUnitCount = currentUnitCount,
-                            EffectiveCacheInterval = cacheInterval
+                            EffectiveCacheInterval = s_manyTeamsCacheInterval
                         };
                         return aliveTeams;
                     }
@@ -1966,10 +1964,7 @@ namespace Mod_Name
                 }
                 
                 // 构建最终结果：teamColor + teamTextResult + "</color>" + whiteColor + " 获得胜利</color>"
-                string result = teamColor + teamTextResult + "</color>" + whiteColor + " 获得胜利</color>";
-                
-                
-                return result;
+                return teamColor + teamTextResult + "</color>" + whiteColor + " 获得胜利</color>";
             }
             catch (Exception ex)
             {

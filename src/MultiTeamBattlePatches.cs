@@ -2024,7 +2024,7 @@ namespace Mod_Name
                     // - 如果 winningTeam == Team.Red（玩家队伍）-> "LABEL_VICTORY_TITLE"
                     // - 其他队伍（Team.Blue 或扩展队伍）-> "LABEL_DEFEAT_TITLE"
                     
-                    if ((int)winningTeam == (int)Team.Red)
+                    if (winningTeam == Team.Red)
                     {
                         // 如果胜利的是玩家队伍（Team.Red），显示胜利
                         return "LABEL_VICTORY_TITLE";
@@ -2069,7 +2069,7 @@ namespace Mod_Name
                         // 忽略错误，使用默认值 false
                     }
                     
-                    if ((int)winningTeam == (int)Team.Red)
+                    if (winningTeam == Team.Red)
                     {
                         // 未翻转时 Team.Red 胜利显示红方文本，翻转时显示蓝方文本
                         return flipColorsSetting ? "LABEL_BLUE_VICTORY" : "LABEL_RED_VICTORY";
@@ -2211,9 +2211,8 @@ namespace Mod_Name
                 
                 foreach (var team in teamsWithUnits)
                 {
-                    // A is compared by int value and B directly; either one goes to the base
-                    // group.
-                    if ((int)team == (int)Team.Red || team == Team.Blue)
+                    // Either A or B goes to the base group.
+                    if (team == Team.Red || team == Team.Blue)
                     {
                         baseTeams.Add(team);
                     }

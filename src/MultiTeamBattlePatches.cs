@@ -1632,7 +1632,7 @@ namespace Mod_Name
         
         
         /// <summary>
-        /// 获取存活队伍列表（优化版：使用缓存机制）
+        /// 获取存活队伍列表（使用缓存机制）
         /// </summary>
         private static List<Team> GetAliveTeams(TeamSystem teamSystem)
         {

@@ -1038,7 +1038,7 @@ namespace Mod_Name
                     extendedDataFilePath,
                     extendedData,
                     FileHandlingFileType.Method2,
-                    new Action<Exception>((exception) =>
+                    (exception) =>
                     {
                         if (exception == null)
                         {
@@ -1048,7 +1048,7 @@ namespace Mod_Name
                         {
                             UnityEngine.Debug.LogError($"[MultiTeamCampaignSerialization] 保存扩展数据失败: {exception.Message}\n{exception.StackTrace}");
                         }
-                    }));
+                    });
             }
             catch (Exception ex)
             {
@@ -1074,7 +1074,7 @@ namespace Mod_Name
                     return;
                 }
 
-                fileIO.FileExists(extendedDataFilePath, FileHandlingFileType.Method2, new Action<bool>((exists) =>
+                fileIO.FileExists(extendedDataFilePath, FileHandlingFileType.Method2, (exists) =>
                 {
                     UnityEngine.Debug.Log($"[MultiTeamCampaignSerialization] 扩展数据文件存在检查: {exists}, 路径: {extendedDataFilePath}");
                     if (!exists)
@@ -1087,7 +1087,7 @@ namespace Mod_Name
                     fileIO.DeserializeWithBinaryFormatter<ExtendedCampaignData>(
                         extendedDataFilePath,
                         FileHandlingFileType.Method2,
-                        new Action<object, Exception>((deserializedObject, exception) =>
+                        (deserializedObject, exception) =>
                         {
                             if (exception != null)
                             {
@@ -1114,8 +1114,8 @@ namespace Mod_Name
                             s_campaignLevelExtendedData[campaignLevel] = extendedData;
                             UnityEngine.Debug.Log($"[MultiTeamCampaignSerialization] 已加载扩展数据从: {extendedDataFilePath}, 包含: {extendedData.ExtendedTeamUnitsArray?.Length ?? 0} 个队伍（包含颜色和单位信息）");
                             callback?.Invoke(extendedData);
-                        }));
-                }));
+                        });
+                });
             }
             catch (Exception ex)
             {
@@ -1684,7 +1684,7 @@ namespace Mod_Name
                     // 从文件加载CampaignLevel
                     if (ServiceLocator.GetService<FileIOWrapper>() != null)
                     {
-                        CampaignHandler.GetLoadedLayoutFromDisk(context.level.FilePath, new Action<CampaignLevel>(context.OnLayoutLoaded));
+                        CampaignHandler.GetLoadedLayoutFromDisk(context.level.FilePath, context.OnLayoutLoaded);
                     }
                 }
                 

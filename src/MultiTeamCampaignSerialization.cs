@@ -669,8 +669,7 @@ namespace Mod_Name
                         {
                             if (gameMode.TeamLayouts.TeamLayoutHasUnits(team))
                             {
-                                var units = gameMode.TeamLayouts.GetTeamLayout(team).ToArray();
-                                currentExtendedTeamUnits[team] = units;
+                                currentExtendedTeamUnits[team] = gameMode.TeamLayouts.GetTeamLayout(team).ToArray();
                             }
                         }
                         if (currentExtendedTeamUnits.Count > 0)
@@ -773,11 +772,10 @@ namespace Mod_Name
                 string originalIconPath = __result.IconPath ?? "";
                 // 格式：<MULTITEAM_DATA>图标路径</MULTITEAM_ICON_PATH><json数据>[<MULTITEAM_WINCOND>胜利条件</MULTITEAM_WINCOND>]</MULTITEAM_DATA>
                 // 替换>和<以防止被误认为是标签
-                string escapedJsonData = !string.IsNullOrEmpty(extendedData.WinEvaluatorsJson) 
+                string winCondSection = !string.IsNullOrEmpty(extendedData.WinEvaluatorsJson) 
                     ? "<MULTITEAM_WINCOND>" + extendedData.WinEvaluatorsJson.Replace(">", "\\u003e").Replace("<", "\\u003c") + "</MULTITEAM_WINCOND>"
                     : "";
-                string extendedIconPath = $"<MULTITEAM_DATA>{originalIconPath}</MULTITEAM_ICON_PATH>{jsonData}{escapedJsonData}</MULTITEAM_DATA>";
-                __result.IconPath = extendedIconPath;
+                __result.IconPath = $"<MULTITEAM_DATA>{originalIconPath}</MULTITEAM_ICON_PATH>{jsonData}{winCondSection}</MULTITEAM_DATA>";
                 UnityEngine.Debug.Log($"[MultiTeamCampaignSerialization] 已将扩展数据存储到IconPath字段，原始IconPath长度: {originalIconPath.Length}");
                 
                 // 如果IconPath方式不行，继续使用静态字典（备选方案）

@@ -469,7 +469,7 @@ namespace Mod_Name
                                     units[i].Rotation = serUnit.Rotation;
                                     units[i].CampaignUnit = serUnit.CampaignUnit;
 
-                                    // 恢复单位蓝图引用（正确的方式）
+                                    // 恢复单位蓝图引用
                                     var bpID = new DatabaseID(serUnit.UnitBlueprintModID, serUnit.UnitBlueprintID);
                                     if (landfallContentDatabase != null)
                                     {
@@ -1363,7 +1363,7 @@ namespace Mod_Name
             // 存储文件路径到扩展数据的映射（用于编辑模式重复保存）
             s_filePathToExtendedData[filePath] = extendedData;
 
-            // 使用新的方式获取队伍信息（包含颜色和单位信息）
+            // 获取队伍信息（包含颜色和单位信息）
             var extendedTeamUnits = hasTeamData ? extendedData.GetExtendedTeamUnits() : null;
             if (extendedTeamUnits != null && extendedTeamUnits.Count > 0)
             {
@@ -1848,7 +1848,7 @@ namespace Mod_Name
         
         /// <summary>
         /// 手动构建扩展数据JSON（因为JsonUtility无法处理嵌套数组）
-        /// 支持新的手动设置方式（包含颜色、名称、单位数组）
+        /// 支持手动设置方式（包含颜色、名称、单位数组）
         /// </summary>
         private static string BuildExtendedDataJsonManually(TeamUnitsPair[] teamUnitsArray, string winEvaluatorsJsonUnused = null)
         {
@@ -1937,7 +1937,7 @@ namespace Mod_Name
         
         /// <summary>
         /// 手动解析扩展数据JSON（当JsonUtility无法正确解析数组时使用）
-        /// 支持新的手动设置方式（包含颜色、名称、单位）
+        /// 支持手动设置方式（包含颜色、名称、单位）
         /// </summary>
         private static ExtendedCampaignData ParseExtendedDataJsonManually(string json)
         {

@@ -22,7 +22,7 @@ namespace Mod_Name
         private GameObject m_teamListContent;
         private ScrollRect m_scrollRect;
         private Button m_addTeamButton;
-        private Button m_freeForAllButton; // 添加"自由混战"按钮
+        private Button m_freeForAllButton; // "自由混战"按钮
         private Button m_clearAllUnitsButton; // 一键清空所有单位
         private Button m_closeButton;
         private Button m_deleteButton;
@@ -50,7 +50,7 @@ namespace Mod_Name
         
         private Team? m_selectedTeamForPlacement = null;
         private bool m_freeForAllMode = false; // 自由混战模式开关
-        private TextMeshProUGUI m_freeForAllButtonText; // 添加按钮文本引用
+        private TextMeshProUGUI m_freeForAllButtonText; // 按钮文本引用
         private TextMeshProUGUI m_clearAllUnitsButtonText;
         public const int FFA_PLACEHOLDER_TEAM_ID = 500;
         private GameObject m_winConPanel;

@@ -419,8 +419,7 @@ namespace Mod_Name
                     return;
                 }
 
-                var gmService = ServiceLocator.GetService<GameModeService>();
-                var brush = gmService?.CurrentGameMode?.Brush;
+                var brush = ServiceLocator.GetService<GameModeService>()?.CurrentGameMode?.Brush;
                 if (brush == null)
                 {
                     Debug.LogWarning("[TeamMenuUI] 无法获取 Brush，清空失败");
@@ -887,8 +886,7 @@ namespace Mod_Name
 
             try
             {
-                var gmService = ServiceLocator.GetService<GameModeService>();
-                var gameMode = gmService?.CurrentGameMode;
+                var gameMode = ServiceLocator.GetService<GameModeService>()?.CurrentGameMode;
                 var propagator = gameMode?.WinConditionPropagator;
                 var finder = propagator?.WinConditionFinder;
                 // Without a propagator or finder, the list stays empty and gets no "no win
@@ -1926,8 +1924,7 @@ namespace Mod_Name
         {
             try
             {
-                var gameModeService = ServiceLocator.GetService<GameModeService>();
-                var gameMode = gameModeService?.CurrentGameMode;
+                var gameMode = ServiceLocator.GetService<GameModeService>()?.CurrentGameMode;
                 
                 if (gameMode != null)
                 {
@@ -1956,8 +1953,7 @@ namespace Mod_Name
                     TextMeshProUGUI statsText = statsTransform.GetComponent<TextMeshProUGUI>();
                     if (statsText != null)
                     {
-                        Team team = kvp.Key;
-                        var (unitCount, cost) = GetTeamStats(team);
+                        var (unitCount, cost) = GetTeamStats(kvp.Key);
                         statsText.text = string.Format(TeamMenuUILocalization.GetUnitsFormat(), unitCount, cost);
                     }
                 }
@@ -1974,8 +1970,7 @@ namespace Mod_Name
             // far, (0, "0") at worst.
             try
             {
-                var gameModeService = ServiceLocator.GetService<GameModeService>();
-                var gameMode = gameModeService?.CurrentGameMode;
+                var gameMode = ServiceLocator.GetService<GameModeService>()?.CurrentGameMode;
                 
                 if (gameMode != null && gameMode.TeamLayouts != null)
                 {

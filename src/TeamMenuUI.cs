@@ -1111,12 +1111,12 @@ namespace Mod_Name
                 var newCondition = finder.CreateWinCondition(typeof(MustKillUnitWinCondition).Name) as MustKillUnitWinCondition;
                 if (newCondition != null)
                 {
-                    ReferenceRequest<Unit> r = new ReferenceRequest<Unit>(runtimeRef.Guid.ToString());
-                    newCondition.UnitToKill = r;
+                    ReferenceRequest<Unit> unitToKill = new ReferenceRequest<Unit>(runtimeRef.Guid.ToString());
+                    newCondition.UnitToKill = unitToKill;
                     propagator.AddWinCondition(m_winConPanelTeam.Value, newCondition);
                     var referenceRenderer = UnityEngine.Object.FindObjectOfType<ReferenceRenderer>();
                     if (referenceRenderer != null)
-                        referenceRenderer.AddIconedUnit(r);
+                        referenceRenderer.AddIconedUnit(unitToKill);
                     RefreshWinConConditionList();
                     // Brings back the panel that EnterUnitPickMode hid.
                     m_winConPanel?.SetActive(true);

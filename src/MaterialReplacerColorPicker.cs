@@ -149,14 +149,14 @@ namespace Mod_Name
 
             // A child is drawn over its parent, so the white marker sits 2 px inside the black
             // indicator, whose edge shows as the marker's border.
-            var outlineImage = new GameObject("Border");
-            outlineImage.transform.SetParent(indicatorObj.transform, false);
-            var outlayerRect = outlineImage.AddComponent<RectTransform>();
-            outlayerRect.anchorMin = Vector2.zero;
-            outlayerRect.anchorMax = Vector2.one;
-            outlayerRect.sizeDelta = new Vector2(-4, -4);
-            outlayerRect.anchoredPosition = Vector2.zero;
-            var border = outlineImage.AddComponent<Image>();
+            var borderObj = new GameObject("Border");
+            borderObj.transform.SetParent(indicatorObj.transform, false);
+            var borderRect = borderObj.AddComponent<RectTransform>();
+            borderRect.anchorMin = Vector2.zero;
+            borderRect.anchorMax = Vector2.one;
+            borderRect.sizeDelta = new Vector2(-4, -4);
+            borderRect.anchoredPosition = Vector2.zero;
+            var border = borderObj.AddComponent<Image>();
             border.color = Color.white;
 
             // Hue slider (vertical)

@@ -1072,8 +1072,7 @@ namespace Mod_Name
         /// </summary>
         public static void RegisterTeamColor(Landfall.TABS.Team team, Color color, float alpha, float emission)
         {
-            Color replacedColor = new Color(color.r, color.g, color.b, 1.0f);
-            s_teamColors[team] = replacedColor;
+            s_teamColors[team] = new Color(color.r, color.g, color.b, 1.0f);
             s_teamAlphas[team] = Mathf.Clamp01(alpha);
             s_teamEmissions[team] = Mathf.Clamp(emission, 0f, 2f);
             // Cached materials for this team were built from the old values. Dropping them makes

@@ -20,7 +20,7 @@ namespace Mod_Name
         public static void Example1_CreateUnitWithExtendedTeam()
         {
             // 使用扩展队伍 (值2)
-            int greenTeamValue = 2;
+            int greenTeamValue = TeamEnumExtension.TeamGreen;
             
             // 方式1: 直接转换
             Team greenTeam = (Team)greenTeamValue;
@@ -99,7 +99,7 @@ namespace Mod_Name
             if (teamHolder == null) return;
             
             // 设置队伍为扩展队伍 (值2)
-            teamHolder.team = (Team)2;
+            teamHolder.team = (Team)TeamEnumExtension.TeamGreen;
             
             // The team is assigned before SwitchTeam runs, so SwitchTeam starts from the extended
             // value.
@@ -115,12 +115,12 @@ namespace Mod_Name
         {
             // Passes both an original and an extended value, so the two GetOtherTeam results can
             // be compared in the log.
-            Team currentTeam = (Team)0; // Red
+            Team currentTeam = Team.Red;
             Team otherTeam = TeamUtlity.GetOtherTeam(currentTeam);
             Debug.Log($"当前队伍: {currentTeam}, 其他队伍: {otherTeam}");
             
             // 使用扩展队伍时
-            Team greenTeam = (Team)2;
+            Team greenTeam = (Team)TeamEnumExtension.TeamGreen;
             Team nextTeam = TeamUtlity.GetOtherTeam(greenTeam);
             Debug.Log($"当前队伍: {greenTeam}, 下一个队伍: {nextTeam}");
         }
@@ -130,7 +130,7 @@ namespace Mod_Name
         /// </summary>
         public static void Example7_UseExtendedTeamInBudget()
         {
-            Team extendedTeam = (Team)2;
+            Team extendedTeam = (Team)TeamEnumExtension.TeamGreen;
             
             Debug.Log($"使用扩展队伍进行预算操作: {extendedTeam}");
         }
@@ -164,7 +164,7 @@ namespace Mod_Name
             // 手动定义包含扩展队伍的数组
             Team[] manualTeams = new Team[] { 
                 Team.Red, Team.Blue, 
-                (Team)2, (Team)3, (Team)4, (Team)5 
+                (Team)TeamEnumExtension.TeamGreen, (Team)TeamEnumExtension.TeamYellow, (Team)TeamEnumExtension.TeamPurple, (Team)TeamEnumExtension.TeamOrange 
             };
             
             Debug.Log($"手动定义队伍数量: {manualTeams.Length}");

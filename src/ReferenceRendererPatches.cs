@@ -10,7 +10,7 @@ using UnityEngine;
 namespace Mod_Name
 {
     // 说明：
-    // 这是为“扩展队伍需要额外击杀领主/企鹅并覆盖 UI 与胜利条件计算”而新增的补丁。
+    // 这是为“扩展队伍需要额外击杀领主/企鹅并覆盖 UI 与胜利条件计算”的补丁。
     // 这个补丁的目的有三点：
     // 1) 在原生的 ReferenceRenderer 验证流程中，把扩展队伍的击杀目标也视为有效；
     // 2) 通过 WinConditionPropagator 取得各队伍的击杀目标，再用 RuntimeReferenceService 解析为单位，以便在 BarrackSpawner 提前注册单位

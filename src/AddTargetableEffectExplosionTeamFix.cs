@@ -130,10 +130,10 @@ namespace Mod_Name
                     if (explosion != null)
                     {
                         // 设置TeamHolder字段
-                        FieldInfo? teamHolderField2 = typeof(Explosion).GetField("teamHolder", BindingFlags.NonPublic | BindingFlags.Instance);
-                        if (teamHolderField2 != null && effectTeamHolder != null)
+                        FieldInfo? explosionTeamHolderField = typeof(Explosion).GetField("teamHolder", BindingFlags.NonPublic | BindingFlags.Instance);
+                        if (explosionTeamHolderField != null && effectTeamHolder != null)
                         {
-                            teamHolderField2.SetValue(explosion, effectTeamHolder);
+                            explosionTeamHolderField.SetValue(explosion, effectTeamHolder);
                         }
 
                         // 如果automatic为true，设置Team字段

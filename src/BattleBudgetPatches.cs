@@ -144,7 +144,7 @@ namespace Mod_Name
         /// </summary>
         private static void BattleBudget_SetBudget_Postfix(BattleBudget __instance, int budget)
         {
-            bool isCampaignMode = false;
+            bool useInfiniteBudget = false;
             bool isSandboxMode = false;
             
             // 检查游戏模式类型
@@ -178,7 +178,7 @@ namespace Mod_Name
                                 // dictionary leaves the flag false.
                                 if (walletTypeName == "CampaignWallet" || isSandboxMode)
                                 {
-                                    isCampaignMode = true;
+                                    useInfiniteBudget = true;
                                     break;
                                 }
                             }
@@ -205,7 +205,7 @@ namespace Mod_Name
                     EnsureTeamExists(__instance, team);
                     
                     // 在战役模式或Sandbox模式下，将预算设置为0（无限），保持与预设队伍一致
-                    int teamBudget = isCampaignMode ? 0 : budget;
+                    int teamBudget = useInfiniteBudget ? 0 : budget;
                     
                     var setBudgetTeamMethod = typeof(BattleBudget).GetMethod("SetBudget",
                         new Type[] { typeof(Team), typeof(int) });
@@ -215,7 +215,7 @@ namespace Mod_Name
                         // inside it arrives wrapped in a TargetInvocationException and is not
                         // caught here, so it leaves this postfix.
                         setBudgetTeamMethod.Invoke(__instance, new object[] { team, teamBudget });
-                        if (isCampaignMode)
+                        if (useInfiniteBudget)
                         {
                             string gameModeName = isSandboxMode ? "Sandbox模式" : "使用CampaignWallet";
                             Debug.Log($"[BattleBudgetPatches] {gameModeName}：为扩展队伍 {team.GetTeamName()} 设置无限预算（0）");

@@ -311,13 +311,13 @@ namespace Mod_Name
         /// </summary>
         private static Transform FindTemplateButton(Transform container)
         {
-            string[] spotlightTemplateNames = new string[]
+            string[] preferredTemplateNames = new string[]
             {
                 "WinConditions", "CampaignCreator", "LineSettings", "Twitch", "MPSettings", "Back"
             };
-            for (int i = 0; i < spotlightTemplateNames.Length; i++)
+            for (int i = 0; i < preferredTemplateNames.Length; i++)
             {
-                Transform template = container.Find(spotlightTemplateNames[i]);
+                Transform template = container.Find(preferredTemplateNames[i]);
                 if (template != null && template.GetComponent<Button>() != null)
                     return template;
             }

@@ -43,7 +43,7 @@ namespace Mod_Name
             {
                 Debug.Log("[UnitPickModePatches] 正在应用单位选择模式补丁...");
 
-                var Harmony = new Harmony("Mod_Name.UnitPickMode");
+                var harmony = new Harmony("Mod_Name.UnitPickMode");
                 var type = typeof(BrushBehaviourReferencePicker);
 
                 // 补丁1：拦截左键点击，处理单位选择
@@ -51,7 +51,7 @@ namespace Mod_Name
                     System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
                 if (method != null)
                 {
-                    Harmony.Patch(method,
+                    harmony.Patch(method,
                         prefix: new HarmonyMethod(typeof(UnitPickModePatches)
                             .GetMethod(nameof(PrimaryActionOnObject_Prefix), 
                                 System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)));

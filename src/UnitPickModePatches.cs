@@ -46,7 +46,7 @@ namespace Mod_Name
                 var harmony = new Harmony("Mod_Name.UnitPickMode");
                 var type = typeof(BrushBehaviourReferencePicker);
 
-                // 补丁1：拦截左键点击，处理单位选择
+                // 拦截左键点击，处理单位选择
                 var method = type.GetMethod("PrimaryActionOnObject", 
                     System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
                 if (method != null)

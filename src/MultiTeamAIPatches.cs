@@ -916,10 +916,9 @@ namespace Mod_Name
                         
                         // 优先级值越高，AI越偏向选择该目标
                         var priority = localTargetPriorities[targetIndex].Value;
-                        var adjustedPriority = priority;
                         
                         // 计算评分（使用寻找最大值策略）
-                        var score = -distance / adjustedPriority - beingTargetedBy * unitRange * 0.05f;
+                        var score = -distance / priority - beingTargetedBy * unitRange * 0.05f;
                         
                         // 寻找评分最高的目标
                         if (score > bestTargetScore)
@@ -1175,8 +1174,7 @@ namespace Mod_Name
                         {
                             if (entityManager.HasComponent<BeingTargetedBy>(targetEntity))
                             {
-                                var bt = entityManager.GetComponentData<BeingTargetedBy>(targetEntity);
-                                localTargetsBeingTargetedBy[i] = bt;
+                                localTargetsBeingTargetedBy[i] = entityManager.GetComponentData<BeingTargetedBy>(targetEntity);
                             }
                             else
                             {
@@ -1247,8 +1245,7 @@ namespace Mod_Name
                 // 应用目标的BeingTargetedBy更新
                 for (int i = 0; i < targetEntities.Length; i++)
                 {
-                    var targetEntity = targetEntities[i];
-                    commandBuffer.SetComponent(targetEntity, localTargetsBeingTargetedBy[i]);
+                    commandBuffer.SetComponent(targetEntities[i], localTargetsBeingTargetedBy[i]);
                 }
                 
                 // 清理
@@ -1322,8 +1319,7 @@ namespace Mod_Name
                     // Every team other than this unit's own counts as an enemy.
                     if (team != myTeam)
                     {
-                        var teamUnits = teamSystem.GetTeamUnits(team);
-                        allUnits.AddRange(teamUnits);
+                        allUnits.AddRange(teamSystem.GetTeamUnits(team));
                     }
                 }
                 

@@ -2211,7 +2211,7 @@ namespace Mod_Name
                 
                 foreach (var team in teamsWithUnits)
                 {
-                    // Either A or B goes to the base group.
+                    // Red and Blue go to the base group.
                     if (team == Team.Red || team == Team.Blue)
                     {
                         baseTeams.Add(team);
